@@ -1,0 +1,8 @@
+namespace MercuDynDonnees.Migrations
+{
+    using System.Data.Entity.Migrations;
+    
+    public partial class ConsolidationsCleAlternes : DbMigration
+    {
+    }
+}

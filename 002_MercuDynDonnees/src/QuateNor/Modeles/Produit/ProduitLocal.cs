@@ -1,0 +1,106 @@
+using System;
+using System.ComponentModel.DataAnnotations.Schema;
+using System.Xml.Serialization;
+using IxneRo.Interface;
+using QuateNor.Helpers;
+using QuateNor.Modeles.Enums;
+using QuateNor.Modeles.Nutrition;
+using Newtonsoft.Json;
+
+namespace QuateNor.Modeles.Produit
+{
+    using System.Runtime.Serialization;
+    using QuateNor.Modeles.Utilisateur;
+
+    /// <summary>
+    /// Product owned by a user, sharing the Produits table with the other product types.
+    /// </summary>
+    public class ProduitLocal : ProduitAbstrait, IObjetUtilisateur
+    {
+        /// <summary>
+        /// Constructeur sans paramètre
+        /// </summary>
+        [Obsolete("Uniquement pour WCF et EF)")]
+        public ProduitLocal()
+        {
+        }
+
+        /// <summary>
+        /// Constructeur de base
+        /// </summary>
+        /// <param name="familleId">ID de la famille</param>
+        public ProduitLocal(int familleId) : base(familleId)
+        {
+            
+        }
+
+        /// <summary>
+        /// Hierarchy is set after the base constructor has set the family and the validity dates.
+        /// </summary>
+        public ProduitLocal(int familleId, EHierarchieProduit hierarchie): this(familleId)
+        {
+            this.Hierarchie = hierarchie;
+        }
+        /// <summary>
+        /// CTOR surchargé
+        /// </summary>
+        /// <param name="familleId"></param>
+        /// <param name="utilisateurId"></param>
+        public ProduitLocal(int familleId, int utilisateurId, EHierarchieProduit hierarchie) : this(familleId, hierarchie)
+        {
+            this.UtilisateurId = utilisateurId;
+        }
+
+        #region IUtilisateurAssocie Members
+
+        /// <summary>
+        /// Identifiant du <see cref="Utilisateur.Utilisateur" />
+        /// </summary>
+        [Column("UtilisateurId")]
+        [ForeignKey("Utilisateur")]
+        [DataMember]
+        public int UtilisateurId { get; set; }
+
+        /// <summary>
+        /// <see cref="Utilisateur.Utilisateur" /> associé
+        /// </summary>
+        [ForeignKey("UtilisateurId")]
+        [IgnoreDataMember]
+        [XmlIgnore]
+        [JsonIgnore]
+        public virtual Utilisateur Utilisateur { get; set; }
+
+        #endregion
+
+        #region Public Methods
+
+        /// <summary>
+        /// Permet de générer un Id à partir d'une famille, de DateTime, etc.
+        /// </summary>
+        /// <returns></returns>
+        public override string GenererId()
+        {
+            // Id is "L-", a second-precision timestamp, "-", the family padded to two digits, then
+            // Indice; e.g. family 7, Indice 3 gives "L-240101120000-073". Two calls in the same
+            // second with equal family and Indice collide.
+            return "L-" + DateTimeOffset.Now.ToString("yyMMddHHmmss") + "-" + FamilleId.ToString("00") + Indice.ToString();
+        }
+
+
+        /// <summary>
+        /// Permet de remplir un template de requête d'insertion pour un type de produit
+        /// </summary>
+        /// <param name="baseQuery">Template de requête</param>
+        /// <returns>La requête avec les paramètres du produit remplacés</returns>
+        public override string RemplirSqlTemplateInsertion(string baseQuery)
+        {
+            // Adds the user id as @14 on top of the shared placeholders, then ends the statement
+            // with a newline.
+            return (base.RemplirSqlTemplateInsertion(baseQuery)
+                        .RemplacerParametreEntier("@14", this.UtilisateurId)) +
+                    System.Environment.NewLine;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace MercuDyn4.Pages {
+	internal interface IMercudynPage : IDisposable {
+		void PreparerFermeture();
+
+		void ApresNavigationSur();
+
+		bool DoitEtreMiseAjour { get; set; }
+	}
+}
