@@ -8,25 +8,25 @@ using IxneRo.Modeles.Attributes;
 using IxneRo.Modeles.Entites;
 using IxneRo.Modeles.ParametresApplication;
 using BulkWriter;
-using QuateNor.Domaines;
-using QuateNor.GenerationDocuments;
-using QuateNor.Helpers;
-using QuateNor.Migrations;
-using QuateNor.Modeles;
-using QuateNor.Modeles.Commande;
-using QuateNor.Modeles.Enums;
-using QuateNor.Modeles.Familles;
-using QuateNor.Modeles.Fournisseurs;
-using QuateNor.Modeles.Produit;
-using QuateNor.Modeles.Tarifs;
-using QuateNor.Modeles.Utilisateur;
-using QuateNor.Utilitaires;
-using QuateNor.Utilitaires.Importation;
-using QuateNor.Vues;
-using QuateNor.Vues.Commande;
-using QuateNor.Vues.Inventaire;
-using QuateNor.Vues.Mercuriale;
-using QuateNor.Vues.Utilisateur;
+using MercuDynDonnees.Domaines;
+using MercuDynDonnees.GenerationDocuments;
+using MercuDynDonnees.Helpers;
+using MercuDynDonnees.Migrations;
+using MercuDynDonnees.Modeles;
+using MercuDynDonnees.Modeles.Commande;
+using MercuDynDonnees.Modeles.Enums;
+using MercuDynDonnees.Modeles.Familles;
+using MercuDynDonnees.Modeles.Fournisseurs;
+using MercuDynDonnees.Modeles.Produit;
+using MercuDynDonnees.Modeles.Tarifs;
+using MercuDynDonnees.Modeles.Utilisateur;
+using MercuDynDonnees.Utilitaires;
+using MercuDynDonnees.Utilitaires.Importation;
+using MercuDynDonnees.Vues;
+using MercuDynDonnees.Vues.Commande;
+using MercuDynDonnees.Vues.Inventaire;
+using MercuDynDonnees.Vues.Mercuriale;
+using MercuDynDonnees.Vues.Utilisateur;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -38,12 +38,12 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using System.Xml.Serialization;
-using Configuration = QuateNor.Migrations.ConfigurationZalvoTiaDB;
+using Configuration = MercuDynDonnees.Migrations.ConfigurationMercuDynDB;
 
-namespace QuateNor
+namespace MercuDynDonnees
 {
     public class CreateOrMigrateDatabaseInitializer<TContext, TConfiguration>
-        : CreateDatabaseIfNotExists<ZalvoTiaContexte>, IDatabaseInitializer<TContext>
+        : CreateDatabaseIfNotExists<MercuDynContexte>, IDatabaseInitializer<TContext>
         where TContext : DbContext
         where TConfiguration : DbMigrationsConfiguration<TContext>, new()
     {
@@ -98,9 +98,9 @@ namespace QuateNor
                 {
                     context.Database.Create();
 
-                    // Seed takes a ZalvoTiaContexte, so the cast only suits initializers whose
+                    // Seed takes a MercuDynContexte, so the cast only suits initializers whose
                     // TContext is that context type.
-                    var meContext = context as ZalvoTiaContexte;
+                    var meContext = context as MercuDynContexte;
                     Seed(meContext);
                     context.SaveChanges();
                 }
@@ -112,10 +112,10 @@ namespace QuateNor
         }
 
         /// <summary>
-        /// The BaseVide flag is only read when the configuration is ConfigurationZalvoTiaDB. With
+        /// The BaseVide flag is only read when the configuration is ConfigurationMercuDynDB. With
         /// any other configuration type InitialiserDb is skipped.
         /// </summary>
-        protected override void Seed(ZalvoTiaContexte context)
+        protected override void Seed(MercuDynContexte context)
         {
             context.Database.Log = null;
             if (_configuration is Configuration conf)
@@ -130,7 +130,7 @@ namespace QuateNor
         /// already exist, so a second run adds nothing. With baseVide set it loads only the admin
         /// user and the global parameters.
         /// </summary>
-        public static void InitialiserDb(ZalvoTiaContexte context, bool baseVide)
+        public static void InitialiserDb(MercuDynContexte context, bool baseVide)
         {
             GenerateurExcel.ReglerLicenseGemBox();
             // Change detection and audit tracking are switched off so the bulk inserts that follow
@@ -385,7 +385,7 @@ namespace QuateNor
         /// Reads FournisseurTaux.xml and bulk-copies its rows straight to the database over the
         /// context's connection string. This bypasses Entity Framework and its change tracking.
         /// </summary>
-        private static void ChargerTauxFournisseurs(ZalvoTiaContexte context)
+        private static void ChargerTauxFournisseurs(MercuDynContexte context)
         {
             Stopwatch sw = new Stopwatch();
             var fichierSql = ObtenirChemin("FournisseurTaux.xml");
@@ -446,7 +446,7 @@ namespace QuateNor
         /// <summary>
         /// Runs a whole script file as one command.
         /// </summary>
-        private static void ChargerSQL(string cheminSQL, ZalvoTiaContexte context)
+        private static void ChargerSQL(string cheminSQL, MercuDynContexte context)
         {
             string script = File.ReadAllText(ObtenirChemin(cheminSQL));
             context.Database.ExecuteSqlCommand(script);
@@ -520,7 +520,7 @@ namespace QuateNor
             // affectation personne à un utilisateur
             var u = _accesDonnees.DomaineUtilisateur.ObtenirUtilisateurComplet(1);
 
-            var idPers = _accesDonnees.DomaineGeneral.AjouterAGAPPersonne(new Modeles.Personne("Durand", "Pierre", "Responsable IT", "pdurand@societe.example", "0100 000 000 / 0600 000 000"));
+            var idPers = _accesDonnees.DomaineGeneral.AjouterVELTAVIKPersonne(new Modeles.Personne("Durand", "Pierre", "Responsable IT", "pdurand@societe.example", "0100 000 000 / 0600 000 000"));
             _accesDonnees.DomaineUtilisateur.AffecterPersonne(idPers, u);
             // autre utilisateur
             _accesDonnees.DomaineUtilisateur.CreerUtilisateur(3,
@@ -538,7 +538,7 @@ namespace QuateNor
         /// Builds an order for site eId of user u with four lines: three catalogue products and one
         /// free-text line. eId must be one of u's sites, or First throws.
         /// </summary>
-        private static Commande AjouterCommande(Modeles.Utilisateur.Utilisateur u, int eId, ZalvoTiaContexte context,string titreCommande)
+        private static Commande AjouterCommande(Modeles.Utilisateur.Utilisateur u, int eId, MercuDynContexte context,string titreCommande)
         {
             DomaineCommande domaineCmd = new DomaineCommande(context, new MockServiceIdentite(1));
             DomaineMercuriale domaineM = new DomaineMercuriale(context, new MockServiceIdentite(1));
@@ -562,7 +562,7 @@ namespace QuateNor
         /// Builds a long order from fixed ranges of IdProduits. Quantities are the index divided by
         /// 10 or by 15: for example index 81 gives 8.1 and index 990 gives 66.
         /// </summary>
-        private static Commande AjouterCommandeLongue(Modeles.Utilisateur.Utilisateur u, int eId, ZalvoTiaContexte context,string titreCommande)
+        private static Commande AjouterCommandeLongue(Modeles.Utilisateur.Utilisateur u, int eId, MercuDynContexte context,string titreCommande)
         {
             DomaineCommande domaineCmd = new DomaineCommande(context, new MockServiceIdentite(1));
             DomaineMercuriale domaineM = new DomaineMercuriale(context, new MockServiceIdentite(1));
@@ -671,7 +671,7 @@ namespace QuateNor
         /// Tarifs are bulk-copied from two files. Afterwards every tarif's CreatedAt is set to
         /// 2018-01-01, including those from both files.
         /// </summary>
-        private static void ChargerTarifsVersion4(ZalvoTiaContexte context)
+        private static void ChargerTarifsVersion4(MercuDynContexte context)
         {
             ChargerTarifsXml(ObtenirChemin("tarifBOI.xml"), context);
             ChargerTarifsXml(ObtenirChemin("tarifVersion4.xml"), context);
@@ -688,7 +688,7 @@ namespace QuateNor
         /// The XML is deserialized into XmlTarif rows and written with a bulk copy. Entity
         /// Framework does not track these rows.
         /// </summary>
-        private static void ChargerTarifsXml(string chemin, ZalvoTiaContexte context)
+        private static void ChargerTarifsXml(string chemin, MercuDynContexte context)
         {
             List<XmlTarif> lResultat = new List<XmlTarif>();
             XmlSerializer ser = new XmlSerializer(typeof(HF_Document));
@@ -705,7 +705,7 @@ namespace QuateNor
         /// Each row needs the columns ProduitId, FournisseurId, Reference, PCB, PrixAchat, Marque,
         /// Designation, DateDebut, DateFin and Id. Decimals are read with the invariant culture.
         /// </summary>
-        private static void ChargerTarifs(string chemin, ZalvoTiaContexte context)
+        private static void ChargerTarifs(string chemin, MercuDynContexte context)
         {
             var ds = new DataSet();
             ds.ReadXml(chemin);
@@ -759,7 +759,7 @@ namespace QuateNor
         /// Column positions in Produit.xml are fixed: 0 is the id, 1 the index, 2 the family, 4 the
         /// hierarchy, 5 the designation, 6 the UC and 8 the end date.
         /// </summary>
-        private static void ChargerProduits(ZalvoTiaContexte context, List<Ingredient> lIng)
+        private static void ChargerProduits(MercuDynContexte context, List<Ingredient> lIng)
         {
             Dictionary<int, int> dicCount = new Dictionary<int, int>();
             List<Modeles.Familles.Famille> ls = context.Familles.ToList();
@@ -885,7 +885,7 @@ namespace QuateNor
         /// Column 2 holds the code, 3 the designation, 4 the active flag and 5 the comment. Active
         /// means exactly "1".
         /// </summary>
-        private static void ChargerFamilles(ZalvoTiaContexte context)
+        private static void ChargerFamilles(MercuDynContexte context)
         {
             string chemin = ObtenirChemin("famille.xml");
             var ds = new DataSet();
@@ -906,7 +906,7 @@ namespace QuateNor
             context.Database.ExecuteSqlCommand("DELETE FROM Familles Where Code='FAU'");
         }
 
-        private static void ChargerTaux(ZalvoTiaContexte context)
+        private static void ChargerTaux(MercuDynContexte context)
         {
             string chemin = ObtenirChemin("Taux.xml");
             var ds = new DataSet();
@@ -949,7 +949,7 @@ namespace QuateNor
         }
 
         /// <summary>
-        /// The resource name is "QuateNor.Infrastructure/Initialisation." followed by the file
+        /// The resource name is "MercuDynDonnees.Infrastructure/Initialisation." followed by the file
         /// name.
         /// </summary>
         public string GetResourceTextFile(string filename)
@@ -957,7 +957,7 @@ namespace QuateNor
             string result = string.Empty;
 
             using (Stream stream = this.GetType().Assembly.
-                GetManifestResourceStream("QuateNor.Infrastructure/Initialisation." + filename))
+                GetManifestResourceStream("MercuDynDonnees.Infrastructure/Initialisation." + filename))
             using (StreamReader sr = new StreamReader(stream))
             {
                 result = sr.ReadToEnd();
@@ -971,7 +971,7 @@ namespace QuateNor
         /// Column 1 holds the supplier, 2 the departments, 3 the name and 4 the active flag. Each
         /// depot is saved as soon as it is read.
         /// </summary>
-        private static void ChargerDepotFournisseurs(ZalvoTiaContexte context)
+        private static void ChargerDepotFournisseurs(MercuDynContexte context)
         {
             string chemin = ObtenirChemin("DepotFournisseur.xml");
             var ds = new DataSet();
@@ -1003,7 +1003,7 @@ namespace QuateNor
         /// on. ConvFournId therefore maps each file id to itself. A duplicate id makes Add throw,
         /// and the loop stops with that id in the message.
         /// </summary>
-        private static void ChargerFournisseurs(ZalvoTiaContexte context)
+        private static void ChargerFournisseurs(MercuDynContexte context)
         {
             List<TauxDefinition> lT = context.Taux.ToList();
             ConvFournId.Clear();

@@ -400,7 +400,7 @@ namespace MercuDynDonnees.Domaines
                     }
                     if (string.IsNullOrEmpty(ligne.Designation))
                     {
-                        ligne.Designation = ProduitRep.ObtenirDesignationVELTAVIK(ligne.ProduitId);
+                        ligne.Designation = ProduitRep.ObtenirDesignationAGAP(ligne.ProduitId);
                     }
                 }
             }

@@ -13,7 +13,7 @@ using MercuDynDonnees.Modeles;
 
 namespace MercuDynDonnees.Domaines
 {
-    public class DomaineFournisseur : Domaine
+    public partial class DomaineFournisseur : Domaine
     {
         /// <summary>
         /// Valider/refuser massivement les propositions

@@ -213,7 +213,7 @@ namespace MercuDynDonnees.Domaines
                             // kept whole, e.g. a 40-character name keeps its first 25.
                             ligne.designation = cmLigneFourn.Designation.Substring(0,
                                 Math.Min(25, cmLigneFourn.Designation.Length));
-                            ligne.prix_unitaire_ht = IxneRo.Helpers.CalculsHelper.ArrondiAGAP(cmLigneFourn.PU);
+                            ligne.prix_unitaire_ht = IxneRo.Helpers.CalculsHelper.ArrondiVELTAVIK(cmLigneFourn.PU);
                             ligne.taux_tva = cmLigneFourn.Produit.TauxTVA;
                             ligne.unite = cmLigneFourn.Produit.UC;
                             ligne.quantite = cmLigneFourn.QuantiteDemandee;

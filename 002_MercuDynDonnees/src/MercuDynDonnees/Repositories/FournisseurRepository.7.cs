@@ -1,4 +1,4 @@
-using AGAP_EF.Shared;
+using VELTAVIK_EF.Shared;
 using AutoMapper;
 using GemBox.Spreadsheet;
 using MercuDynDonnees.Modeles;

@@ -28,7 +28,7 @@ namespace MercuDynDonnees.Repositories
 
 			// SingleOrDefault throws if duplicate rows exist for this supplier, application and
 			// user triple.
-			var tiersFournisseur = ContexteDb.TiersFournisseurs.SingleOrDefault(x => x.VeltavikFournisseurId == veltavikFourId && x.TiersApplicatifId == tiersId && x.UtilisateurId == utilisateurId);
+			var tiersFournisseur = ContexteDb.TiersFournisseurs.SingleOrDefault(x => x.AgapFournisseurId == veltavikFourId && x.TiersApplicatifId == tiersId && x.UtilisateurId == utilisateurId);
 			if (tiersFournisseur == null)
 			{
 				tiersFournisseur = new TiersFournisseur(tiersId, veltavikFourId, utilisateurId, tiersFourId);
@@ -46,7 +46,7 @@ namespace MercuDynDonnees.Repositories
 		{
 			// Batch delete runs directly in the database without loading entities or calling
 			// SaveChanges; zero matching rows is not an error.
-			ContexteDb.TiersFournisseurs.Where(x => x.TiersApplicatifId == tiersappId && x.VeltavikFournisseurId == fournisseurId && x.UtilisateurId == utilisateurId).Delete();
+			ContexteDb.TiersFournisseurs.Where(x => x.TiersApplicatifId == tiersappId && x.AgapFournisseurId == fournisseurId && x.UtilisateurId == utilisateurId).Delete();
 		}
 
 		/// <summary>
@@ -56,7 +56,7 @@ namespace MercuDynDonnees.Repositories
 		public string ObtenirEquivProduitPour(string codeTiers, int utilisateurId, string produitId, int? fournisseurId)
 		{
 			return ContexteDb.TiersProduits.AsNoTracking()
-				.Where(x => x.TiersApplicatifId == codeTiers && x.UtilisateurId == utilisateurId && x.VeltavikProduitId == produitId && x.FournisseurId == fournisseurId)
+				.Where(x => x.TiersApplicatifId == codeTiers && x.UtilisateurId == utilisateurId && x.AgapProduitId == produitId && x.FournisseurId == fournisseurId)
 				.SingleOrDefault()?.ProduitTiersId;
 		}
 	}

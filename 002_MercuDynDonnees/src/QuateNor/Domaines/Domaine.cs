@@ -1,17 +1,17 @@
 using IxneRo;
 using IxneRo.Interface;
-using AGAP_EF.Audit;
-using QuateNor.Infrastructure;
-using QuateNor.Modeles;
-using QuateNor.Modeles.Etablissements;
-using QuateNor.Modeles.Utilisateur;
-using QuateNor.Repositories;
+using VELTAVIK_EF.Audit;
+using MercuDynDonnees.Infrastructure;
+using MercuDynDonnees.Modeles;
+using MercuDynDonnees.Modeles.Etablissements;
+using MercuDynDonnees.Modeles.Utilisateur;
+using MercuDynDonnees.Repositories;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq;
 
-namespace QuateNor.Domaines
+namespace MercuDynDonnees.Domaines
 {
     /// <summary>
     /// Base for domain services: holds the data context and the current identity and provides the
@@ -19,7 +19,7 @@ namespace QuateNor.Domaines
     /// </summary>
     public abstract class Domaine
     {
-        protected ZalvoTiaContexte ContexteDb;
+        protected MercuDynContexte ContexteDb;
         protected IIdentityService IdentiteService;
 
         private ProduitRepository _produitRepository;
@@ -145,7 +145,7 @@ namespace QuateNor.Domaines
         }
 
 
-        protected Domaine(ZalvoTiaContexte contexteDb, IIdentityService identiteService)
+        protected Domaine(MercuDynContexte contexteDb, IIdentityService identiteService)
         {
             ContexteDb = contexteDb;
             IdentiteService = identiteService;

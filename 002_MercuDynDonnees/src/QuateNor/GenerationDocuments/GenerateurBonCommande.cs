@@ -6,12 +6,12 @@ using System.Net;
 using IxneRo.Enumerations;
 using IxneRo.Helpers;
 using GemBox.Spreadsheet;
-using QuateNor.GenerationDocuments.Parametres;
-using QuateNor.Helpers;
-using QuateNor.Modeles.Utilisateur;
-using QuateNor.Vues.Commande;
+using MercuDynDonnees.GenerationDocuments.Parametres;
+using MercuDynDonnees.Helpers;
+using MercuDynDonnees.Modeles.Utilisateur;
+using MercuDynDonnees.Vues.Commande;
 
-namespace QuateNor.GenerationDocuments
+namespace MercuDynDonnees.GenerationDocuments
 {
     public class GenerateurBonCommande : GenerateurBonCommandeAbstrait, IGenerateurBonCommande, IGenerateurExcel
     {
@@ -390,7 +390,7 @@ namespace QuateNor.GenerationDocuments
 
             var stream = GenererStream( vueCommande, e );
 
-            var s = new StreamReader( GetResourceFileStream( "QuateNor.GenerationDocuments.Modeles.Emails.EnvoiCommandesFournisseurs.html" ) ).ReadToEnd();
+            var s = new StreamReader( GetResourceFileStream( "MercuDynDonnees.GenerationDocuments.Modeles.Emails.EnvoiCommandesFournisseurs.html" ) ).ReadToEnd();
 
             // The message is HTML-encoded before line breaks become <br/>, so user text cannot add
             // markup.

@@ -1,25 +1,25 @@
 using GemBox.Spreadsheet;
-using QuateNor.Modeles.Articles;
-using QuateNor.Modeles.Assortiment;
+using MercuDynDonnees.Modeles.Articles;
+using MercuDynDonnees.Modeles.Assortiment;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using QuateNor.Modeles.ArticlesEtablissement;
-using QuateNor.Modeles.Commande;
-using QuateNor.Modeles.Utilisateur;
-using QuateNor.Vues.Articles;
-using QuateNor.Dtos;
-using QuateNor.GenerationDocuments.Parametres;
-using QuateNor.Manager;
-using QuateNor.Vues.Commande;
-using AGAP_EF.Commun.Modeles;
+using MercuDynDonnees.Modeles.ArticlesEtablissement;
+using MercuDynDonnees.Modeles.Commande;
+using MercuDynDonnees.Modeles.Utilisateur;
+using MercuDynDonnees.Vues.Articles;
+using MercuDynDonnees.Dtos;
+using MercuDynDonnees.GenerationDocuments.Parametres;
+using MercuDynDonnees.Manager;
+using MercuDynDonnees.Vues.Commande;
+using VELTAVIK_EF.Commun.Modeles;
 using IxneRo.Helpers;
-using AGAP_EF.Commun;
-using QuateNor.Extensions;
-using QuateNor.Modeles.Fournisseurs;
+using VELTAVIK_EF.Commun;
+using MercuDynDonnees.Extensions;
+using MercuDynDonnees.Modeles.Fournisseurs;
 
-namespace QuateNor.GenerationDocuments
+namespace MercuDynDonnees.GenerationDocuments
 {
     public class GenerateurBonCommandeA3 : GenerateurBonCommandeAbstrait, IGenerateurBonCommande, IGenerateurExcel
     {
@@ -190,7 +190,7 @@ namespace QuateNor.GenerationDocuments
                 return null;
             }
             Generer(vueCommande, e);
-            var corpsMessage = new StreamReader(GenerateurExcel.GetResourceFileStream("QuateNor.GenerationDocuments.Modeles.Emails.EnvoiCommandesFournisseurs.html")).ReadToEnd();
+            var corpsMessage = new StreamReader(GenerateurExcel.GetResourceFileStream("MercuDynDonnees.GenerationDocuments.Modeles.Emails.EnvoiCommandesFournisseurs.html")).ReadToEnd();
             corpsMessage = corpsMessage.Replace("{{var:message:\"\"}}", message.Replace(Environment.NewLine, "<br/>"));
             var param = new ParamEmail(sendTo, e.RaisonSociale + " : Commande du " + DateTime.Today.Date.ToString("dd/MM/yyyy"), corpsMessage, IxneRo.Enumerations.ETypeSmtp.ServeurExterne);
             param.Cci = copyTo;

@@ -2,15 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using QuateNor.GenerationDocuments.Parametres;
-using QuateNor.Helpers;
-using QuateNor.Modeles.Enums;
-using QuateNor.Modeles.Familles;
-using QuateNor.Modeles.Produit;
-using QuateNor.Modeles.Tarifs;
+using MercuDynDonnees.GenerationDocuments.Parametres;
+using MercuDynDonnees.Helpers;
+using MercuDynDonnees.Modeles.Enums;
+using MercuDynDonnees.Modeles.Familles;
+using MercuDynDonnees.Modeles.Produit;
+using MercuDynDonnees.Modeles.Tarifs;
 using GemBox.Spreadsheet;
 
-namespace QuateNor.GenerationDocuments
+namespace MercuDynDonnees.GenerationDocuments
 {
     /// <summary>
     /// Fills a quote-request template with one row per product, or copies prices from a dictionary

@@ -1,9 +1,9 @@
 using System.Data;
 using System.IO;
-using QuateNor.GenerationDocuments.Parametres;
+using MercuDynDonnees.GenerationDocuments.Parametres;
 using GemBox.Spreadsheet;
 
-namespace QuateNor.GenerationDocuments
+namespace MercuDynDonnees.GenerationDocuments
 {
     /// <summary>
     /// Exports a DataTable as one bordered sheet with a dark grey header row, printed in landscape.

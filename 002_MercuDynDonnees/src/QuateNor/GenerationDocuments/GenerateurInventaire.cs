@@ -1,18 +1,18 @@
-using QuateNor.Domaines;
-using QuateNor.Vues.Inventaire;
-using QuateNor.Vues;
-using QuateNor.GenerationDocuments.Parametres;
+using MercuDynDonnees.Domaines;
+using MercuDynDonnees.Vues.Inventaire;
+using MercuDynDonnees.Vues;
+using MercuDynDonnees.GenerationDocuments.Parametres;
 using GemBox.Spreadsheet;
 using System.Globalization;
-using QuateNor.Modeles.Familles;
+using MercuDynDonnees.Modeles.Familles;
 using System.Collections.Generic;
 using System.IO;
 using System;
 using System.Linq;
-using QuateNor.Modeles.Produit;
-using QuateNor.Modeles.Inventaire;
+using MercuDynDonnees.Modeles.Produit;
+using MercuDynDonnees.Modeles.Inventaire;
 
-namespace QuateNor.GenerationDocuments
+namespace MercuDynDonnees.GenerationDocuments
 {
     public class GenerateurInventaire : GenerateurExcel
     {

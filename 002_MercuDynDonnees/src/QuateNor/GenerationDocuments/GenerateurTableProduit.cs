@@ -1,13 +1,13 @@
 using GemBox.Spreadsheet;
-using QuateNor.GenerationDocuments.Parametres;
-using QuateNor.Modeles.Enums;
-using QuateNor.Modeles.Familles;
-using QuateNor.Modeles.Produit;
+using MercuDynDonnees.GenerationDocuments.Parametres;
+using MercuDynDonnees.Modeles.Enums;
+using MercuDynDonnees.Modeles.Familles;
+using MercuDynDonnees.Modeles.Produit;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-namespace QuateNor.GenerationDocuments
+namespace MercuDynDonnees.GenerationDocuments
 {
     public class GenerateurTableProduit : GenerateurExcel
     {

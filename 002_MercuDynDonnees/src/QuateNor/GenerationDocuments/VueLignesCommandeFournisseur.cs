@@ -1,7 +1,7 @@
-using QuateNor.Vues.Commande;
+using MercuDynDonnees.Vues.Commande;
 using System.Collections.Generic;
 
-namespace QuateNor.GenerationDocuments
+namespace MercuDynDonnees.GenerationDocuments
 {
     /// <summary>
     /// Pairs one supplier's header data with its filtered, ordered order lines. This is the unit

@@ -1,4 +1,4 @@
-namespace QuateNor.Migrations
+namespace MercuDynDonnees.Migrations
 {
     using System;
     using System.Data.Entity.Migrations;

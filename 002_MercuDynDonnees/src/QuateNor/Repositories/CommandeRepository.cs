@@ -2,12 +2,12 @@ using VELTAVIK_EF;
 using IxneRo;
 using IxneRo.Enumerations;
 using IxneRo.Exceptions;
-using QuateNor.Modeles.Commande;
-using QuateNor.Modeles.Enums;
-using QuateNor.Modeles.Fournisseurs;
-using QuateNor.Modeles.IntegrationTiers;
-using QuateNor.Modeles.Utilisateur;
-using QuateNor.Vues.Commande;
+using MercuDynDonnees.Modeles.Commande;
+using MercuDynDonnees.Modeles.Enums;
+using MercuDynDonnees.Modeles.Fournisseurs;
+using MercuDynDonnees.Modeles.IntegrationTiers;
+using MercuDynDonnees.Modeles.Utilisateur;
+using MercuDynDonnees.Vues.Commande;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
@@ -15,9 +15,9 @@ using System.Data.Entity.Migrations;
 using System.Diagnostics;
 using System.Linq;
 using System.Security.Policy;
-using QuateNor.GenerationDocuments.Parametres;
-using QuateNor.GenerationDocuments;
-using QuateNor.Helpers;
+using MercuDynDonnees.GenerationDocuments.Parametres;
+using MercuDynDonnees.GenerationDocuments;
+using MercuDynDonnees.Helpers;
 using IxneRo.Helpers;
 using EntityFramework.Extensions;
 using System.Web;
@@ -25,13 +25,13 @@ using System.IO;
 using System.ComponentModel.DataAnnotations;
 using static IxneRo.Extensions;
 
-namespace QuateNor.Repositories
+namespace MercuDynDonnees.Repositories
 {
     public class CommandeRepository : Repository
     {
         #region CONSTRUCTEUR
 
-        public CommandeRepository(ZalvoTiaContexte contexteDb) : base(contexteDb)
+        public CommandeRepository(MercuDynContexte contexteDb) : base(contexteDb)
         {
         }
 
@@ -620,7 +620,7 @@ namespace QuateNor.Repositories
             var affectations = ContexteDb.TiersProduits.AsNoTracking().ToList();
             foreach (var idProduit in idProduits)
             {
-                if (!affectations.Any(x => x.VeltavikProduitId == idProduit && !string.IsNullOrWhiteSpace(x.ProduitTiersId)))
+                if (!affectations.Any(x => x.AgapProduitId == idProduit && !string.IsNullOrWhiteSpace(x.ProduitTiersId)))
                 {
                     return false;
                 }

@@ -2,15 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
-using QuateNor.Modeles.Tarifs;
-using QuateNor.Modeles.Fournisseurs;
-using QuateNor.Modeles.Produit;
-using QuateNor.Vues.Commande;
-using QuateNor.Vues.Autre;
-using QuateNor.Vues.Fournisseur;
+using MercuDynDonnees.Modeles.Tarifs;
+using MercuDynDonnees.Modeles.Fournisseurs;
+using MercuDynDonnees.Modeles.Produit;
+using MercuDynDonnees.Vues.Commande;
+using MercuDynDonnees.Vues.Autre;
+using MercuDynDonnees.Vues.Fournisseur;
 using MoreLinq;
 
-namespace QuateNor.Repositories
+namespace MercuDynDonnees.Repositories
 {
     public partial class FournisseurRepository : Repository
     {

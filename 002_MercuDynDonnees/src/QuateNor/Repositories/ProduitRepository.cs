@@ -1,25 +1,25 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using QuateNor.Modeles.Familles;
-using QuateNor.Modeles.Produit;
+using MercuDynDonnees.Modeles.Familles;
+using MercuDynDonnees.Modeles.Produit;
 using System.Data.Entity;
 using IxneRo.Exceptions;
 using IxneRo.Interface;
 using IxneRo;
 using System.Data.Entity.Core;
-using AGAP_EF.Audit;
-using QuateNor.Modeles.Utilisateur;
+using VELTAVIK_EF.Audit;
+using MercuDynDonnees.Modeles.Utilisateur;
 using Dapper.Contrib.Extensions;
 using TrackerEnabledDbContext.Common.Models;
-using QuateNor.Domaines;
+using MercuDynDonnees.Domaines;
 using Dapper;
 
-namespace QuateNor.Repositories
+namespace MercuDynDonnees.Repositories
 {
     public class ProduitRepository : Repository
     {
-        public ProduitRepository(ZalvoTiaContexte contexteDb) : base(contexteDb) { }
+        public ProduitRepository(MercuDynContexte contexteDb) : base(contexteDb) { }
 
         public string AjouterProduitClient(ProduitClient produit, bool neDoitPasAvoirIdProduit = true)
         {
@@ -942,7 +942,7 @@ namespace QuateNor.Repositories
         /// <param name="contexteDb"></param>
         /// <param name="lectureSeule"></param>
         /// <returns></returns>
-        public static IQueryable<ProduitAbstrait> ObtenirProduitsGammes(List<int> idGammes, DateTime? dateActivite, bool lectureSeule, ZalvoTiaContexte contexteDb)
+        public static IQueryable<ProduitAbstrait> ObtenirProduitsGammes(List<int> idGammes, DateTime? dateActivite, bool lectureSeule, MercuDynContexte contexteDb)
         {
             // A null list returns an empty result. A list holding only -1 means every active
             // range.

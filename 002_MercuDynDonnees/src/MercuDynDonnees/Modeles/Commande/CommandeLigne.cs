@@ -167,7 +167,7 @@ namespace MercuDynDonnees.Modeles.Commande
       {
         // TTC is rounded, HT and PCB totals are not, so TTC may differ from HT plus VAT computed
         // separately.
-        return PU.ApplicationTva(TauxTVA).MultiplicationPrix(this.QuantiteDemandee).ArrondiAGAP();
+        return PU.ApplicationTva(TauxTVA).MultiplicationPrix(this.QuantiteDemandee).ArrondiVELTAVIK();
       }
     }
 
@@ -175,7 +175,7 @@ namespace MercuDynDonnees.Modeles.Commande
     {
       this.Id = ligne.Id;
       // The supplier designation takes priority; the AGAP one is used when it is empty or blank.
-      this.Designation = string.IsNullOrWhiteSpace(ligne.DesignationFournisseur) ? ligne.DesignationAGAP : ligne.DesignationFournisseur;
+      this.Designation = string.IsNullOrWhiteSpace(ligne.DesignationFournisseur) ? ligne.DesignationVELTAVIK : ligne.DesignationFournisseur;
       this.Reference = ligne.Reference;
       this.FournisseurId = ligne.FournisseurId;
       this.Indice = ligne.Indice;

@@ -9,20 +9,20 @@ using System.Runtime.Serialization;
 using System.Xml.Serialization;
 using IxneRo;
 using IxneRo.Interface;
-using QuateNor.Domaines;
-using QuateNor.Helpers;
-using QuateNor.Interfaces;
-using QuateNor.Modeles.Commande.DTO;
-using QuateNor.Modeles.Enums;
-using QuateNor.Modeles.Infrastructure;
-using QuateNor.Modeles.Standards;
-using QuateNor.Modeles.Standards.DTO;
-using QuateNor.Modeles.Tarifs;
-using QuateNor.Modeles.Utilisateur;
-using QuateNor.Vues.Commande;
+using MercuDynDonnees.Domaines;
+using MercuDynDonnees.Helpers;
+using MercuDynDonnees.Interfaces;
+using MercuDynDonnees.Modeles.Commande.DTO;
+using MercuDynDonnees.Modeles.Enums;
+using MercuDynDonnees.Modeles.Infrastructure;
+using MercuDynDonnees.Modeles.Standards;
+using MercuDynDonnees.Modeles.Standards.DTO;
+using MercuDynDonnees.Modeles.Tarifs;
+using MercuDynDonnees.Modeles.Utilisateur;
+using MercuDynDonnees.Vues.Commande;
 using Newtonsoft.Json;
 
-namespace QuateNor.Modeles.Commande
+namespace MercuDynDonnees.Modeles.Commande
 {
     [Serializable]
     [TrackChanges]
@@ -365,7 +365,7 @@ namespace QuateNor.Modeles.Commande
 
             });
 
-            QuateNor.Helpers.Extensions.CorrectionsIndicesSiNecessaire(Lignes);
+            MercuDynDonnees.Helpers.Extensions.CorrectionsIndicesSiNecessaire(Lignes);
         }
         public int GetVersionUnique()
         {

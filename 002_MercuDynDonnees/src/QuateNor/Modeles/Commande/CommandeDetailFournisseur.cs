@@ -7,13 +7,13 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Text;
 using System.Xml.Serialization;
-using QuateNor.Helpers;
-using QuateNor.Interfaces;
-using QuateNor.Modeles.Fournisseurs;
-using QuateNor.Modeles.Infrastructure;
+using MercuDynDonnees.Helpers;
+using MercuDynDonnees.Interfaces;
+using MercuDynDonnees.Modeles.Fournisseurs;
+using MercuDynDonnees.Modeles.Infrastructure;
 using Newtonsoft.Json;
 
-namespace QuateNor.Modeles.Commande
+namespace MercuDynDonnees.Modeles.Commande
 {
     /// <summary>
     /// Per-supplier subtotal of an order; CommandeId plus FournisseurId form the key.
@@ -64,7 +64,7 @@ namespace QuateNor.Modeles.Commande
         public virtual FournisseurAbstrait Fournisseur { get; set; }
 
 
-        public static string GenererRequetesInsertion(ZalvoTiaContexte contexte, string sql, int utilisateurId)
+        public static string GenererRequetesInsertion(MercuDynContexte contexte, string sql, int utilisateurId)
         {
             // Preallocated for large batches. Only rows of orders that belong to the given user
             // are exported.

@@ -1,4 +1,4 @@
-using QuateNor.Helpers;
+using MercuDynDonnees.Helpers;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -6,7 +6,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
 
-namespace QuateNor.Modeles.Commande
+namespace MercuDynDonnees.Modeles.Commande
 {
     /// <summary>
     /// Status identifiers used as EtatCommandeId values. These are mutable static fields, not

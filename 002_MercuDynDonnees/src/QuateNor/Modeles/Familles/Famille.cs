@@ -4,10 +4,10 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Diagnostics;
-using QuateNor.Helpers;
-using QuateNor.Modeles.Fournisseurs;
+using MercuDynDonnees.Helpers;
+using MercuDynDonnees.Modeles.Fournisseurs;
 
-namespace QuateNor.Modeles.Familles
+namespace MercuDynDonnees.Modeles.Familles
 {
     [TrackChanges]
     [DebuggerDisplay("{FamilleId} {Code} {Nom} {Actif}")]
@@ -89,7 +89,7 @@ namespace QuateNor.Modeles.Familles
             return queryProd;
         }
 
-        public static string GenererRequetesInsertion(ZalvoTiaContexte contextDb, Dictionary<Type, string> insertSqlQueries)
+        public static string GenererRequetesInsertion(MercuDynContexte contextDb, Dictionary<Type, string> insertSqlQueries)
         {
             string requeteInsertionTableProduite = string.Empty;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace QuateNor.Modeles.Infrastructure
+namespace MercuDynDonnees.Modeles.Infrastructure
 {
     public static class Constantes
     {

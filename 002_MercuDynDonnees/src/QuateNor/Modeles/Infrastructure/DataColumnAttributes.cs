@@ -5,7 +5,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 using System.Runtime.Serialization;
 using Dapper.Contrib.Extensions;
 
-namespace QuateNor.Modeles.Infrastructure
+namespace MercuDynDonnees.Modeles.Infrastructure
 {
     /// <summary>
     /// The base type for mapping Azure Mobile Services compatible entities to a SQL table.

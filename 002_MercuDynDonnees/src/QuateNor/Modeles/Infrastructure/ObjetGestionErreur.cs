@@ -8,7 +8,7 @@ using Newtonsoft.Json;
 using System.Linq;
 using IxneRo;
 
-namespace QuateNor.Modeles.Infrastructure 
+namespace MercuDynDonnees.Modeles.Infrastructure 
 {
     [Serializable]
     public abstract class ObjetGestionErreur : IDataErrorInfo

@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 using System.Xml.Serialization;
 using JsonIgnoreAttribute = Newtonsoft.Json.JsonIgnoreAttribute;
 
-namespace QuateNor.Modeles.Infrastructure
+namespace MercuDynDonnees.Modeles.Infrastructure
 {
     public class ObjetSynchro : Interfaces.IObjetSynchro
     {

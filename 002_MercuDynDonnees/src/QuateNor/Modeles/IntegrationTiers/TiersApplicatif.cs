@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 
-namespace QuateNor.Modeles.IntegrationTiers
+namespace MercuDynDonnees.Modeles.IntegrationTiers
 {
     public class TiersApplicatif
     {

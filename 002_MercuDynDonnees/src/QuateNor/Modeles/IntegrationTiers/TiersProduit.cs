@@ -1,10 +1,10 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
-using QuateNor.Modeles.Fournisseurs;
-using QuateNor.Modeles.Produit;
-using QuateNor.Modeles.Utilisateur;
+using MercuDynDonnees.Modeles.Fournisseurs;
+using MercuDynDonnees.Modeles.Produit;
+using MercuDynDonnees.Modeles.Utilisateur;
 
-namespace QuateNor.Modeles.IntegrationTiers
+namespace MercuDynDonnees.Modeles.IntegrationTiers
 {
     public class TiersProduit
     {

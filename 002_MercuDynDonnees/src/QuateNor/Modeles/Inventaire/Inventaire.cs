@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using QuateNor.Modeles.Infrastructure;
-using QuateNor.Modeles.Utilisateur;
+using MercuDynDonnees.Modeles.Infrastructure;
+using MercuDynDonnees.Modeles.Utilisateur;
 
-namespace QuateNor.Modeles.Inventaire
+namespace MercuDynDonnees.Modeles.Inventaire
 {
     public class Inventaire : MyEntityData
     {

@@ -2,11 +2,11 @@ using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Runtime.Serialization;
 using IxneRo.Interface;
-using QuateNor.Modeles.Produit;
-using QuateNor.Vues.Inventaire;
+using MercuDynDonnees.Modeles.Produit;
+using MercuDynDonnees.Vues.Inventaire;
 using Newtonsoft.Json;
 
-namespace QuateNor.Modeles.Inventaire
+namespace MercuDynDonnees.Modeles.Inventaire
 {
     using System;
     using System.Diagnostics;

@@ -1,6 +1,6 @@
-using QuateNor.Modeles.Fournisseurs;
+using MercuDynDonnees.Modeles.Fournisseurs;
 
-namespace QuateNor.Modeles.Producteurs
+namespace MercuDynDonnees.Modeles.Producteurs
 {
     public class ProducteurFournitDepot
     {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace QuateNor.Modeles.Producteurs
+namespace MercuDynDonnees.Modeles.Producteurs
 {
     public class ProducteurLocal
     {

@@ -1,6 +1,6 @@
-using QuateNor.Modeles.Fournisseurs;
+using MercuDynDonnees.Modeles.Fournisseurs;
 
-namespace QuateNor.Modeles.Produit
+namespace MercuDynDonnees.Modeles.Produit
 {
     /// <summary>
     /// Lightweight, unmapped carrier of the supplier, reference and path of a technical sheet.

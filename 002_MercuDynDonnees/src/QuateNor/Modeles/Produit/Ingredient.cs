@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 using System.Diagnostics;
-using QuateNor.Helpers;
-using QuateNor.Modeles.Enums;
+using MercuDynDonnees.Helpers;
+using MercuDynDonnees.Modeles.Enums;
 using System.ComponentModel.DataAnnotations.Schema;
 using Newtonsoft.Json;
 
-namespace QuateNor.Modeles.Produit
+namespace MercuDynDonnees.Modeles.Produit
 {
     [DebuggerDisplay("{Id} {Nom}")]
     public class Ingredient : IngredientAbstrait

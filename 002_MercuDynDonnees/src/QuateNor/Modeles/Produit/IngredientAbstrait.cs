@@ -1,9 +1,9 @@
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.Serialization;
-using QuateNor.Modeles.Nutrition;
+using MercuDynDonnees.Modeles.Nutrition;
 
-namespace QuateNor.Modeles.Produit
+namespace MercuDynDonnees.Modeles.Produit
 {
     /// <summary>
     /// Shared base for ingredients holding the columns stored in the database; the parameterless

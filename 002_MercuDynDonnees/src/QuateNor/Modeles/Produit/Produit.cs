@@ -8,14 +8,14 @@ using System.Linq;
 using System.Reflection;
 using System.Xml.Serialization;
 using IxneRo.Interface;
-using AGAP_EF.Audit;
+using VELTAVIK_EF.Audit;
 using Dapper.Contrib.Extensions;
-using QuateNor.Modeles.Enums;
-using QuateNor.Modeles.Tarifs;
+using MercuDynDonnees.Modeles.Enums;
+using MercuDynDonnees.Modeles.Tarifs;
 using Newtonsoft.Json;
-using QuateNor.Helpers;
+using MercuDynDonnees.Helpers;
 
-namespace QuateNor.Modeles.Produit
+namespace MercuDynDonnees.Modeles.Produit
 {
     using System.Runtime.Serialization;
 

@@ -1,4 +1,4 @@
-namespace QuateNor.Modeles.Produit
+namespace MercuDynDonnees.Modeles.Produit
 {
     using System;
     using System.Runtime.Serialization;
@@ -8,16 +8,16 @@ namespace QuateNor.Modeles.Produit
     using IxneRo;
     using IxneRo.Interface;
 
-    using AGAP_EF.Audit;
+    using VELTAVIK_EF.Audit;
 
     using Dapper.Contrib.Extensions;
 
     using Helpers;
 
-    using QuateNor.Modeles.Enums;
-    using QuateNor.Modeles.Familles;
-    using QuateNor.Modeles.Nutrition;
-    using QuateNor.Modeles.Tarifs;
+    using MercuDynDonnees.Modeles.Enums;
+    using MercuDynDonnees.Modeles.Familles;
+    using MercuDynDonnees.Modeles.Nutrition;
+    using MercuDynDonnees.Modeles.Tarifs;
 
     using Newtonsoft.Json;
 
@@ -200,7 +200,7 @@ namespace QuateNor.Modeles.Produit
         /// <param name="insertSqlQueries">Dictionnaire des templates des requêtes</param>
         /// <param name="utilisateurId">Id de l'utilisateur en ligne</param>
         /// <returns>Les requêtes contenues en une seule string</returns>
-        public static string GenererRequetesInsertion(ZalvoTiaContexte contexte, Dictionary<Type, string> insertSqlQueries, int utilisateurId)
+        public static string GenererRequetesInsertion(MercuDynContexte contexte, Dictionary<Type, string> insertSqlQueries, int utilisateurId)
         {
             // Plain products are all exported, client products only for the given user; local
             // products are not exported here.

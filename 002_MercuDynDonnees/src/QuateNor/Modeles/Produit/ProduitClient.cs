@@ -1,4 +1,4 @@
-namespace QuateNor.Modeles.Produit
+namespace MercuDynDonnees.Modeles.Produit
 {
     using System;
     using System.ComponentModel.DataAnnotations.Schema;
@@ -8,10 +8,10 @@ namespace QuateNor.Modeles.Produit
     using IxneRo;
     using IxneRo.Interface;
 
-    using QuateNor.Helpers;
-    using QuateNor.Modeles.Enums;
-    using QuateNor.Modeles.Nutrition;
-    using QuateNor.Modeles.Utilisateur;
+    using MercuDynDonnees.Helpers;
+    using MercuDynDonnees.Modeles.Enums;
+    using MercuDynDonnees.Modeles.Nutrition;
+    using MercuDynDonnees.Modeles.Utilisateur;
 
     using Newtonsoft.Json;
 

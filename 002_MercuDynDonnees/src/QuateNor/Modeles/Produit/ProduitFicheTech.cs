@@ -2,9 +2,9 @@ using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Diagnostics;
-using QuateNor.Modeles.Fournisseurs;
+using MercuDynDonnees.Modeles.Fournisseurs;
 
-namespace QuateNor.Modeles.Produit
+namespace MercuDynDonnees.Modeles.Produit
 {
     /// <summary>
     /// Composite key is Reference (order 0) then FournisseurId (order 1); changes are audited

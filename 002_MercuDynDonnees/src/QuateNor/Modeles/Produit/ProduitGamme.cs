@@ -1,8 +1,8 @@
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations.Schema;
-using QuateNor.Modeles.Familles;
+using MercuDynDonnees.Modeles.Familles;
 
-namespace QuateNor.Modeles.Produit
+namespace MercuDynDonnees.Modeles.Produit
 {
     /// <summary>
     /// Link row between a product and a range, with Indice as its position.

@@ -1,4 +1,4 @@
-namespace QuateNor.Modeles.Produit
+namespace MercuDynDonnees.Modeles.Produit
 {
     /// <summary>
     /// Simple pair of product id and family id.

@@ -2,15 +2,15 @@ using System;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Xml.Serialization;
 using IxneRo.Interface;
-using QuateNor.Helpers;
-using QuateNor.Modeles.Enums;
-using QuateNor.Modeles.Nutrition;
+using MercuDynDonnees.Helpers;
+using MercuDynDonnees.Modeles.Enums;
+using MercuDynDonnees.Modeles.Nutrition;
 using Newtonsoft.Json;
 
-namespace QuateNor.Modeles.Produit
+namespace MercuDynDonnees.Modeles.Produit
 {
     using System.Runtime.Serialization;
-    using QuateNor.Modeles.Utilisateur;
+    using MercuDynDonnees.Modeles.Utilisateur;
 
     /// <summary>
     /// Product owned by a user, sharing the Produits table with the other product types.

@@ -1,6 +1,6 @@
 using System;
 
-namespace QuateNor.Modeles.Produit
+namespace MercuDynDonnees.Modeles.Produit
 {
     /// <summary>
     /// Canonical packaging unit labels and lenient matchers for their common spellings; every

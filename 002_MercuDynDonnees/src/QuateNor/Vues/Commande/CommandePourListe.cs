@@ -1,12 +1,12 @@
-using QuateNor.Helpers;
-using QuateNor.Modeles.Commande;
+using MercuDynDonnees.Helpers;
+using MercuDynDonnees.Modeles.Commande;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 
-namespace QuateNor.Vues.Commande
+namespace MercuDynDonnees.Vues.Commande
 {
     [DataContract]
     public class CommandePourListe : CommandeMinimale

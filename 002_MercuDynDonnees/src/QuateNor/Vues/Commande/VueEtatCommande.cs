@@ -1,7 +1,7 @@
-using QuateNor.Modeles.Commande;
+using MercuDynDonnees.Modeles.Commande;
 using System;
 
-namespace QuateNor.Vues.Commande
+namespace MercuDynDonnees.Vues.Commande
 {
     public class VueEtatCommandeSimple
     {

@@ -1,9 +1,9 @@
-using QuateNor.Modeles.Fournisseurs;
+using MercuDynDonnees.Modeles.Fournisseurs;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace QuateNor.Vues.Fournisseur
+namespace MercuDynDonnees.Vues.Fournisseur
 {
     public class VueFournisseurListe
     {

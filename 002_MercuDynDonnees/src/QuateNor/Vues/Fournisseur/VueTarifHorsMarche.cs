@@ -1,12 +1,12 @@
-using QuateNor.Modeles.Fournisseurs;
-using QuateNor.Modeles.Infrastructure;
-using QuateNor.Modeles.Tarifs;
+using MercuDynDonnees.Modeles.Fournisseurs;
+using MercuDynDonnees.Modeles.Infrastructure;
+using MercuDynDonnees.Modeles.Tarifs;
 using Newtonsoft.Json;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.Serialization;
 
-namespace QuateNor.Vues.Fournisseur
+namespace MercuDynDonnees.Vues.Fournisseur
 {
     /// <summary>
     /// Only members marked DataMember are serialized by the data contract serializer.
@@ -27,7 +27,7 @@ namespace QuateNor.Vues.Fournisseur
         /// Copies price fields from a Tarif one by one, so a new field on Tarif does not appear
         /// here unless it is added.
         /// </summary>
-        public VueTarifHorsMarche(QuateNor.Modeles.Tarifs.Tarif ta)
+        public VueTarifHorsMarche(MercuDynDonnees.Modeles.Tarifs.Tarif ta)
         {
             this.Id = ta.Id;
             this.Designation = ta.Designation;
