@@ -15,12 +15,12 @@ namespace IxneRo.Helpers
         /// Rounds to three decimals by formatting then parsing, e.g. 1.23456 gives 1.235. Both
         /// steps use the current culture.
         /// </summary>
-        public static decimal ArrondiVELTAVIK(decimal prix)
+        public static decimal ArrondiVELTAVIK(this decimal prix)
         {
             return Convert.ToDecimal(prix.ToString(FormatagePrix));
         }
 
-        public static decimal ArrondiVELTAVIK6(decimal prix)
+        public static decimal ArrondiVELTAVIK6(this decimal prix)
         {
             return Convert.ToDecimal(prix.ToString(FormatagePrix6Decimales));
         }

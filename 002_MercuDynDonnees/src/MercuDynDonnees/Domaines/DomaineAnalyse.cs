@@ -1,5 +1,4 @@
 using IxneRo.Interface;
-using MercuDynDonnees.Hepers;
 using MercuDynDonnees.Modeles.Analyses;
 using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Familles;

@@ -3,26 +3,16 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Policy;
 using IxneRo;
-using IxneRo.Outils;
-using IxneRo.Security;
 using Dapper;
-using MercuDynDonnees.Extensions;
 using MercuDynDonnees.Modeles.Enums;
-using MercuDynDonnees.Modeles.Concurrence;
 using MercuDynDonnees.Modeles.Fournisseurs;
-using MercuDynDonnees.Modeles.Parametres;
 using MercuDynDonnees.Modeles.Produit;
-using MercuDynDonnees.Modeles.Taux;
 using MercuDynDonnees.Modeles.Tarifs;
 using MercuDynDonnees.Modeles.Utilisateur;
-using MercuDynDonnees.Outils;
-using MercuDynDonnees.Services;
 using MercuDynDonnees.Vues;
 using MercuDynDonnees.Vues.Fournisseur;
-using MercuDynDonnees.Vues.Tarif;
 using MercuDynDonnees.Vues.Utilisateur;
 using Microsoft.WindowsAzure.Storage.Blob;
-using static MercuDynDonnees.Outils.VariablesGlobales;
 
 namespace MercuDynDonnees.Domaines
 {

@@ -1,12 +1,9 @@
-using VELTAVIK.Commun;
-using MercuDynDonnees.Help;
 using MercuDynDonnees.Helpers;
 using MercuDynDonnees.Interfaces;
 using MercuDynDonnees.Modeles;
 using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Familles;
 using MercuDynDonnees.Modeles.Fournisseurs;
-using MercuDynDonnees.Modeles.Mails;
 using MercuDynDonnees.Modeles.Produit;
 using MercuDynDonnees.Modeles.Tarifs;
 using MercuDynDonnees.Modeles.Utilisateur;

@@ -1,6 +1,5 @@
 using IxneRo.Exceptions.Metier;
 using IxneRo.Helpers;
-using IxneRo.Helpers.PdfHelpers;
 using MercuDynDonnees.GenerationDocuments;
 using MercuDynDonnees.Helpers;
 using MercuDynDonnees.Modeles;

@@ -1,6 +1,4 @@
 using MercuDynDonnees.Modeles;
-using MercuDynDonnees.Modeles.Copie;
-using MercuDynDonnees.Modeles.EDI;
 using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Fournisseurs;
 using MercuDynDonnees.Modeles.Produit;
@@ -17,7 +15,6 @@ using System.Data.Entity.Core.Objects;
 using System.Linq;
 using System.Web;
 using EntityFramework.Extensions;
-using MercuDynCommun.AG;
 
 namespace MercuDynDonnees.Domaines
 {

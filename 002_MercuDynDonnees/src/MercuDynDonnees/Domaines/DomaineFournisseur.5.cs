@@ -11,10 +11,8 @@ namespace MercuDynDonnees.Domaines
     using System.Linq;
     using System.Linq.Expressions;
     using IxneRo;
-    using MercuDynDonnees.Modeles.AttentionStatut;
     using System.Data.Entity;
     using EntityFramework.Extensions;
-    using MercuDynDonnees.Contextes;
     using MoreLinq;
     using StackExchange.Profiling.Internal;
 

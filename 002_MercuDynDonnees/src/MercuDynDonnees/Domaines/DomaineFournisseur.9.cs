@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using IxneRo;
 using MercuDynDonnees.Modeles.Enums;
-using MercuDynDonnees.Modeles.Exceptions;
 using MercuDynDonnees.Modeles.Produit;
 using MercuDynDonnees.Modeles.Tarifs;
 using TrackerEnabledDbContext.Common.Info;

@@ -1,6 +1,5 @@
-using IxneRo.Extensions;
+using IxneRo;
 using IxneRo.Interface;
-using IxneRo.Validation;
 using MercuDynDonnees.Modeles;
 using MercuDynDonnees.Vues.Utilisateur;
 using System;

@@ -1,15 +1,10 @@
-using IxneRo.Collections;
 using IxneRo.Exceptions;
 using IxneRo.Exceptions.Metier;
 using IxneRo.Identite;
-using IxneRo.Threading;
 using EntityFramework.Extensions;
-using MercuDynDonnees.Exceptions;
 using MercuDynDonnees.Modeles;
 using MercuDynDonnees.Modeles.Fournisseurs;
-using MercuDynDonnees.Modeles.Geo;
 using MercuDynDonnees.Modeles.Produit;
-using MercuDynDonnees.Modeles.Tableur;
 using MercuDynDonnees.Modeles.Tarifs;
 using MercuDynDonnees.Modeles.Utilisateur;
 using MercuDynDonnees.Properties;

@@ -4,28 +4,16 @@ using System.Data;
 using System.Data.Entity;
 using System.Linq;
 using System.Web.UI.WebControls.WebParts;
-using VELTAVIK_BaseDeDonnees.Contexte;
-using IxneRo.Ms1;
 using AutoMapper;
 using MercuDynDonnees;
-using MercuDynDonnees.Entities;
-using MercuDynDonnees.Extensions;
-using MercuDynDonnees.Mappers;
-using MercuDynDonnees.Mathematics;
 using MercuDynDonnees.Modeles;
 using MercuDynDonnees.Modeles.Fournisseurs;
 using MercuDynDonnees.Modeles.Produit;
-using MercuDynDonnees.Modeles.Prospects;
 using MercuDynDonnees.Modeles.Utilisateur;
-using MercuDynDonnees.Queries;
 using MercuDynDonnees.Repositories;
-using MercuDynDonnees.Services;
-using MercuDynDonnees.Vues.Common;
 using MercuDynDonnees.Vues.Inventaire;
-using MercuDynDonnees.Vues.Produit;
 using MercuDynDonnees.Vues.Utilisateur;
 using EntityFramework.Extensions;
-using MercudynDonneesEF;
 
 namespace MercuDynDonnees.Domaines
 {

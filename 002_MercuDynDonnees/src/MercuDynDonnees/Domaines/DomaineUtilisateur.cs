@@ -1,6 +1,5 @@
 using IxneRo.Exceptions;
 using IxneRo.Interface;
-using IxneRo.Timing;
 using MercuDynDonnees.Modeles;
 using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Fournisseurs;

@@ -68,7 +68,7 @@ namespace MercuDynDonnees.Helpers
 			return (prixAchat / ftv.Taux).ArrondiVELTAVIK6();
 		}
 
-		public static decimal ApplicationTva(decimal prixAchatHt, decimal tauxTva)
+		public static decimal ApplicationTva(this decimal prixAchatHt, decimal tauxTva)
 		{
 			// tauxTva is a percentage: 20 gives 100 * 1.20 = 120, rounded to six decimals.
 			decimal result = (prixAchatHt * ((decimal)1 + tauxTva / 100m)).ArrondiVELTAVIK6();
@@ -127,7 +127,7 @@ namespace MercuDynDonnees.Helpers
 			return ApplicationTaux(prixAchat, ftv);
 		}
 
-		public static decimal MultiplicationPrix(decimal prix, decimal multiplicateur, decimal? multiplicateur2 = null)
+		public static decimal MultiplicationPrix(this decimal prix, decimal multiplicateur, decimal? multiplicateur2 = null)
 		{
 			// The price is rounded to six decimals before multiplying and rounded again after, so
 			// results can differ from multiplying the raw price.
@@ -144,7 +144,7 @@ namespace MercuDynDonnees.Helpers
 			return QuantiteSelonPCB(demande, tarif.PCB);
 		}
 
-		public static decimal QuantiteSelonPCB(decimal demande, decimal pCB)
+		public static decimal QuantiteSelonPCB(this decimal demande, decimal pCB)
 		{
 			// Rounds up to a whole number of packs: asking for 7 with a PCB of 3 gives 9. A PCB of
 			// zero throws.

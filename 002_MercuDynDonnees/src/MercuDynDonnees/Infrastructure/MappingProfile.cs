@@ -14,12 +14,12 @@ namespace MercuDynDonnees.Infrastructure
         {
             // Each source type sets a fixed TypeProduit text so consumers of VueProduit can tell
             // which entity it came from.
-            CreateMap<Produit, VueProduit>().ForMember(x => x.TypeProduit, o => o.UseValue("Produit"));
+            CreateMap<Produit, VueProduit>().ForMember(x => x.TypeProduit, o => o.MapFrom(s => "Produit"));
             
             // The label strings are compared by consumers, so renaming one changes how views are
             // classified.
-            CreateMap<ProduitClient, VueProduit>().ForMember(x => x.TypeProduit, o => o.UseValue("ProduitClient"));
-            CreateMap<ProduitLocal, VueProduit>().ForMember(x => x.TypeProduit, o => o.UseValue("ProduitLocal"));
+            CreateMap<ProduitClient, VueProduit>().ForMember(x => x.TypeProduit, o => o.MapFrom(s => "ProduitClient"));
+            CreateMap<ProduitLocal, VueProduit>().ForMember(x => x.TypeProduit, o => o.MapFrom(s => "ProduitLocal"));
             CreateMap<Speciaux, VueSpeciaux>();
             CreateMap<Famille, VueFamille>();
         }

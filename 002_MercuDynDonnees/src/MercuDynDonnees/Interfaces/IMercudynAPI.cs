@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MercuDynDonnees.Exceptions;
 using MercuDynDonnees.GenerationDocuments.Parametres;
 using MercuDynDonnees.Modeles;
 using MercuDynDonnees.Modeles.Commande;

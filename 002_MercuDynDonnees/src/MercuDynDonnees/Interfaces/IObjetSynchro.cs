@@ -1,4 +1,3 @@
-using MercuDynDonnees.Extensions;
 using MercuDynDonnees.Modeles;
 using MercuDynDonnees.Modeles.Familles;
 using MercuDynDonnees.Modeles.Produit;

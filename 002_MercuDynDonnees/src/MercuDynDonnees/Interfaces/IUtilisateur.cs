@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using IxneRo.Interface;
-using MercuDynDonnees.Modeles.Administration;
 
 namespace MercuDynDonnees.Interfaces
 

@@ -8,5 +8,12 @@ namespace MercuDynDonnees.Migrations
     [GeneratedCode("EntityFramework.Migrations", "6.1.3-40302")]
     public sealed partial class AnnonceurModifPrefix : IMigrationMetadata
     {
+        private readonly ResourceManager Resources = new ResourceManager(typeof(AnnonceurModifPrefix));
+
+        string IMigrationMetadata.Id => "201601030000000_AnnonceurModifPrefix";
+
+        string IMigrationMetadata.Source => null;
+
+        string IMigrationMetadata.Target => Resources.GetString("Target");
     }
 }

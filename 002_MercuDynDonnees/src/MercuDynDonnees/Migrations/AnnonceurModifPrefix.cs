@@ -4,5 +4,8 @@ namespace MercuDynDonnees.Migrations
     
     public partial class AnnonceurModifPrefix : DbMigration
     {
+        public override void Up()
+        {
+        }
     }
 }

@@ -8,5 +8,12 @@ namespace MercuDynDonnees.Migrations
     [GeneratedCode("EntityFramework.Migrations", "6.1.3-40302")]
     public sealed partial class ConsolidationsCleAlternes : IMigrationMetadata
     {
+        private readonly ResourceManager Resources = new ResourceManager(typeof(ConsolidationsCleAlternes));
+
+        string IMigrationMetadata.Id => "201601040000000_ConsolidationsCleAlternes";
+
+        string IMigrationMetadata.Source => null;
+
+        string IMigrationMetadata.Target => Resources.GetString("Target");
     }
 }

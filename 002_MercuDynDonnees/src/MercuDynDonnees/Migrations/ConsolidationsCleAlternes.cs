@@ -4,5 +4,8 @@ namespace MercuDynDonnees.Migrations
     
     public partial class ConsolidationsCleAlternes : DbMigration
     {
+        public override void Up()
+        {
+        }
     }
 }

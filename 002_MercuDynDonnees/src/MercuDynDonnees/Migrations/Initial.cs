@@ -6,7 +6,6 @@ namespace MercuDynDonnees.Migrations
     using System.Data.Entity.Migrations;
     using System.Data.Entity.Migrations.Infrastructure;
     
-    [GeneratedCode("EntityFramework.Migrations", "6.1.3-40302")]
     public sealed partial class Initial : DbMigration, IMigrationMetadata
     {
         public override void Up()

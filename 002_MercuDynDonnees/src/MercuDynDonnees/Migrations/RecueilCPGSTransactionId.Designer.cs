@@ -8,5 +8,12 @@ namespace MercuDynDonnees.Migrations
     [GeneratedCode("EntityFramework.Migrations", "6.1.3-40302")]
     public sealed partial class RecueilCPGSTransactionId : IMigrationMetadata
     {
+        private readonly ResourceManager Resources = new ResourceManager(typeof(RecueilCPGSTransactionId));
+
+        string IMigrationMetadata.Id => "201601020000000_RecueilCPGSTransactionId";
+
+        string IMigrationMetadata.Source => null;
+
+        string IMigrationMetadata.Target => Resources.GetString("Target");
     }
 }

@@ -1,6 +1,5 @@
 namespace MercuDynDonnees.Migrations
 {
-    using MercuDynDonnees.MercuDynDB.Databases;
     using System;
     using System.Data.Entity.Infrastructure.Annotations;
     using System.Data.Entity.Migrations;

@@ -4,18 +4,13 @@ using System.Data;
 using System.Linq;
 using System.Linq.Expressions;
 using IxneRo.Exceptions.Metier;
-using MercuDynDonnees.Data;
 using MercuDynDonnees.Modeles;
-using MercuDynDonnees.Modeles.Document;
 using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Familles;
 using MercuDynDonnees.Modeles.Fournisseurs;
 using MercuDynDonnees.Modeles.Produit;
-using MercuDynDonnees.Modeles.References;
 using MercuDynDonnees.Modeles.Tarifs;
 using MercuDynDonnees.Modeles.Utilisateur;
-using MercuDynDonnees.Utils;
-using MercuDynDonnees.Utils.DbUtils;
 using MercuDynDonnees.Vues.Fournisseur;
 using MoreLinq;
 

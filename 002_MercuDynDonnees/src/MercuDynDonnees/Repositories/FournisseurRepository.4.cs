@@ -19,8 +19,6 @@ using System.Web;
 using MercuDynDonnees.Modeles.Produit;
 using TrackerEnabledDbContext.Common.Models;
 using GemBox.Spreadsheet;
-using MercuDynDonnees.Utilitaires;
-using MercuDynDonnees.Vues.Tarifs;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
 using BulkWriter;

@@ -2,7 +2,6 @@ using IxneRo.Exceptions.Metier;
 using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Familles;
 using MercuDynDonnees.Modeles.Fournisseurs;
-using MercuDynDonnees.Modeles.PieceJointe;
 using MercuDynDonnees.Modeles.Tarifs;
 using MoreLinq;
 using Newtonsoft.Json;

@@ -6,13 +6,11 @@ using System.Linq;
 using System.Runtime.Caching;
 using IxneRo;
 using IxneRo.Infrastructure;
-using IxneRo.Uniclick.Tarifs;
 using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Familles;
 using MercuDynDonnees.Modeles.Fournisseurs;
 using MercuDynDonnees.Modeles.Produit;
 using MercuDynDonnees.Modeles.Tarifs;
-using MercuDynDonnees.Tools;
 
 namespace MercuDynDonnees.Repositories
 {

@@ -1,7 +1,5 @@
 using IxneRo.Infrastructure;
 using Dapper;
-using MercuDynDonnees.DTO;
-using MercuDynDonnees.Extensions;
 using MercuDynDonnees.Modeles;
 using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Fournisseurs;

@@ -6,10 +6,7 @@ using IxneRo.Exceptions;
 using IxneRo.Exceptions.Metier;
 using MercuDynDonnees.Helpers;
 using MercuDynDonnees.Modeles.Commande;
-using MercuDynDonnees.Modeles.Facturation;
 using MercuDynDonnees.Modeles.Produit;
-using MercuDynDonnees.Outils;
-using MercuDynDonnees.Services;
 
 namespace MercuDynDonnees.Repositories
 {

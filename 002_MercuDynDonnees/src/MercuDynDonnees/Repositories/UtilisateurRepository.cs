@@ -4,7 +4,6 @@ using System.Data.Entity;
 using System.Linq;
 using System.Runtime.Caching;
 using MercuDynDonnees.Modeles;
-using MercuDynDonnees.Modeles.Cde_Hodis;
 using MercuDynDonnees.Modeles.Utilisateur;
 
 namespace MercuDynDonnees.Repositories

@@ -3,7 +3,6 @@ using IxneRo.Interface;
 using VELTAVIK_EF.Audit;
 using MercuDynDonnees.Infrastructure;
 using MercuDynDonnees.Modeles;
-using MercuDynDonnees.Modeles.Etablissements;
 using MercuDynDonnees.Modeles.Utilisateur;
 using MercuDynDonnees.Repositories;
 using System;

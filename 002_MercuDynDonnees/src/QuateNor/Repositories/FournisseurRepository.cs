@@ -6,7 +6,6 @@ using MercuDynDonnees.Modeles.Tarifs;
 using MercuDynDonnees.Modeles.Fournisseurs;
 using MercuDynDonnees.Modeles.Produit;
 using MercuDynDonnees.Vues.Commande;
-using MercuDynDonnees.Vues.Autre;
 using MercuDynDonnees.Vues.Fournisseur;
 using MoreLinq;
 

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using System.Xml.Serialization;
 using MercuDynDonnees.Modeles;
-using MercuDynDonnees.Modeles.Cde_Hodis;
 using MercuDynDonnees.Modeles.Commande;
 using Microsoft.SqlServer.Server;
 

@@ -4,15 +4,11 @@ using System.ComponentModel.DataAnnotations;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Data.Entity;
-using MercuDynDonnees.Modeles.Interface;
 using IxneRo;
 using IxneRo.Enumerations;
 using MercuDynDonnees.Modeles.Utilisateur;
 using System.Data.Entity.Validation;
-using MercuDynDonnees.Exceptions;
-using MercuDynDonnees.Systeme;
 using MercuDynDonnees.Helpers;
-using MercuDynDonnees.Validateurs;
 
 namespace MercuDynDonnees.Modeles.Familles
 {

@@ -5,7 +5,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Diagnostics;
 using System.Data.Entity;
 using System.Globalization;
-using MercuDynDonnees.Modeles.Interface;
 using IxneRo;
 using MercuDynDonnees.Modeles.Utilisateur;
 using System.Data.Entity.Validation;

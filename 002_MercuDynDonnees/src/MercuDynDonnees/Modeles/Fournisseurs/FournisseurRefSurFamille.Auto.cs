@@ -7,7 +7,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Data.Entity;
-using MercuDynDonnees.Modeles.Interface;
 using IxneRo;
 using IxneRo.Enumerations;
 using MercuDynDonnees.Modeles.Utilisateur;

@@ -6,7 +6,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 using System.Diagnostics;
 using System.Data.Entity;
 using System.Globalization;
-using MercuDynDonnees.Modeles.Interface;
 using IxneRo;
 using IxneRo.Enumerations;
 using MercuDynDonnees.Modeles.Utilisateur;

@@ -16,14 +16,12 @@ using Newtonsoft.Json;
 using System.Xml.Serialization;
 using static System.String;
 using MercuDynDonnees.Vues.Mercuriale;
-using MercuDynDonnees.Vues.Helpers;
 using System.Collections.Generic;
 using VELTAVIK_EF.Audit;
 using System.Reflection;
 using MercuDynDonnees.Helpers;
 using MercuDynDonnees.Modeles.Utilisateur;
 using MercuDynDonnees.Modeles.Infrastructure;
-using MercuDynDonnees.Contexte;
 using MercuDynDonnees.Vues.Fournisseur;
 
 namespace MercuDynDonnees.Modeles.Tarifs

@@ -1,9 +1,6 @@
-using MercuDynDonnees.Enums;
 using MercuDynDonnees.Helpers;
 using MercuDynDonnees.Modeles.Commande;
-using MercuDynDonnees.Modeles.Facturation;
 using MercuDynDonnees.Modeles.Produit;
-using MercuDynDonnees.Modeles.Tarif;
 
 namespace MercuDynDonnees.Vues.Commande
 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using IxneRo.Interface;
 using MercuDynDonnees.Helpers;
+using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Infrastructure;
 using MercuDynDonnees.Modeles.Produit;
 using MercuDynDonnees.Modeles.Utilisateur;
