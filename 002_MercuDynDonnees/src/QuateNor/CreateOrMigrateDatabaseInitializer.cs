@@ -159,8 +159,8 @@ namespace MercuDynDonnees
             // Users are created before reading users 1 and 3. In a full load the first site asks
             // for the info of supplier 2, so suppliers must already exist.
             AjouterUtilisateurs(baseVide);
-            var u = _accesDonnees.DomaineUtilisateur.ObtenirUtilisateurComplet(1);
-            var uPaid = _accesDonnees.DomaineUtilisateur.ObtenirUtilisateurComplet(3);
+            var u = _accesDonnees.DomaineUtilisateur.ObtenirUtilisateurComplet(1, false);
+            var uPaid = _accesDonnees.DomaineUtilisateur.ObtenirUtilisateurComplet(3, false);
 
             var paramGlobal = _accesDonnees.DomaineGeneral.ObtenirParametres(true);
             paramGlobal.TitreApplication = baseVide ? "TitreApplication" : "Zalvotia";
@@ -478,7 +478,7 @@ namespace MercuDynDonnees
                 CommentairePourToutFournisseur = "La porte se situe sur l'arrière"
             };
             var idetab = _accesDonnees.DomaineUtilisateur.CreerEtablissement(etab, 1);
-            etab = _accesDonnees.DomaineUtilisateur.ObtenirEtablissement(idetab);
+            etab = _accesDonnees.DomaineUtilisateur.ObtenirEtablissement(idetab, false);
             // Single throws unless the new site has exactly one info row for supplier 2.
             var ifour = etab.InfoFournisseurs.Single(x => x.FournisseurId == 2);
             ifour.CodeClient = "CodeChezBrake";
@@ -512,7 +512,7 @@ namespace MercuDynDonnees
             _accesDonnees.DomaineUtilisateur.CreerEtablissement(etab, 1);
 
             // affectation personne à un utilisateur
-            var u = _accesDonnees.DomaineUtilisateur.ObtenirUtilisateurComplet(1);
+            var u = _accesDonnees.DomaineUtilisateur.ObtenirUtilisateurComplet(1, false);
 
             var idPers = _accesDonnees.DomaineGeneral.AjouterVELTAVIKPersonne(new Modeles.Personne("Durand", "Pierre", "Responsable IT", "pdurand@societe.example", "0100 000 000 / 0600 000 000"));
             _accesDonnees.DomaineUtilisateur.AffecterPersonne(idPers, u);

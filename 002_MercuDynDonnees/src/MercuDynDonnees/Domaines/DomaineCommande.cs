@@ -132,7 +132,7 @@ namespace MercuDynDonnees.Domaines
             if (!EstAutorisePourAdminOuProprietaire(commande) && !EstAutoriseSiAffecte(user.UtilisateurId, commande.EtablissementId))
                 throw new UnauthorizedAccessException();
 
-            var liste = CommandeRep.ObtenirLigneCommandes(commandeId, renvoyerDonneesApi);
+            var liste = CommandeRep.ObtenirLigneCommandes(commandeId, renvoyerDonneesApi, null);
 
             TraitementSupplementaire(liste.Cast<IVueLigneCommande>().ToList(), user);
 
@@ -178,7 +178,7 @@ namespace MercuDynDonnees.Domaines
         {
             var commande = ObtenirCommandeSiAuthorise(commandeId, false);
 
-            var listeLignes = CommandeRep.ObtenirLigneCommandes(commandeId);
+            var listeLignes = CommandeRep.ObtenirLigneCommandes(commandeId, false, null);
 
             TraitementSupplementaire(listeLignes.Cast<IVueLigneCommande>().ToList(), user);
 
@@ -237,7 +237,7 @@ namespace MercuDynDonnees.Domaines
             {
                 foreach (var ligne in liste.Where(x => x.FournisseurId != null))
                 {
-                    var equiv = TiersAppRepository.Value.ObtenirEquivProduitPour("HODIS", IdentiteService.UtilisateurPrincipalId, ligne.ProduitId);
+                    var equiv = TiersAppRepository.Value.ObtenirEquivProduitPour("HODIS", IdentiteService.UtilisateurPrincipalId, ligne.ProduitId, ligne.FournisseurId);
                     if (!string.IsNullOrWhiteSpace(equiv))
                     {
                         ligne.ChampSupplementaire1 = equiv;
@@ -381,7 +381,7 @@ namespace MercuDynDonnees.Domaines
             var com = ObtenirCommandeSiAuthorise(commandeId, false);
 
             var commande = !EstAutorisePourAdminOuAffecte(nouvelEtablissement) || nouvelEtablissement == -1
-                ? new Commande(com, nom, dupliquerQuantite, dupliquerTarifChoisi)
+                ? new Commande(com, nom, dupliquerQuantite, dupliquerTarifChoisi, null)
                 : new Commande(com, nom, dupliquerQuantite, dupliquerTarifChoisi, nouvelEtablissement);
             foreach (var ligne in commande.Lignes)
             {

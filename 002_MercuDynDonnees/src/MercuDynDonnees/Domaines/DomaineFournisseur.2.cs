@@ -174,7 +174,7 @@ namespace MercuDynDonnees.Domaines
 			return resultats;
 		}
 
-		public Dictionary<string, Tuple<ProduitMinimum, Tarif>> ObtenirTarifsPourMercuriale(int familleId, int fournisseurId, VueMercuriale mercuriale, List<string> idProduitaExclure)
+		public Dictionary<string, Tuple<ProduitMinimum, Tarif>> ObtenirTarifsPourMercuriale(int familleId, int fournisseurId, VueMercuriale mercuriale, List<string> idProduitaExclure = null)
 		{
 			if(idProduitaExclure == null)
 				idProduitaExclure = new List<string>();

@@ -3,6 +3,7 @@ using IxneRo.Helpers;
 using MercuDynDonnees.GenerationDocuments;
 using MercuDynDonnees.Helpers;
 using MercuDynDonnees.Modeles;
+using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Commande;
 using MercuDynDonnees.Modeles.Familles;
 using MercuDynDonnees.Modeles.Fournisseurs;
@@ -22,7 +23,7 @@ namespace MercuDynDonnees.Domaines
     {
         public void EnvoyerEmailGenerationTarif(string cci, DateTime depuisLe, string mercuriale)
         {
-            var tarifs = ObtenirTarifs(enCours: true).Include(x => x.Fournisseur).Include(x => x.Produit)
+            var tarifs = ObtenirTarifs(null, lectureSeule: true).Include(x => x.Fournisseur).Include(x => x.Produit)
                 .Where(x => x.DateDebut != null
                     && x.Deleted == false
                     && x.DateDebut >= depuisLe
@@ -63,7 +64,7 @@ namespace MercuDynDonnees.Domaines
                 messageBuilder.Append(string.Format("<td>{0:dd/MM}</td><td style='text-align:center'>{1}</td><td style='text-align:center'>{2}</td><td>{3}</td>",
                     tarif.DateDebut, tarif.Reference, fournisseur.RaisonSociale, tarif.Designation));
                 messageBuilder.AppendLine($"<td style='text-align:center'>{tarif.UC}</td>");
-                var prixComplet = TarifHelper.ApplicationTaux(tarif.PrixAchat, fournisseur.Taux.Single(tx => tx.TauxId == (int)ETarifTaux.Complet));
+                var prixComplet = TarifHelper.ApplicationTaux(tarif.PrixAchat, fournisseur.Taux.Single(tx => tx.TauxId == ETarifTaux.Complet.ToString()));
                 var prix = prixComplet.ArrondiVELTAVIK();
                 messageBuilder.AppendLine($"<td style='width:100px;text-align:right'>{prix:0.00#} €</td>");
                 messageBuilder.AppendLine("</tr>");
@@ -74,7 +75,7 @@ namespace MercuDynDonnees.Domaines
             string message = stream.ReadToEnd();
             message = message.Replace("{{var:miseajourliste:\"\"}}", messageBuilder.ToString());
 
-            EnvoiDeMail.EnvoiMailSimple(new ParamEmail(EnvoiDeMail.AdresseLog, sujet: "Evolution des tarifs VELTAVIK'Pro", corps: message)
+            EnvoiDeMail.EnvoiMailSimple(new ParamEmail(EnvoiDeMail.AdresseLog, objet: "Evolution des tarifs VELTAVIK'Pro", corpsHtml: message)
             {
                 ReplyTo = EnvoiDeMail.AdresseSupport,
                 Cci = cci
@@ -216,7 +217,7 @@ namespace MercuDynDonnees.Domaines
         public void RemplacerReferencementFamillesPar(IList<int> familleIdList, int fournisseurId)
         {
             //par defaut on ne peut changer les référencements que pour les fournisseurs locaux
-            var fournisseur = ObtenirFournisseur(fournisseurId, lectureseule: false);
+            var fournisseur = ObtenirFournisseur(fournisseurId, false, lectureSeule: false);
             if (!(fournisseur is FournisseurLocal) && !IdentiteService.EstAdminSurMercu)
                 throw new UnauthorizedAccessException();
 

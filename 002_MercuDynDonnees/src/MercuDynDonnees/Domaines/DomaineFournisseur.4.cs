@@ -536,7 +536,7 @@ namespace MercuDynDonnees.Domaines
 				throw new UnauthorizedAccessException();
 
 			// Obtenir la liste des fournisseurs disponibles pour l'utilisateur
-			List<int> fournisseurs = ListeFournisseursLivrant(u).Select(x => x.FournisseurId).ToList();
+			List<int> fournisseurs = ListeFournisseursLivrant(u, true).Select(x => x.FournisseurId).ToList();
 
 			// Obtenir les liens aux fiches techniques des fournisseurs concerné
 			List<ProduitFicheTech> fiches = ContexteDb.FichesTechniques.Where(x => fournisseurs.Contains(x.FournisseurId) && x.Chemin != ConstantesGeneriques.NomFicheTechniqueIndisponible).ToList();

@@ -114,9 +114,9 @@ namespace MercuDynDonnees.Domaines
             // On enregistre s'il y a un jour pour eviter une boucle pour rien
             if (tarifs.Any())
             {
-                // The timeout is 300, and activation is forced. ignorerValiditeDate is passed
+                // Saved by batches of 300, without manual history. ignorerValiditeDate is passed
                 // through unchanged, so the date checks can be skipped by the caller.
-                AjouterOuModifierTarifs(tarifs, timeout: 300, forcerActivationTarif: true, ignorerValiditeDate: ignorerValiditeDate);
+                AjouterOuModifierTarifs(tarifs, null, 300, false, false, ignorerValiditeDate: ignorerValiditeDate);
             }
 
             // On ignore le transfert des fiches tech si l'un des chemins vaut "IGNORE"
@@ -126,7 +126,7 @@ namespace MercuDynDonnees.Domaines
                 // It is done after the tariffs are saved and before the statuses change.
                 foreach (var propal in propoOfDay.Where(x => !string.IsNullOrWhiteSpace(x.Reference) && !string.IsNullOrWhiteSpace(x.FicheTech)))
                 {
-                    AjouterOuModifierFicheTechnique(propal, cheminStockageFTPropal, cheminStockageFT, generer: true);
+                    AjouterOuModifierFicheTechnique(propal, cheminStockageFTPropal, cheminStockageFT, dejaVerifier: true);
                 }
             }
 

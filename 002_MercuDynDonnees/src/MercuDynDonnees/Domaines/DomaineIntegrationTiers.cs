@@ -163,7 +163,7 @@ namespace MercuDynDonnees.Domaines
 
             foreach (var commandeId in commandeIds)
             {
-                var commande = CommandeRepository.ObtenirCommande(commandeId, lectureSeule: true, avecInfo: false);
+                var commande = CommandeRepository.ObtenirCommande(commandeId, avecProduit: true, avecEtat: false);
                 // Both keys are read by indexer, so an establishment without HODIS-MAG or HODIS-UF
                 // fails here rather than being reported in erreurs.
                 var idHodisMag = commande.Etablissement.DonneesSupplementairesJSon["HODIS-MAG"];

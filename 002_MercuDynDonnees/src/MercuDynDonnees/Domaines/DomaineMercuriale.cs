@@ -614,7 +614,7 @@ left join Tarifs T    on T.ProduitId = P.Id   and (t.FournisseurId in ({0}))
         public IOrderedQueryable<Produit> ObtenirListeProduitGlobalEF(bool lectureSeule,
             DateTime? dateConsideree = null)
         {
-            return ProduitRep.ObtenirListeProduitGlobal(dateConsideree, lectureSeule);
+            return ProduitRep.ObtenirListeProduitGlobal(dateConsideree, lectureSeule, false);
         }
 
         public int ObtenirCompteProduit(DateTime? dateConsideree)
@@ -683,6 +683,27 @@ left join Tarifs T    on T.ProduitId = P.Id   and (t.FournisseurId in ({0}))
         public OffresProduit OffreFournisseursPour(string produitId, decimal quantiteDemandee, Etablissement e, IEnumerable<int> idFournisseursExclus)
         {
             return OffreFournisseursPour(produitId, quantiteDemandee, e, DateTimeOffset.Now.Date, idFournisseursExclus);
+        }
+
+        /// <summary>
+        /// Les offres des fournisseurs autorisés de l'établissement pour un produit à une date, prix au taux de
+        /// l'utilisateur, la moins chère marquée
+        /// </summary>
+        public OffresProduit OffreFournisseursPour(string produitId, decimal quantiteDemandee, Etablissement e, DateTime date, IEnumerable<int> idFournisseursExclus = null)
+        {
+            var produit = ProduitRep.ObtenirProduit(produitId);
+            var tarifs = FournisseurRep.ObtenirTarifsPourProduit(produitId, date, e.FournisseursIdAutorisePour(produit.FamilleId), e.EtablissementId)
+                .Where(x => idFournisseursExclus == null || !idFournisseursExclus.Contains(x.FournisseurId));
+
+            var offres = new OffresProduit { ProduitId = produitId, Designation = produit.Designation, UC = produit.UC };
+            foreach (var tarif in tarifs)
+            {
+                var detail = new DetailOffreFournisseur();
+                detail.RemplirDetail(quantiteDemandee, e.Utilisateur.TauxId, tarif, produit.TauxTVA);
+                offres.DetailFournisseurs.Add(detail);
+            }
+            offres.ChangerQuantite(quantiteDemandee);
+            return offres;
         }
 
         public OffresProduit OffreFournisseursPour(ILigneCommande ligne, Etablissement e, IEnumerable<int> idFournisseursExclus)
@@ -875,7 +896,7 @@ left join Tarifs T    on T.ProduitId = P.Id   and (t.FournisseurId in ({0}))
             if (parametres.PourFournisseur.HasFlag(TypeFournisseur.Standard))
             {
                 fournisseurs = new List<FournisseurAbstrait>(FournisseurRep.ObtenirPourMercuriale(
-                    famouGamme, etablissementId, utilisateur, avecFournisseurInactif: parametres.AvecFournisseurInactif, idFournisseursExclus: parametres.FournisseursIdExclus, estgamme: nomTable != "ProduitClient").ToList());
+                    famouGamme, etablissementId, utilisateur, avecFournisseurInactif: parametres.AvecFournisseurInactif, fournisseursExclus: parametres.FournisseursIdExclus, pourMercuComp: false).ToList());
 
                 // on format la liste des Tarifs exclus !
                 var depots = FournisseurRep.ObtenirDepotsPour(fournisseurs, etablissementId);
@@ -888,7 +909,7 @@ left join Tarifs T    on T.ProduitId = P.Id   and (t.FournisseurId in ({0}))
             {
                 if (!etablissementId.HasValue) throw new InvalidOperationException("Il faut définir un établissement");
                 fournisseurs = new List<FournisseurAbstrait>(FournisseurRep.ObtenirFournisseursLocauxPourFamille(
-                    etablissementId.Value, famouGamme.Id, avecInactif: !parametres.AvecFournisseurInactif).ToList());
+                    etablissementId.Value, famouGamme.Id, actifSeulement: !parametres.AvecFournisseurInactif).ToList());
                 nomTable = "ProduitLocal";
             }
 

@@ -1,7 +1,6 @@
 using IxneRo.Exceptions.Metier;
 using IxneRo.Interface;
 using GemBox.Spreadsheet;
-using MercuDynDonnees.Hepers;
 using MercuDynDonnees.Modeles;
 using MercuDynDonnees.Modeles.Producteurs;
 using MercuDynDonnees.Repositories;

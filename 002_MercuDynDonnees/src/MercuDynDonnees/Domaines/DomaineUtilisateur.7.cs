@@ -8,23 +8,17 @@ using IxneRo.Exceptions;
 using IxneRo.Exceptions.Metier;
 using IxneRo.Helpers;
 using IxneRo.Infrastructure;
-using IxneRo.Infrastructure.Autorisation;
-using IxneRo.Infrastructure.Identite;
-using IxneRo.Repository;
 using VELTAVIK_EF;
 using BulkWriter;
 using GemBox.Spreadsheet;
 using MercuDynDonnees.GenerationDocuments;
 using MercuDynDonnees.Modeles;
 using MercuDynDonnees.Modeles.Commande;
-using MercuDynDonnees.Modeles.Fournisseur;
 using MercuDynDonnees.Modeles.Inventaire;
-using MercuDynDonnees.Modeles.Livraison;
 using MercuDynDonnees.Modeles.Produit;
 using MercuDynDonnees.Modeles.Utilisateur;
 using MercuDynDonnees.Vues.Commande;
 using MercuDynDonnees.Vues.Inventaire;
-using MercuDynDonnees.Vues.Mercuriale.Offres;
 
 namespace MercuDynDonnees.Domaines
 {
@@ -171,7 +165,7 @@ namespace MercuDynDonnees.Domaines
             }
             if (string.IsNullOrEmpty(e.RaisonSociale))
             {
-                e = ObtenirEtablissement(e.EtablissementId, asReadOnly: true);
+                e = ObtenirEtablissement(e.EtablissementId, lectureSeule: true);
             }
             var offre = domMercu.OffreFournisseursPour(produitId, 1, e);
             if (offre.DetailFournisseurs.Any())
@@ -236,7 +230,7 @@ namespace MercuDynDonnees.Domaines
                 return new VueInventaire(inventaire);
             }
 
-            var etab = ObtenirEtablissement(etablissementId, asReadOnly: true);
+            var etab = ObtenirEtablissement(etablissementId, lectureSeule: true);
 
 
             return new VueInventaire(etab);

@@ -116,7 +116,7 @@ namespace MercuDynDonnees.GenerationDocuments
                     var produitInit = produits.SingleOrDefault(x => x.Id == produitFiltre.Id);
                     if (produitInit != null)
                     {
-                        Ecrire(PremiereFeuille, 11, ligne, produitInit.ObtenirDonneeSupplementaire<bool>("CM-OBLIG") ? "OUI" : "NON");
+                        Ecrire(PremiereFeuille, 11, ligne, produitInit.ObtenirDonneeSupplementaire<bool>("CM-OBLIG", false) ? "OUI" : "NON");
                     }
                 }
                 ligne++;

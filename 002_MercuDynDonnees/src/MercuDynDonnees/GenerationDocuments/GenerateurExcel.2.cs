@@ -9,12 +9,9 @@ using MercuDynDonnees.Modeles;
 using MercuDynDonnees.Modeles.Fournisseurs;
 using MercuDynDonnees.Modeles.Inventaire;
 using MercuDynDonnees.Modeles.Utilisateur;
-using MercuDynDonnees.Olap;
 using MercuDynDonnees.Properties;
-using MercuDynDonnees.Services;
 using MercuDynDonnees.Vues.Commande;
 using MercuDynDonnees.Vues.Inventaire;
-using MercuDynDonnees.Vues.Marge;
 using MercuDynDonnees.Vues.Utilisateur;
 
 namespace MercuDynDonnees.GenerationDocuments

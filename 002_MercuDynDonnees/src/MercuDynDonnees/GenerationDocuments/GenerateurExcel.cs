@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using AGAP.Fichiers;
 using GemBox.Spreadsheet;
 using MercuDynDonnees.GenerationDocuments.Parametres;
 using MercuDynDonnees.Helpers;

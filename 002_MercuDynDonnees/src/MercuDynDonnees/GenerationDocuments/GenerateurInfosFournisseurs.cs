@@ -3,12 +3,7 @@ using System.IO;
 using MercuDynDonnees.Modeles;
 using MercuDynDonnees.Modeles.Fournisseurs;
 using GemBox.Spreadsheet;
-using MercuDynDonnees.Modeles.Referentiels;
-using MercuDynDonnees.Modeles.FormulairesDynamiques;
-using MercuDynDonnees.Modeles.Commandes;
 using MercuDynDonnees.GenerationDocuments.Parametres;
-using IxneRo.FluxTirage;
-using MercuDynDonnees.Utilitaires;
 
 using BulkWriter;
 using MercuDynDonnees.Modeles.Produit;

@@ -5,10 +5,7 @@ using System.Linq;
 using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Produit;
 using MercuDynDonnees.GenerationDocuments.Parametres;
-using IxneRo.VELTAVIKTime;
-using MercuDynDonnees.Utilitaires.Export;
 using MercuDynDonnees.Domaines;
-using Veltavik.Common;
 
 namespace MercuDynDonnees.GenerationDocuments
 {

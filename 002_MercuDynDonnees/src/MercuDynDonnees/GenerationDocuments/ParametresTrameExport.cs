@@ -12,7 +12,7 @@ namespace MercuDynDonnees.GenerationDocuments
         /// </summary>
         public bool IdFournisseurAffiche { get; set; }
 
-        public ParametresTrameExport(bool idFournisseurAffiche, bool sortieEnPdf, bool sortieXlsx)
+        public ParametresTrameExport(bool idFournisseurAffiche, bool sortieEnPdf = false, bool sortieXlsx = false)
             : base(sortieEnPdf, sortieXlsx)
         {
             IdFournisseurAffiche = idFournisseurAffiche;

@@ -1,6 +1,5 @@
 using GemBox.Spreadsheet;
 using MercuDynDonnees.Domaines;
-using MercuDynDonnees.Domaines.Enums;
 using MercuDynDonnees.GenerationDocuments;
 using MercuDynDonnees.GenerationDocuments.Parametres;
 using MercuDynDonnees.Modeles.Produit;
@@ -180,7 +179,7 @@ namespace MercuDynDonnees.Helpers
 
                         var produitCommentaire = domaineMercuriale.ObtenirProduits(produits.Select(x => x.Key).ToList(), true).ToList();
 
-                        var result = generateur.Generer((MercuDynDonnees.Modeles.Familles.ICommunFamilleGamme)fam.Key, produits, client.RaisonSociale, domaineFournisseur.ObtenirFichesTechniquesPour(client.FournisseurId).ToList(), propositions, dateExport, produitCommentaire);
+                        var result = generateur.Generer((MercuDynDonnees.Modeles.Familles.ICommunFamilleGamme)fam.Key, produits, client.RaisonSociale, domaineFournisseur.ObtenirFichesTechniquesPour(client.FournisseurId, true).ToList(), propositions, dateExport, produitCommentaire);
                         // The name is made of supplier, family and date, with invalid characters
                         // replaced by "_".
                         var fileName = FileSystemHelper.RendreNomFichierValide(client.RaisonSociale + "_" + fam.Key.Nom + "_" + dateExport.ToString("dd-MM-yyyy"), "_") + ".xlsx";
@@ -277,7 +276,7 @@ namespace MercuDynDonnees.Helpers
             {
                 foreach (var fournisseur in fournisseurs)
                 {
-                    var fichesTechniquesFournisseur = domaineFournisseur.ObtenirFichesTechniquesPour(fournisseur.FournisseurId);
+                    var fichesTechniquesFournisseur = domaineFournisseur.ObtenirFichesTechniquesPour(fournisseur.FournisseurId, true);
 
                     foreach (var fichesTechnique in fichesTechniquesFournisseur.Where(x => referencesActives.Any(y => y.FournisseurId == fournisseur.FournisseurId && y.Reference == x.Reference)
                             //condittion pour eviter les fiches techniques hebergé sur un serveur (https par exemple)

@@ -35,7 +35,7 @@ namespace MercuDynDonnees.Helpers
             return valeur ? 1 : 0;
         }
 
-        public static string ValeurFormateePour(DateTimeOffset? valeur, bool avecHeure)
+        public static string ValeurFormateePour(this DateTimeOffset? valeur, bool avecHeure)
         {
             string valeurSql = "null";
 

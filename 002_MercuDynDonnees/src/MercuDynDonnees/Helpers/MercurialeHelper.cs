@@ -13,7 +13,7 @@ namespace MercuDynDonnees.Helpers
 
     public class ParametreCreationMercuriale
     {
-        public ParametreCreationMercuriale(EnumColonnes enumColonne, TypeFournisseur pourFournisseur, bool renvoyerTypeProduit, bool avecFournisseurInactif = false, List<int> fournisseursExclus = null, bool prixSur6Decimales = false)
+        public ParametreCreationMercuriale(EnumColonnes enumColonne, TypeFournisseur pourFournisseur = TypeFournisseur.Standard, bool renvoyerTypeProduit = false, bool avecFournisseurInactif = false, List<int> fournisseursExclus = null, bool prixSur6Decimales = false)
         {
             Colonnage = enumColonne;
             PourFournisseur = pourFournisseur;

@@ -86,7 +86,7 @@ namespace MercuDynDonnees.Helpers
 			return ObtenirPrix(tarif, utilisateur.TauxId);
 		}
 
-		public static decimal ObtenirPrix(Tarif tarif, string tauxId)
+		public static decimal ObtenirPrix(this Tarif tarif, string tauxId)
 		{
 			if (tarif.EstSansTaux || tarif.EstTarifFinal)
 			{
@@ -156,7 +156,7 @@ namespace MercuDynDonnees.Helpers
 		{
 			// Only variable supplier prices are computed; afterwards the type changes to
 			// calculated, so a second call leaves the price alone.
-			if (mercurialeUser != null && t != null && t.TypeTarif == ETypeTarif.FournisseurVariable)
+			if (mercurialeUser != null && t != null && t.TypeTarif == ETypeTarif.FournisseurCalcule)
 			{
 				t.PrixAchat = ObtenirPrix(t, mercurialeUser);
 				t.TypeTarif = ETypeTarif.FournisseurCalcule;

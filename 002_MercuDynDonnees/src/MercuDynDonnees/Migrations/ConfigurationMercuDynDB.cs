@@ -66,7 +66,7 @@ namespace MercuDynDonnees.Migrations
 
             // Options are inserted only when none exist at all, so a partly filled table never
             // receives the missing ones.
-            if (!accesDonnees.DomaineGeneral.ObtenirOptionMercudyn(tout: true).Any())
+            if (!accesDonnees.DomaineGeneral.ObtenirOptionMercudyn(avecInactif: true).Any())
             {
                 accesDonnees.DomaineGeneral.AjouterOption("HODIS", "Intégration HODIS");
                 accesDonnees.DomaineGeneral.AjouterOption("HorsMarche", "Gestion Hors Marché");

@@ -46,7 +46,7 @@ namespace MercuDynDonnees.Repositories
                                     x.DateDebut <= DateTimeOffset.Now &&
                                     x.DateFin >= DateTimeOffset.Now &&
                                     x.Produit.FamilleId == idFamille &&
-                                    x.Produit.Hierarchie == 1);
+                                    x.Produit.Hierarchie == EHierarchieProduit.Produit);
 
         }
 
@@ -90,7 +90,7 @@ namespace MercuDynDonnees.Repositories
             if (!string.IsNullOrEmpty(t.Id))
             {
                 //Dans cette version on ne gère que la date de péremption et la repartition
-                Tarif tarifTrouve = ObtenirTarifPur(t.Id);
+                Tarif tarifTrouve = ObtenirTarifPur(t.Id, false);
 
                 // Only a price created today is edited in place. An older one falls through to the
                 // overlap logic, so its history is kept by shortening it rather than overwriting
@@ -273,7 +273,7 @@ namespace MercuDynDonnees.Repositories
         {
             var tousTarifsFuturs =
                       ObtenirTarifsPourProduitEtFournisseurTerminantApres(aEffacer.ProduitId, aEffacer.FournisseurId,
-                          aEffacer.DateDebut.Value)
+                          aEffacer.DateDebut.Value, false)
                           .ToList();
             // Closing works only when at most one price ends after the deleted start date. Several
             // future prices make the target ambiguous, so this throws.

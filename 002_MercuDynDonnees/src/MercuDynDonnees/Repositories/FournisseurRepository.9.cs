@@ -162,10 +162,10 @@ namespace MercuDynDonnees.Repositories
 			// A negative family id lists products through the supplier's reference filters on
 			// families, instead of one family.
 			if (familleId < 0)
-				ContexteDb.FournisseurRefSurFamilles.Where(x => x.FournisseurId == fournisseurId).ToList().ForEach(x => retour.AddRange(ObtenirProduitFournisseursTousCategories(x.FournisseurId, x.ReferenceFiltre, true, false, dateActivation)));
+				ContexteDb.FournisseurRefSurFamilles.Where(x => x.FournisseurId == fournisseurId).ToList().ForEach(x => retour.AddRange(ProduitsSansPropo(x.FournisseurId, dateActivation, lectureSeule, x.FamilleId)));
 			else
 			{
-				retour.AddRange(q.Where(x => x.Hierarchie == 1
+				retour.AddRange(q.Where(x => x.Hierarchie == EHierarchieProduit.Produit
 											   && x.DateFin > dateActivation
 											   && x.DateDebut < dateActivation
 											   && x.Actif

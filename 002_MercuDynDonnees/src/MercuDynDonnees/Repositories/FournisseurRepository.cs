@@ -72,7 +72,7 @@ namespace MercuDynDonnees.Repositories
                 // puis on ajoute ou modifie les tarifs non supprimés
                 foreach (var tarif in tarifsRecuperes.Where(x => !x.Deleted))
                 {
-                    AjouterOuModifierTarif(tarif, historisationManuelle ? TypeSauvegardeDonnees.ManuelleAvecHistorisation : TypeSauvegardeDonnees.Auto , resultat, ignorerValiditeDate);
+                    AjouterOuModifierTarif(tarif, historisationManuelle ? TypeSauvegardeDonnees.HistorisationManuelle : TypeSauvegardeDonnees.Normal , resultat, ignorerValiditeDate);
                     if (eventUnTraite != null)
                     {
                         eventUnTraite();

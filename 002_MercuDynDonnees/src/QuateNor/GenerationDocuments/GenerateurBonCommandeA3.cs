@@ -1,22 +1,13 @@
 using GemBox.Spreadsheet;
-using MercuDynDonnees.Modeles.Articles;
-using MercuDynDonnees.Modeles.Assortiment;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using MercuDynDonnees.Modeles.ArticlesEtablissement;
 using MercuDynDonnees.Modeles.Commande;
 using MercuDynDonnees.Modeles.Utilisateur;
-using MercuDynDonnees.Vues.Articles;
-using MercuDynDonnees.Dtos;
 using MercuDynDonnees.GenerationDocuments.Parametres;
-using MercuDynDonnees.Manager;
 using MercuDynDonnees.Vues.Commande;
-using VELTAVIK_EF.Commun.Modeles;
 using IxneRo.Helpers;
-using VELTAVIK_EF.Commun;
-using MercuDynDonnees.Extensions;
 using MercuDynDonnees.Modeles.Fournisseurs;
 
 namespace MercuDynDonnees.GenerationDocuments

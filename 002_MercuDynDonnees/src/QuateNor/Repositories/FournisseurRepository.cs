@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
+using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Tarifs;
 using MercuDynDonnees.Modeles.Fournisseurs;
 using MercuDynDonnees.Modeles.Produit;
@@ -42,8 +43,8 @@ namespace MercuDynDonnees.Repositories
             {
                 dbset = propositions.AsQueryable();
             }
-            users = dbset.Where(x => x.ProduitId == produit.Id && x.Statut != StatutPropositionTarif.EnCoursDesactivation &&  // -- En cours désactivation
-                        x.Statut != StatutPropositionTarif.Refusee &&  // -- Refusée
+            users = dbset.Where(x => x.ProduitId == produit.Id && x.Statut != EStatutPropositionTarif.EnCoursDesactivation &&  // -- En cours désactivation
+                        x.Statut != EStatutPropositionTarif.Refusee &&  // -- Refusée
                 // exclut les dates dépassés
                         x.DateActivationTarif > DateTimeOffset.Now
                 // -- Proposition pour le tarif actuel traitée avec une date dépassée -> Ne pas prendre en compte

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Familles;
 using MercuDynDonnees.Modeles.Produit;
 using System.Data.Entity;
@@ -605,7 +606,7 @@ namespace MercuDynDonnees.Repositories
             destination.TauxTVA = source.TauxTVA;
             destination.Grammage = source.Grammage;
 
-            if (source.Hierarchie != Hierarchie.Null)
+            if (source.Hierarchie != default(EHierarchieProduit))
             {
                 destination.Hierarchie = source.Hierarchie; //pour ne pas écraser une donnée par du null
             }

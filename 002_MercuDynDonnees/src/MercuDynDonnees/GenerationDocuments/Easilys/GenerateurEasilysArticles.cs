@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using MercuDynDonnees.Domaines;
 using MercuDynDonnees.GenerationDocuments.Parametres;
-using MercuDynDonnees.Modeles.Easilys;
 using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Produit;
 using MercuDynDonnees.Modeles.Tarifs;
@@ -87,7 +86,7 @@ namespace MercuDynDonnees.GenerationDocuments.Easilys
                 throw new System.ArgumentNullException("Famille", "L'export easily demande que les familles soient incluses avec les produits");
             }
 
-            var tarifsFournisseurs = domFournisseur.ObtenirTarifsPourExport(dateExport, mercu, avecIngredient: true);
+            var tarifsFournisseurs = domFournisseur.ObtenirTarifsPourExport(dateExport, mercu);
 
             #region Produit
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using MercuDynDonnees.Domaines.Vues.GeneralMenus;
 using MercuDynDonnees.GenerationDocuments.Parametres;
 using MercuDynDonnees.Helpers;
 

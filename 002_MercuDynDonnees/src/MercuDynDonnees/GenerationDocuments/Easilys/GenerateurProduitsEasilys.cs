@@ -5,7 +5,6 @@ using MercuDynDonnees.GenerationDocuments.Easilys;
 using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Familles;
 using MercuDynDonnees.Modeles.Fournisseurs;
-using MercuDynDonnees.Vues.Abstraction;
 using MercuDynDonnees.Vues.Mercuriale;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,4 @@
-using AGAP.DateHeure;
-using AGAP.Fichiers;
 using MercuDynDonnees.GenerationDocuments.Parametres;
-using MercuDynDonnees.Modeles.Easilys;
 
 namespace MercuDynDonnees.GenerationDocuments.Easilys
 {

@@ -8,7 +8,7 @@ namespace MercuDynDonnees.GenerationDocuments.Parametres
 {
     public class ParametresBPU : ParametresCommuns
     {
-        public ParametresBPU(string cheminFichesTechniques, bool sortieEnPdf, bool sortieExcel, string cheminDocument)
+        public ParametresBPU(string cheminFichesTechniques = null, bool sortieEnPdf = false, bool sortieExcel = true, string cheminDocument = null)
             : base(sortieEnPdf, sortieExcel, cheminDocument)
         {
             CheminFichesTechniques = cheminFichesTechniques;

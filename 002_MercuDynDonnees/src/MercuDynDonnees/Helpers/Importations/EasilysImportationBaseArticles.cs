@@ -24,7 +24,7 @@ namespace MercuDynDonnees.Helpers.Importations
             ExcelWorksheet feuilleImport = excelFile.Worksheets[nomFeuille];
             List<Produit> prodsF = null;
 
-            var tarifs = ad.DomaineFournisseur.ObtenirTarifsPourExport(DateTimeOffset.Now.LocalDateTime).ToList();
+            var tarifs = ad.DomaineFournisseur.ObtenirTarifsPourExport(DateTimeOffset.Now.LocalDateTime, null).ToList();
 
             Stopwatch stopwatch = new Stopwatch();
 
@@ -72,7 +72,7 @@ namespace MercuDynDonnees.Helpers.Importations
                     if (idingredient != idProdIng)
                     {
                         idingredient = idProdIng;
-                        prodsF = ad.DomaineMercuriale.ObtenirProduitsParIngredient(idProdIng).ToList(); ;
+                        prodsF = ad.DomaineMercuriale.ObtenirProduitsParIngredient(idProdIng, true).ToList(); ;
                     }
 
                     Produit prodf = prodsF.Single(x => x.Id == idProduit);

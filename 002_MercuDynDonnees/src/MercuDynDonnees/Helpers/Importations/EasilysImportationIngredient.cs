@@ -19,7 +19,7 @@ namespace MercuDynDonnees.Helpers.Importations
 		{
 			GenerateurExcel.ReglerLicenseGemBox();
             ExcelWorksheet feuilleImport = ExcelFile.Load(fichier).Worksheets[nomFeuille];
-			List<Ingredient> ingredients = ad.DomaineMenu.ObtenirIngredients(false).ToList();
+			List<Ingredient> ingredients = ad.DomaineMenu.ObtenirIngredients(false, false, true).ToList();
 			int enregistrement = 0;
 			Stopwatch stopwatch = new Stopwatch();
 			stopwatch.Start();

@@ -23,7 +23,9 @@ namespace MercuDynDonnees.Modeles.Enums
         [Description("Refusée")]
         Refusee = 4,
         [Description("Activée")]
-        Activee = 5
+        Activee = 5,
+        [Description("En cours de désactivation")]
+        EnCoursDesactivation = 6
 
     }
 }

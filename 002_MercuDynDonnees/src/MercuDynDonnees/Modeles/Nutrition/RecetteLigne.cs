@@ -29,6 +29,12 @@ namespace MercuDynDonnees.Modeles.Nutrition
             Quantite = quantite;
         }
 
+        public RecetteLigne(ICommunIngredientRecette element, decimal quantite)
+        {
+            Element = element;
+            Quantite = quantite;
+        }
+
         public RecetteLigne(int recetteId, int? ingredientId, int? sousRecetteId, decimal quantite) : this(ingredientId, sousRecetteId, quantite)
         {
             RecetteId = recetteId;

@@ -1,0 +1,10 @@
+namespace MercuDynDonnees.Modeles.Enums
+{
+    /// <summary>
+    /// Taux particuliers des fournisseurs, désignés par leur identifiant
+    /// </summary>
+    public enum ETarifTaux
+    {
+        Complet
+    }
+}
