@@ -85,7 +85,7 @@ namespace MercuDyn_Synchro
             fixture.Inject(new TauxDefinition("@"));
             fixture.Inject(new Ingredient(1, "Ing") { UniteProduction = "KG" });
             fixture.Inject(new EtatCommande("ECI", "Descr"));
-            fixture.Inject<ProduitAbstrait>(new Produit(5, "desig", EHierarchieProduit.SousFamille) { Id = "Test1234567890" });
+            fixture.Inject<ProduitAbstrait>(new Produit(5, "desig", EHierarchieProduit.SousCategorie) { Id = "Test1234567890" });
             fixture.Inject(new OptionMercudyn { Id = "TestOM", Designation = "toto" });
             fixture.Inject(new Etablissement(1234567890, "raison", "12345"));
             fixture.Inject(new DepotFournisseur("99", "test", 1));
@@ -144,19 +144,19 @@ namespace MercuDyn_Synchro
             ObtenirSQL(fixture.Create<Ingredient>(), Contexte.Ingredients, "Id");
 
             ObtenirSQL(fixture.Build<Produit>()
-                .With(x => x.Hierarchie, EHierarchieProduit.SousFamille)
+                .With(x => x.Hierarchie, EHierarchieProduit.SousCategorie)
                 .With(x => x.PropositionsTarifs, (ICollection<PropositionTarif>)null)
                 .Create(), Contexte.Produits);
 
             // ProduitClient and ProduitLocal go into the same Produits set as Produit; the
             // discriminator handling in LoggerCommande gives each one its own template.
             ObtenirSQL(fixture.Build<ProduitClient>()
-                .With(x => x.Hierarchie, EHierarchieProduit.SousFamille)
+                .With(x => x.Hierarchie, EHierarchieProduit.SousCategorie)
                 .With(x => x.Utilisateur, (Utilisateur)null)
                 .With(x => x.UtilisateurId, 1234567890)
                 .Create(), Contexte.Produits);
 
-            ObtenirSQL(fixture.Build<ProduitLocal>().With(x => x.Hierarchie, EHierarchieProduit.SousFamille).With(x => x.Ingredient, (Ingredient)null)
+            ObtenirSQL(fixture.Build<ProduitLocal>().With(x => x.Hierarchie, EHierarchieProduit.SousCategorie).With(x => x.Ingredient, (Ingredient)null)
                 .With(x => x.IngredientId, (int?)null).With(x => x.UtilisateurId, 1234567890).With(x => x.Utilisateur, (Utilisateur)null).Create(), Contexte.Produits);
 
             ObtenirSQL(fixture.Create<ProduitSelectionne>(), Contexte.ProduitSelectionnes);

@@ -424,7 +424,7 @@ namespace MercuDyn4.Fenetres
        "envoyer, cliquez sur oui. Si vous voulez " + (nbTotal > 1 ? "les " : "l'") +
        "effacer, cliquez sur non. Si vous voulez continuer à travailler en mode déconnecté, cliquez sur annuler.",
        null,
-       MessageBoxButton.YesNoCancel, EnumTypeDialog.Warning), ApresSynchro);
+       MessageBoxButton.YesNoCancel, EnumTypeDialog.Warning, null), ApresSynchro);
      return true;
     }
    }

@@ -326,9 +326,13 @@ namespace MercuDynDonnees.Helpers
                                 refe = ligne.ObtenirReference(ii, vm.NbColParFournisseur)?.Trim();
                                 if (!string.IsNullOrWhiteSpace(refe))
                                     sRefs += refe + " ";
-                                var marque = ObtenirMarque(ligne, ii, vm.NbColParFournisseur)?.Trim().ToLowerInvariant();
-                                if (!string.IsNullOrWhiteSpace(marque))
-                                    sRefs += marque + " ";
+                                // With AvecRefEtPCB the cell after the reference is the PCB, not a brand.
+                                if (vm.Colonnage != ParametreCreationMercuriale.EnumColonnes.AvecRefEtPCB)
+                                {
+                                    var marque = ObtenirMarque(ligne, ii, vm.NbColParFournisseur)?.Trim().ToLowerInvariant();
+                                    if (!string.IsNullOrWhiteSpace(marque))
+                                        sRefs += marque + " ";
+                                }
                             }
                             if (!sansFournisseur)
                             {

@@ -154,9 +154,9 @@ namespace MercuDynDonnees.Helpers
 
 		public static void CalculerPrixPour(this Tarif t, string mercurialeUser)
 		{
-			// Only variable supplier prices are computed; afterwards the type changes to
-			// calculated, so a second call leaves the price alone.
-			if (mercurialeUser != null && t != null && t.TypeTarif == ETypeTarif.FournisseurCalcule)
+			// Only raw supplier prices, which vary with the rate, are computed; afterwards the type
+			// changes to calculated, so a second call leaves the price alone.
+			if (mercurialeUser != null && t != null && t.TypeTarif == ETypeTarif.Fournisseur)
 			{
 				t.PrixAchat = ObtenirPrix(t, mercurialeUser);
 				t.TypeTarif = ETypeTarif.FournisseurCalcule;

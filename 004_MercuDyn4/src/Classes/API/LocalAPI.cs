@@ -141,7 +141,7 @@ namespace MercuDyn4.Classes.API
 
     public List<Gamme> ObtenirGammesDuProduit(string produitId)
     {
-      return DomaineMercuriale.ObtenirGammesDansProduit(produitId).ToList();
+      return DomaineMercuriale.ObtenirGammesDansProduit(produitId, true).ToList();
     }
 
     public void SupprimerTarif(string tarifId)
@@ -209,7 +209,7 @@ namespace MercuDyn4.Classes.API
       var selectedUser = DomaineUtilisateur.ObtenirUtilisateurComplet(identifiant, true);
       
       UtilisateurCourant = selectedUser;
-      var vueConnexion = new VueIdentityUtilisateurMercu(selectedUser.UtilisateurId)
+      var vueConnexion = new VueIdentityUtilisateurMercu(selectedUser.UtilisateurId, null)
       { Password = Password, UtilisateurMercudyn = UtilisateurCourant, Roles = new List<string>() { "UtilisateurMercu" } };
       // The identity is shared through Globals so other parts of the app act as this user.
       Globals.LocalIdentite = new LocalIdentiteService(identifiant, vueConnexion.Roles);
@@ -247,7 +247,7 @@ namespace MercuDyn4.Classes.API
 
     public string DupliquerCommande(string nom, string commandeId, bool dupQ, bool dupPrix,int idEtab)
     {
-     return DomaineCommande.DupliquerCommande(nom, commandeId, dupQ, dupPrix, UtilisateurCourant,idEtab);
+     return DomaineCommande.DupliquerCommande(commandeId, nom, dupQ, dupPrix, UtilisateurCourant,idEtab);
     }
 
     public void CreerEtabInfosFournisseurs(int fournId, int depotId, List<int> etabsId)
@@ -362,22 +362,22 @@ namespace MercuDyn4.Classes.API
     public Etablissement ObtenirEtablissement(IUtilisateur user, int etablissementId)
     {
       // The user argument is ignored; the establishment is looked up by id only.
-      return DomaineUtilisateur.ObtenirEtablissement(etablissementId);
+      return DomaineUtilisateur.ObtenirEtablissement(etablissementId, true);
     }
 
     public List<Etablissement> ObtenirEtablissements(IUtilisateur user)
     {
-      return DomaineUtilisateur.ObtenirListeEtablissements(user.UtilisateurId).ToList();
+      return DomaineUtilisateur.ObtenirListeEtablissements(user.UtilisateurId, false).ToList();
     }
 
     public List<FournisseurAbstrait> ObtenirFournisseurs(int etabId)
     {
-      return DomaineFournisseur.ObtenirFournisseursLocauxEtStandards(etabId, avecFournisseursLocaux: true, speciauxDeptDirect: false);
+      return DomaineFournisseur.ObtenirFournisseursLocauxEtStandards(etabId, false, true, false);
     }
 
     public List<Fournisseur> ObtenirFournisseurs()
     {
-      return DomaineFournisseur.ObtenirFournisseurs(false).ToList();
+      return DomaineFournisseur.ObtenirFournisseurs(false, true, false, false).ToList();
     }
 
     public List<FournisseurMinimum> ObtenirFournisseursMinimums(int? etabId)
@@ -448,14 +448,14 @@ namespace MercuDyn4.Classes.API
     #region Mercuriale
 
     /// <summary>
-    /// The referent supplier offers are used, with sub-family columns; sansFournisseurs only
+    /// The standard suppliers' offers are used, with brand and reference columns; sansFournisseurs only
     /// affects how DonneesMercuriale is built.
     /// </summary>
     public DonneesMercuriale ObtenirMercuriale(FamilleOuGamme famille, int etablissementId, DateTime? dateMercuriale, bool sansFournisseurs)
     {
 
       var mercuriale = DomaineMercuriale.ObtenirMercuriale(famille.Id, famille.EstGamme, UtilisateurCourant, etablissementId, dateMercuriale,
-        new ParametreCreationMercuriale(ParametreCreationMercuriale.EnumColonnes.AvecSousFamille, TypeFournisseur.FournisseurReferent));
+        new ParametreCreationMercuriale(ParametreCreationMercuriale.EnumColonnes.AvecMarqueEtRef, TypeFournisseur.Standard));
 
       return new DonneesMercuriale(mercuriale,sansFournisseurs);
     }
@@ -467,14 +467,14 @@ namespace MercuDyn4.Classes.API
     public DonneesMercuriale ObtenirMercurialeLocale(FamilleOuGamme famille, int etablissementId, DateTime? dateMercuriale = null)
     {
       var mercuriale = DomaineMercuriale.ObtenirMercuriale(famille.Id, famille.EstGamme, UtilisateurCourant, etablissementId, dateMercuriale,
-        new ParametreCreationMercuriale(ParametreCreationMercuriale.EnumColonnes.AvecSousFamille, TypeFournisseur.FournisseurLocal));
+        new ParametreCreationMercuriale(ParametreCreationMercuriale.EnumColonnes.AvecMarqueEtRef, TypeFournisseur.Local));
       return new DonneesMercuriale(mercuriale, false);
     }
 
     public DonneesMercuriale ObtenirMercurialeClient(FamilleOuGamme fog, int etablissementId, bool sansFournisseurs)
     {
       var mercuriale = DomaineMercuriale.ObtenirMercurialeProduitsClient(fog.Id, fog.EstGamme, etablissementId, UtilisateurCourant,
-        null, new ParametreCreationMercuriale(ParametreCreationMercuriale.EnumColonnes.AvecSousFamille, TypeFournisseur.FournisseurReferent));
+        null, new ParametreCreationMercuriale(ParametreCreationMercuriale.EnumColonnes.AvecMarqueEtRef, TypeFournisseur.Standard));
       return new DonneesMercuriale(mercuriale,sansFournisseurs);
     }
 
@@ -482,7 +482,7 @@ namespace MercuDyn4.Classes.API
     {
       // Uses the global current user rather than UtilisateurCourant, and sends the date as a
       // yyyyMMdd string, for example 2024-03-05 becomes "20240305"; null means no date.
-      var mercuriale = DomaineMercuriale.ObtenirMercurialeSelection(Globals.CurrentUser.UtilisateurMercudyn, etablissementId, selectionId, dateMercuriale?.ToString("yyyyMMdd"));
+      var mercuriale = DomaineMercuriale.ObtenirMercurialeSelection(Globals.CurrentUser.UtilisateurMercudyn, etablissementId, selectionId, dateMercuriale?.ToString("yyyyMMdd"), ParametreCreationMercuriale.EnumColonnes.AvecMarqueEtRef);
       return new DonneesMercuriale(mercuriale,sansFournisseurs);
     }
     #endregion
@@ -746,7 +746,7 @@ namespace MercuDyn4.Classes.API
       // This query is lazy: the split and conversion run only when the domain enumerates it.
       IEnumerable<int> fournIdsInt = idSeparesParVirgule.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(x => Convert.ToInt32(x));
 
-      return DomaineFournisseur.ObtenirFournisseursPour(fournIdsInt, UtilisateurCourant.AFournisseursLocaux);
+      return DomaineFournisseur.ObtenirFournisseursPour(fournIdsInt, UtilisateurCourant.AFournisseursLocaux, false);
     }
 
     public RetourDomaine<byte[]> TransfererHodis(int etabId)

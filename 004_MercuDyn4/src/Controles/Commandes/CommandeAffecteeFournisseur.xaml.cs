@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using MercuDyn4.Classes.Globals;
+using MercuDyn4.Classes;
 using MercuDyn4.Classes.UI;
 using MercuDynDonnees.Helpers;
 using MercuDynDonnees.Vues.Commande;

@@ -404,7 +404,7 @@ namespace MercuDyn4.Pages.Commandes
             }
             else
             {
-                ListeCommandes = Globals.Api.ObtenirListeCommande(debut, fin, Globals.EtablissementChoisi.EtablissementId);
+                ListeCommandes = Globals.Api.ObtenirListeCommande(debut, fin, Globals.EtablissementChoisi.EtablissementId, -1);
             }
             EnAttente = false;
         }
@@ -445,7 +445,7 @@ namespace MercuDyn4.Pages.Commandes
         private void CreerUneCommande(object sender, RoutedEventArgs e)
         {
             var creationControl = new CreerCommandeControl();
-            creationControl.Preparer();
+            creationControl.Preparer(false);
 
             Globals.OuvrirDialogue(creationControl, SurFermertureCreation);
         }
@@ -642,7 +642,7 @@ namespace MercuDyn4.Pages.Commandes
                     return;
                 }
 
-                string sCheminFichier = GenerateurExcel.ObtenirNom("COM-" + Globals.EtablissementChoisi.RaisonSociale + "-", Globals.ParametresStandard.CheminTemporaireDocuments);
+                string sCheminFichier = GenerateurExcel.ObtenirNom("COM-" + Globals.EtablissementChoisi.RaisonSociale + "-", Globals.ParametresStandard.CheminTemporaireDocuments, false);
                 // FileMode.Create overwrites an existing file of the same name.
                 var newFile = new FileStream(sCheminFichier, FileMode.Create);
                 xls.CopyTo(newFile);

@@ -917,15 +917,15 @@ namespace MercuDyn4.Pages.Mercuriale
             if (!EstUnSelectionId(selectionId))
             {
                 if (EstSurProduitClient)
-                    DonneesMercuriale = Globals.Api.ObtenirMercurialeClient(famille, Globals.EtablissementChoisi.EtablissementId);
+                    DonneesMercuriale = Globals.Api.ObtenirMercurialeClient(famille, Globals.EtablissementChoisi.EtablissementId, false);
                 else if (EstSurLocal)
                     DonneesMercuriale = Globals.Api.ObtenirMercurialeLocale(famille, Globals.EtablissementChoisi.EtablissementId, DateMercuriale);
                 else
-                    DonneesMercuriale = Globals.Api.ObtenirMercuriale(famille, Globals.EtablissementChoisi.EtablissementId, DateMercuriale);
+                    DonneesMercuriale = Globals.Api.ObtenirMercuriale(famille, Globals.EtablissementChoisi.EtablissementId, DateMercuriale, false);
             }
             else
             {
-                DonneesMercuriale = Globals.Api.ObtenirMercurialePourSelection(Globals.EtablissementChoisi.EtablissementId, DateMercuriale, selectionId);
+                DonneesMercuriale = Globals.Api.ObtenirMercurialePourSelection(Globals.EtablissementChoisi.EtablissementId, DateMercuriale, selectionId, false);
             }
 
             // There is one highlight rule per supplier, placed on that supplier's tarif column.
@@ -1439,7 +1439,7 @@ namespace MercuDyn4.Pages.Mercuriale
                 using (new WaitCursor())
                 {
                     var nomFichier = GenerateurExcel.ObtenirNom("Mercuriale" + Outils.ObtenirMercurialeParPassword() + "-",
-                        Globals.ParametresStandard.CheminTemporaireDocuments);
+                        Globals.ParametresStandard.CheminTemporaireDocuments, true);
 
                     var fileStream = new FileStream(nomFichier, FileMode.Create);
                     stream.CopyTo(fileStream);
@@ -1663,11 +1663,11 @@ namespace MercuDyn4.Pages.Mercuriale
                 VueMercuriale mercu = null;
                 if (SelectionChoisie.SelectionId == "-1") // mercu complete
                 {
-                    mercu = Globals.Api.ObtenirMercuriale(familleToutePage, Globals.EtablissementChoisi.EtablissementId, DateMercuriale).VueMercuriale;
+                    mercu = Globals.Api.ObtenirMercuriale(familleToutePage, Globals.EtablissementChoisi.EtablissementId, DateMercuriale, false).VueMercuriale;
                 }
                 else if (SelectionChoisie.SelectionId == SelectionIdMesProduits) // produit hors marche
                 {
-                    mercu = Globals.Api.ObtenirMercurialeClient(familleToutePage, Globals.EtablissementChoisi.EtablissementId).VueMercuriale;
+                    mercu = Globals.Api.ObtenirMercurialeClient(familleToutePage, Globals.EtablissementChoisi.EtablissementId, false).VueMercuriale;
                 }
                 if (mercu.LigneProduits.Count > 0)
                 {
@@ -1766,7 +1766,7 @@ namespace MercuDyn4.Pages.Mercuriale
                 #region Pour chaque sélection
                 foreach (var selection in Globals.Api.ObtenirSelections(famille.FamilleId))
                 {
-                    var mercu = Globals.Api.ObtenirMercurialePourSelection(Globals.EtablissementChoisi.EtablissementId, DateMercuriale, selection.SelectionId).VueMercuriale;
+                    var mercu = Globals.Api.ObtenirMercurialePourSelection(Globals.EtablissementChoisi.EtablissementId, DateMercuriale, selection.SelectionId, false).VueMercuriale;
                     ef = Exporter(ef, mercu, famille.Nom + "-" + selection.Nom);
                 }
                 #endregion
@@ -1810,7 +1810,7 @@ namespace MercuDyn4.Pages.Mercuriale
                 // Only selections named like the current one are exported, once per family.
                 foreach (var selection in Globals.Api.ObtenirSelections(famille.FamilleId).Where(x => x.Nom == SelectionChoisie.Nom))
                 {
-                    var mercu = Globals.Api.ObtenirMercurialePourSelection(Globals.EtablissementChoisi.EtablissementId, DateMercuriale, selection.SelectionId).VueMercuriale;
+                    var mercu = Globals.Api.ObtenirMercurialePourSelection(Globals.EtablissementChoisi.EtablissementId, DateMercuriale, selection.SelectionId, false).VueMercuriale;
                     ef = Exporter(ef, mercu, famille.Nom + "-" + selection.Nom);
                 }
                 #endregion

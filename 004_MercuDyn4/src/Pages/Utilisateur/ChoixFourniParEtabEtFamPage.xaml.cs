@@ -4,6 +4,7 @@ using MercuDyn4.Classes;
 using MercuDyn4.Classes.API;
 using MercuDyn4.Classes.UI;
 using MercuDyn4.Controles.Utilisateurs;
+using MercuDyn4.Pages.Mercuriale;
 using MercuDynDonnees.Modeles.Utilisateur;
 using MercuDynDonnees.Vues.Utilisateur;
 using System;
