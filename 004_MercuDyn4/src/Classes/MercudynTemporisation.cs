@@ -1,9 +1,6 @@
 using MercuDyn4.Pages.Mercuriale;
 
 using System.Threading;
-using MercuDyn4.Classes.Controles;
-using MercuDynDonnees.Vsm;
-using MercuDynDonnees.Vues.Panier;
 
 namespace MercuDyn4.Classes
 {

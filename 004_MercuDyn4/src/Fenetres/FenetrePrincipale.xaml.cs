@@ -23,7 +23,6 @@ using MercuDyn4.Classes;
 using MercuDyn4.Classes.API;
 using MercuDyn4.Classes.Messages;
 using MercuDyn4.Classes.UI;
-using MercuDyn4.Classes.UI.Dialogues;
 using MercuDyn4.Controles;
 using MercuDyn4.Controles.Utilisateurs;
 using MercuDyn4.Pages;

@@ -34,9 +34,7 @@ using IxneRo.Exceptions.Metier;
 using IxneRo.Helpers;
 using IxneRo.Interface;
 using VELTAVIK_EF;
-using MercuDynDonnees.GenerationDocuments.Adapters;
 using System.IO;
-using VELTAVIK_EF.Helpers;
 
 namespace MercuDyn4.Classes.API
 {

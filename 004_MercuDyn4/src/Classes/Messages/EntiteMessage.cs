@@ -1,4 +1,3 @@
-using MercuDyn_Donnees.Modele;
 
 namespace MercuDyn4.Classes.Messages
 {

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Windows.Input;
 using MercuDyn4.Classes;
 using MercuDyn4.Classes.UI;
-using MercuDyn4.Classes.Utils;
 using MercuDyn4.Pages.Commandes;
 using MercuDynDonnees.Modeles.Utilisateur;
 using MercuDynDonnees.Vues.Commande;

@@ -6,13 +6,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using IxneRo.Outils;
 using MercuDyn4.Classes;
 using System.Data;
 using System.Windows.Input;
-using MercuDyn4.Classes.UI.Control;
-using IxneRo.Servicecs;
-using MercuDynDonnees.Modeles.Clients;
 using MercuDynDonnees.Modeles.Fournisseurs;
 using MercuDynDonnees.Modeles.Infrastructure;
 using MercuDynDonnees.Modeles.Utilisateur;
@@ -22,7 +18,6 @@ using MercuDynDonnees.Vues.Utilisateur;
 using DevExpress.Data.Filtering;
 using Exception = System.Exception;
 using MercuDynDonnees.Modeles.Familles;
-using MercuDynDonnees.Modeles.Base;
 using MercuDynDonnees.Modeles.Enums;
 
 namespace MercuDyn4.Controles.Mercuriale

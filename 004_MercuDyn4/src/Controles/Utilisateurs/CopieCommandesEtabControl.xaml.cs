@@ -1,7 +1,5 @@
 using IxneRo.Loggers;
-using IxneRo.Utils;
 using MercuDyn4.Classes;
-using MercuDyn4.Classes.MVVM;
 using MercuDyn4.Classes.UI;
 using MercuDynDonnees.Modeles.Commande;
 using MercuDynDonnees.Modeles.Utilisateur;
@@ -12,9 +10,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using IxneRo.Enums;
-using IxneRo.Gilgamesh.Modeles.Produits;
-using IxneRo.Gilgamesh.Vues.Produits;
 using DevExpress.Data.Filtering;
 using DevExpress.Mvvm.DataAnnotations;
 using DevExpress.Mvvm.UI;
@@ -22,12 +17,7 @@ using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Grid;
 using DevExpress.Xpf.Grid.HitInfo;
 using DevExpress.Xpf.Printing;
-using MercuDyn4.Controles.Commun;
 using MercuDyn4.Controles.Produits;
-using MercuDynDonnees.Classes;
-using MercuDynDonnees.Classes.Commande;
-using MercuDynDonnees.Enums.Commande;
-using MercuDynDonnees.Vues.TarisArticle;
 
 namespace MercuDyn4.Controles.Utilisateurs
 {

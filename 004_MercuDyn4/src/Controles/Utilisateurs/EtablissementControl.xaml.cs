@@ -1,6 +1,4 @@
-using IxneRo.Outils;
 using MercuDyn4.Classes;
-using MercuDyn4.Classes.MVVM;
 using MercuDyn4.Classes.UI;
 using MercuDynDonnees.Modeles.Utilisateur;
 using System.ComponentModel;

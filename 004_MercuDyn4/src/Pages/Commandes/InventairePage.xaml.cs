@@ -1,5 +1,4 @@
 using MercuDyn4.Classes;
-using MercuDyn4.Classes.Extensions;
 using MercuDyn4.Classes.UI;
 using MercuDynDonnees.Vues.Inventaire;
 using System;

@@ -13,7 +13,6 @@ using System.Windows.Media.Imaging;
 using IxneRo.Loggers;
 using FontAwesome.WPF;
 using MercuDyn4.Classes;
-using MercuDyn4.Classes.Metier.Speciaux;
 using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Fournisseurs;
 using MercuDynDonnees.Vues;
