@@ -133,9 +133,9 @@ namespace MercuDynDonnees.GenerationDocuments
             if( !MesParametres.ImprimerControleAReception )
             {
                 nrCadreFournisseur.Range.CopyTo( ExcelFile.Worksheets[0], _ligneControleReception - 1, 0 );
-                // _nbLignesPremierePage is a field and this adds to it on every call, so each
-                // order processed in the same GenererExcel run grows the capacity again.
-                _nbLignesPremierePage += nrCadreFournisseur.Range.Height;
+                // Counted from the template's own number on every call, so that each order of
+                // the same GenererExcel run gets the same page capacity.
+                _nbLignesPremierePage = GetIntValue( ExcelFile.Worksheets[0], "NbLignesParPage" ) + nrCadreFournisseur.Range.Height;
                 _nbLignesApresPremierePage = _nbLignesPremierePage;
             }
             else
