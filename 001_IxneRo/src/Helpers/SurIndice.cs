@@ -58,7 +58,7 @@ namespace IxneRo.Helpers
         /// <summary>
         /// Renumbers from 1 in enumeration order, not by current Indice.
         /// </summary>
-        public static void RecalculerIndex(IEnumerable<IAvecIndice> ienumEntiere)
+        public static void RecalculerIndex(this IEnumerable<IAvecIndice> ienumEntiere)
         {
             int i = 0;
             var l = ienumEntiere.ToList();

@@ -8,7 +8,7 @@ namespace IxneRo.Interface
     public interface IUtilisateurIdentity
     {
         int Id { get; }
-        string UserName { get; }
+        string UserName { get; set; }
         List<string> Roles { get; }
     }
 }

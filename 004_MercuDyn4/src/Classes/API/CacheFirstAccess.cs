@@ -216,8 +216,9 @@ namespace MercuDyn4.Classes.API
             // apart from every dated price list.
             var date = dateMercuriale.HasValue ? dateMercuriale.Value.ToString("yyyyMMdd") : "null";
             // {0:00} pads the family id to two digits, so family 7 gives "-FA07-". This must stay
-            // the same as the pattern in ViderCachePourFamille.
-            var cle = string.Format("Mercuriale-FA{0:00}-ET{1}-{2}-{3}", famille.Id, etablissementId, date, sansFournisseurs);
+            // the same as the pattern in ViderCachePourFamille. A range and a family with the same
+            // id are kept apart by -G.
+            var cle = string.Format("Mercuriale-FA{0:00}-G{4}-ET{1}-{2}-{3}", famille.Id, etablissementId, date, sansFournisseurs, famille.EstGamme);
             return ObtenirCache(cle, ExpireLe(DateTime.Now.AddHours(8)), ConstantesURL.ObtenirMercuriale + string.Format("{0}/{1}/{2}", famille.Id, etablissementId, date),
             () => base.ObtenirMercuriale(famille, etablissementId, dateMercuriale, sansFournisseurs),
             () => ClesCache.Add(cle));

@@ -43,18 +43,13 @@ namespace MercuDyn4.Classes.API
     #region Constructeurs
     /// <summary>
     /// Keeps the credentials for ConnexionApplication, which copies Password into the returned
-    /// view. AutoMapper's static Mapper is initialised here, so creating a second instance resets
-    /// the global mapping configuration.
+    /// view. AutoMapper's static Mapper is initialised once, at start (App), since a second
+    /// initialisation throws.
     /// </summary>
     public LocalAPI(string login, string password)
     {
       Login = login;
       Password = password;
-      //Initialisation du mapper
-      Mapper.Initialize(cfg =>
-      {
-          cfg.AddProfile<MappingProfile>();
-      });
     }
 
     /// <summary>

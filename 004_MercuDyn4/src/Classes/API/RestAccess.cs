@@ -132,7 +132,7 @@ namespace MercuDyn4.Classes.API
 			RestRequest request = CreerRequetePostAvecBody("mercuriale/horsmarche/supprimer");
 			// The id is serialised as a JSON string and placed directly as the request body, so
 			// the server receives a quoted value rather than a form field.
-			request.Parameters.Add(new Parameter
+			request.Parameters.Add(new Parameter("application/json", null, ParameterType.RequestBody)
 			{
 				ContentType = "application/json",
 				Name = "application/json",

@@ -323,7 +323,7 @@ namespace MercuDyn4.Controles.Commandes
         /// <summary>
         /// The default message ends with the chosen establishment's company name.
         /// </summary>
-        private string MessageEmailBdcParDefaut => $"{Constantes.MessageParDefautEmailBdc}{Globals.EtablissementChoisi.RaisonSociale}";
+        private string MessageEmailBdcParDefaut => $"{MercuDynDonnees.Modeles.Infrastructure.Constantes.MessageParDefautEmailBdc}{Globals.EtablissementChoisi.RaisonSociale}";
 
         private void btnAnnuler_Click(object sender, RoutedEventArgs e)
         {

@@ -339,7 +339,7 @@ namespace MercuDyn4.Pages.Commandes
                 return;
             }
             Globals.SupprimerPage(nameof(CommandeLignesPage));
-            Globals.FenetrePrincipale.NaviguerVersCommandes();
+            Globals.FenetrePrincipale.NaviguerVersCommandes(null);
         }
 
         /// <summary>
@@ -354,6 +354,21 @@ namespace MercuDyn4.Pages.Commandes
             _enCoursAffectationFournisseur = true;
             GererCocheDecoche(cbx);
             _enCoursAffectationFournisseur = false;
+        }
+
+        /// <summary>
+        /// Checking a supplier brings to it every line it offers; unchecking moves its lines to the
+        /// best offers of the other suppliers, its detail being kept at zero.
+        /// </summary>
+        private void GererCocheDecoche(CheckEdit cbx)
+        {
+            var detail = ((cbx.DataContext as GridCellData)?.RowData?.Row ?? cbx.DataContext) as VueCommandeFournisseur;
+            if (detail == null) return;
+            var lignes = CommandeDetaillee.LignesNonCommentaire.Where(x => !x.EstSupprime);
+            if (cbx.IsChecked == true)
+                OptimiserMieuxDisant(lignes, detail.FournisseurId, null);
+            else
+                OptimiserMieuxDisant(lignes.Where(x => x.FournisseurId == detail.FournisseurId), -detail.FournisseurId, null);
         }
 
         private void ChargerCommande(string idCommande)
@@ -894,7 +909,7 @@ namespace MercuDyn4.Pages.Commandes
             if (Sauvegarder(retour, true))            
             {
                 Globals.SupprimerPage(nameof(CommandeLignesPage));
-                Globals.FenetrePrincipale.NaviguerVersCommandes();
+                Globals.FenetrePrincipale.NaviguerVersCommandes(null);
             }
         }
 
@@ -1406,8 +1421,8 @@ namespace MercuDyn4.Pages.Commandes
             {
             get 
             {
-                return AOptionHodis && (Globals.CurrentUser.UtilisateurMercudyn as Utilisateur).DonneesSupplementairesJSon.ContainsKey("HODIS-ADMIN")
-                && (Globals.CurrentUser.UtilisateurMercudyn as Utilisateur).DonneesSupplementairesJSon["HODIS-ADMIN"] == bool.TrueString;
+                return AOptionHodis && (Globals.CurrentUser.UtilisateurMercudyn as MercuDynDonnees.Modeles.Utilisateur.Utilisateur).DonneesSupplementairesJSon.ContainsKey("HODIS-ADMIN")
+                && (Globals.CurrentUser.UtilisateurMercudyn as MercuDynDonnees.Modeles.Utilisateur.Utilisateur).DonneesSupplementairesJSon["HODIS-ADMIN"] == bool.TrueString;
             }
         }
         #endregion

@@ -522,7 +522,7 @@ namespace MercuDyn4.Pages.Mercuriale
                     indiceFournisseur = column.ParentBand.VisibleIndex - (FamilleSelectionnee.EstGamme ? 1 : 2);
                 if (indiceFournisseur >= 0)
                 {
-                    var tarifIdMeilleurPrix = MercurialeHelper.ObtenirTarifId(VueMercuriale.LigneProduits.First(x => MercurialeHelper.ObtenirProduitId(x) == rowData["Id"].ToString()), indiceFournisseur);
+                    var tarifIdMeilleurPrix = MercurialeHelper.ObtenirTarifId(VueMercuriale.LigneProduits.First(x => MercurialeHelper.ObtenirProduitId(x) == rowData["Id"].ToString()), indiceFournisseur, VueMercuriale.NbColParFournisseur);
                     // A "-1" tarif id means the cell holds no offer, so null is returned and the
                     // click is handled as having no tarif. "-2" is passed through to the caller,
                     // which reports that the supplier does not serve the product's family.
@@ -785,12 +785,12 @@ namespace MercuDyn4.Pages.Mercuriale
     }
 
     /// <summary>
-    /// The new tarif is typed as an offer for the clicked supplier and product. The supplier name
+    /// The new tarif is a client tarif for the clicked supplier and product. The supplier name
     /// is taken from the same index in VueMercuriale.Fournisseurs.
     /// </summary>
     private void OuvrirTarifPourCreation(int indiceFournisseurClique, List<string> donneesProduit, ProduitMinimum produit)
     {
-        var tarif = new Tarif(MercurialeHelper.ObtenirFournisseurId(donneesProduit, indiceFournisseurClique), MercurialeHelper.ObtenirProduitId(donneesProduit)) { TypeTarif = ETypeTarif.Offre };
+        var tarif = new Tarif(MercurialeHelper.ObtenirFournisseurId(donneesProduit, indiceFournisseurClique, VueMercuriale.NbColParFournisseur), MercurialeHelper.ObtenirProduitId(donneesProduit)) { TypeTarif = ETypeTarif.Cient };
         var detailOffre = new VueDetailOffre(tarif)
         {
             NomFournisseur = VueMercuriale.Fournisseurs[indiceFournisseurClique]
@@ -1189,6 +1189,65 @@ namespace MercuDyn4.Pages.Mercuriale
         {
             if ((bool)eventargs.Parameter)
                 RemplirGrille(FamilleSelectionnee, SelectionChoisie.SelectionId);
+        }
+
+        /// <summary>
+        /// Bin column (added in SetUpColumnsAndBands): after a confirmation, deletes the row's
+        /// hors-marché product on "-3" or local product on "-4", or takes the product out of the
+        /// user's own selection, and reloads the grid as after the other product changes. A
+        /// refused hors-marché deletion is reported and nothing is reloaded.
+        /// </summary>
+        private void BoutonEffacer_Click(object sender, RoutedEventArgs e)
+        {
+            // The button sits in the column's cell template: its data context is the grid cell,
+            // whose row is the DataRowView of the line.
+            var cellule = (sender as FrameworkElement)?.DataContext;
+            var ligne = (cellule as GridCellData)?.RowData?.Row as DataRowView ?? cellule as DataRowView;
+            if (ligne == null)
+                return;
+
+            var produitId = Convert.ToString(ligne["Id"]);
+            var designation = Convert.ToString(ligne["Désignation"]);
+            string question;
+            if (EstSurProduitClient)
+                question = $"Voulez-vous supprimer le produit hors marché \"{designation}\" ?";
+            else if (EstSurLocal)
+                question = $"Voulez-vous supprimer le produit local \"{designation}\" ?";
+            else if (PeutModifierSelection())
+                question = $"Voulez-vous retirer \"{designation}\" de la sélection \"{SelectionChoisie.Nom}\" ?";
+            else
+                return;
+
+            Outils.OuvrirMessageBox(question, null, MessageBoxButton.YesNo, EnumTypeDialog.Danger, result =>
+            {
+                if (result != MessageBoxResult.Yes)
+                    return;
+
+                using (new WaitCursor())
+                {
+                    if (EstSurProduitClient)
+                    {
+                        var retour = Globals.Api.SupprimerProduitclient(produitId);
+                        if (retour.AUneErreur)
+                        {
+                            Outils.OuvrirMessageBoxWindows(retour.Erreur.Message, "Erreur lors de la suppression du produit", MessageBoxButton.OK, MessageBoxImage.Error);
+                            return;
+                        }
+                    }
+                    else if (EstSurLocal)
+                    {
+                        Globals.Api.SupprimerProduitLocal(produitId);
+                    }
+                    else
+                    {
+                        // A product left out of the selection's list is removed from it on update.
+                        var selection = Globals.Api.ObtenirSelection(SelectionChoisie.SelectionId);
+                        selection.Produits.RemoveAll(x => x.ProduitId == produitId);
+                        Globals.Api.MajSelection(selection);
+                    }
+                    RemplirGrille(true);
+                }
+            });
         }
 
         #endregion
@@ -1610,7 +1669,7 @@ namespace MercuDyn4.Pages.Mercuriale
                 var hierarchie = MercurialeHelper.ObtenirHierarchieProduit(produit);
                 // Section and category rows get a coloured band across every column in place of
                 // cell borders, and skip the product borders below.
-                if (hierarchie == EHierarchieProduit.Section)
+                if (hierarchie == EHierarchieProduit.SousCategorie)
                 {
                     // highlight light blue for section
                     ws.Cells.GetSubrangeAbsolute(ligne, 0, ligne, col_max).Style.FillPattern.SetPattern(FillPatternStyle.Solid, SpreadsheetColor.FromArgb(135, 206, 250), SpreadsheetColor.FromArgb(135, 206, 250));

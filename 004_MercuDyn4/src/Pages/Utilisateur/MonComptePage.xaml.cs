@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using IxneRo.Infrastructure;
@@ -139,7 +140,7 @@ namespace MercuDyn4.Pages.Utilisateur
 
             if (dialog.ACliqueSurOk && dialog.Etablissement != null)
             {
-                using (new UI.WaitCursor())
+                using (new Classes.UI.WaitCursor())
                 {
                     // The API is called first, then the site is added to the local list shared
                     // with the other pages.

@@ -164,7 +164,7 @@ namespace MercuDyn4.Pages.Utilisateur
             // to a bool, so the dialog must close with one.
             if ((Boolean)eventargs.Parameter)
             {
-                using (new UI.WaitCursor())
+                using (new Classes.UI.WaitCursor())
                 {
                     RafraichirGrilleFournisseurs();
                 }
@@ -190,7 +190,7 @@ namespace MercuDyn4.Pages.Utilisateur
 
             if (dialog.ACliqueSurOk && dialog.Etablissement != null)
             {
-                using (new UI.WaitCursor())
+                using (new Classes.UI.WaitCursor())
                 {
                     // The site is created through the API first and then added to the local list,
                     // so the local list only holds sites the API call returned from.
