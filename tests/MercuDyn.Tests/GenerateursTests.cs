@@ -24,6 +24,7 @@ using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Familles;
 using MercuDynDonnees.Modeles.Fournisseurs;
 using MercuDynDonnees.Modeles.Inventaire;
+using MercuDynDonnees.Modeles.Nutrition;
 using MercuDynDonnees.Modeles.Produit;
 using MercuDynDonnees.Modeles.Utilisateur;
 using MercuDynDonnees.Vues.Commande;
@@ -494,6 +495,21 @@ namespace MercuDyn.Tests
             Assert.Equal("TOTAL", Texte(ws, "G4"));
             Assert.Equal(19.25, Nombre(ws, "H4"), 6);
             Assert.Equal(11.4, Nombre(ef.Worksheets["Laiterie Alpine"], "H3"), 6);
+        }
+
+        [Fact]
+        public void Recettes_easilys_une_ligne_par_composant_sous_l_en_tete()
+        {
+            var recette = new Recette("Gratin", "Gratin dauphinois") { Id = 7 };
+            recette.Lignes = new List<RecetteLigne> { new RecetteLigne(), new RecetteLigne() };
+
+            var ef = Relire(new MercuDynDonnees.GenerationDocuments.Easilys.GenerateurRecetteEasilys(new ParametresCommuns(false, true)).GenererDansStream(new List<Recette> { recette }, null));
+
+            var ws = ef.Worksheets[0];
+            var entete = new[] { Texte(ws, "J1"), Texte(ws, "K1") };
+            Assert.DoesNotContain("REC_7", entete);
+            Assert.Equal(new[] { "Gratin", "REC_7", "REC_7" }, new[] { Texte(ws, "B2"), Texte(ws, "J2"), Texte(ws, "J3") });
+            Assert.Equal(100.0, Nombre(ws, "K3"), 6);
         }
 
         #endregion

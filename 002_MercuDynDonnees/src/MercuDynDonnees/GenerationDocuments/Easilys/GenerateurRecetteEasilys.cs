@@ -54,10 +54,9 @@ namespace MercuDynDonnees.GenerationDocuments.Easilys
                 {
                     Ecrire(worksheet, 1, j, rec.Nom);
                     Ecrire(worksheet, 2, j, rec.NomCommercial);
-                        // Ecrire uses zero-based rows while "J"+j is one-based, so with j=1
-                        // columns B and C go on sheet row 2 and J on sheet row 1.
-                        EcrireCell(worksheet, "J" + j, "REC_" + rec.Id);
-                    EcrireCell(worksheet, "K" + j, 100);
+                        // Ecrire uses zero-based rows while "J"+n is one-based: row j is "J"+(j+1).
+                        EcrireCell(worksheet, "J" + (j + 1), "REC_" + rec.Id);
+                    EcrireCell(worksheet, "K" + (j + 1), 100);
                     j++;
                 }
             }
