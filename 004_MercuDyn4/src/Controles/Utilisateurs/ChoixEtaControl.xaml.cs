@@ -57,6 +57,7 @@ namespace MercuDyn4.Controles.Utilisateurs
             // next opening.
             Parametres.DernierIdEtablissement = EtablissementSelectionne.EtablissementId;
             Parametres.Sauver();
+            DialogSession.Close(true);
         }
 
         private void btnAnnuler_Click(object sender, RoutedEventArgs e)
