@@ -68,8 +68,8 @@ namespace IxneRo.Helpers
     /// </summary>
     public static class EnvoiDeMail
     {
-        private static readonly SmtpClient ClientOffice = new SmtpClient("smtp.office365.com", 587);
-        private static readonly SmtpClient ClientMailJet = new SmtpClient("in-v3.mailjet.com", 587);
+        private static readonly SmtpClient ClientOffice = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpOffice"], 587);
+        private static readonly SmtpClient ClientMailJet = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpMailJet"], 587);
         private static readonly NetworkCredential CredentialsOffice = new NetworkCredential("sender@mail.example", "<OFFICE_PASSWORD>");
         private static readonly NetworkCredential CredentialsMailJet = new NetworkCredential("<MAILJET_API_KEY>", "<MAILJET_SECRET_KEY>");
         private static readonly MailAddress FromOffice = new MailAddress(CredentialsOffice.UserName);

@@ -89,7 +89,7 @@ namespace MercuDyn4.Fenetres
     AutoUpdater.LetUserSelectRemindLater = false;
     AutoUpdater.RemindLaterTimeSpan = RemindLaterFormat.Minutes;
     AutoUpdater.RemindLaterAt = 1;
-    AutoUpdater.Start("https://mise-a-jour.example/autoupdater/MercuDyn4/MercuDyn4.xml");
+    AutoUpdater.Start(System.Configuration.ConfigurationManager.AppSettings["UrlMiseAJour"]);
    }
   }
 

@@ -43,7 +43,7 @@ namespace MercuDynDonnees.Infrastructure
         
 
         public AzureBlob(string container) {
-            var cloudBlobClient = CloudStorageAccount.Parse("DefaultEndpointsProtocol=https;AccountName=<account-name>;AccountKey=<account-key>;EndpointSuffix=core.windows.net").CreateCloudBlobClient();
+            var cloudBlobClient = CloudStorageAccount.Parse(System.Configuration.ConfigurationManager.ConnectionStrings["StockageFichesTechniques"].ConnectionString).CreateCloudBlobClient();
             _blobContainer = cloudBlobClient.GetContainerReference(container);
         }
         
