@@ -9,7 +9,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using GalaSoft.MvvmLight.Messaging;
+using DevExpress.Mvvm;
 using IxneRo;
 using IxneRo.Loggers;
 using MercuDyn4.Classes;

@@ -191,6 +191,16 @@ namespace MercuDyn.Tests
             }
         }
 
+        [Fact]
+        public void Gammes_du_produit_demandees_sur_le_chemin_du_produit()
+        {
+            using (var serveur = new ServeurLocal())
+            {
+                new RestAccess("login", "mdp", serveur.Url).ObtenirGammesDuProduit("P9303");
+                Assert.Equal(1, serveur.Appels("mercuriale/gammesDuProduit/P9303"));
+            }
+        }
+
         static VueCommandeDetaillee CommandeAvecUneLigneAjoutee()
         {
             var commande = new VueCommandeDetaillee { CommandeId = "C1", NomCommande = "Semaine 12", EtablissementId = Etab };

@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
 using System.Data.Entity;
 using System.Data.Entity.Core.Mapping;
 using System.Data.Entity.Core.Metadata.Edm;
 using System.Data.Entity.Infrastructure;
+using System.Data.Entity.Infrastructure.Interception;
 using System.Linq;
 using IxneRo;
 using MercuDynDonnees;
@@ -38,6 +41,62 @@ namespace MercuDyn.Tests
 
         /// <summary>Aucune connexion n'est ouverte.</summary>
         public static MercuDynContexte Creer() => (MercuDynContexte)Info.CreateInstance();
+    }
+
+    /// <summary>
+    /// SQL Server remplacé pour un contexte : aucune connexion n'est ouverte, chaque requête est
+    /// gardée dans Commandes et reçoit la table que Repondre lui donne (vide par défaut).
+    /// </summary>
+    sealed class BaseSansServeur : IDbConnectionInterceptor, IDbCommandInterceptor, IDisposable
+    {
+        readonly DbConnection _connexion;
+        public readonly List<DbCommand> Commandes = new List<DbCommand>();
+        public Func<DbCommand, DataTable> Repondre = commande => new DataTable();
+
+        public BaseSansServeur(DbContext contexte)
+        {
+            _connexion = contexte.Database.Connection;
+            DbInterception.Add(this);
+        }
+
+        public void Dispose() => DbInterception.Remove(this);
+
+        public void Opening(DbConnection c, DbConnectionInterceptionContext i) { if (c == _connexion) i.SuppressExecution(); }
+        public void Closing(DbConnection c, DbConnectionInterceptionContext i) { if (c == _connexion) i.SuppressExecution(); }
+        public void StateGetting(DbConnection c, DbConnectionInterceptionContext<ConnectionState> i) { if (c == _connexion) i.Result = ConnectionState.Open; }
+        public void ReaderExecuting(DbCommand c, DbCommandInterceptionContext<DbDataReader> i)
+        {
+            if (c.Connection != _connexion) return;
+            Commandes.Add(c);
+            i.Result = Repondre(c).CreateDataReader();
+        }
+
+        public void ReaderExecuted(DbCommand c, DbCommandInterceptionContext<DbDataReader> i) { }
+        public void NonQueryExecuting(DbCommand c, DbCommandInterceptionContext<int> i) { }
+        public void NonQueryExecuted(DbCommand c, DbCommandInterceptionContext<int> i) { }
+        public void ScalarExecuting(DbCommand c, DbCommandInterceptionContext<object> i) { }
+        public void ScalarExecuted(DbCommand c, DbCommandInterceptionContext<object> i) { }
+        public void BeginningTransaction(DbConnection c, BeginTransactionInterceptionContext i) { }
+        public void BeganTransaction(DbConnection c, BeginTransactionInterceptionContext i) { }
+        public void Closed(DbConnection c, DbConnectionInterceptionContext i) { }
+        public void ConnectionStringGetting(DbConnection c, DbConnectionInterceptionContext<string> i) { }
+        public void ConnectionStringGot(DbConnection c, DbConnectionInterceptionContext<string> i) { }
+        public void ConnectionStringSetting(DbConnection c, DbConnectionPropertyInterceptionContext<string> i) { }
+        public void ConnectionStringSet(DbConnection c, DbConnectionPropertyInterceptionContext<string> i) { }
+        public void ConnectionTimeoutGetting(DbConnection c, DbConnectionInterceptionContext<int> i) { }
+        public void ConnectionTimeoutGot(DbConnection c, DbConnectionInterceptionContext<int> i) { }
+        public void DatabaseGetting(DbConnection c, DbConnectionInterceptionContext<string> i) { }
+        public void DatabaseGot(DbConnection c, DbConnectionInterceptionContext<string> i) { }
+        public void DataSourceGetting(DbConnection c, DbConnectionInterceptionContext<string> i) { }
+        public void DataSourceGot(DbConnection c, DbConnectionInterceptionContext<string> i) { }
+        public void Disposing(DbConnection c, DbConnectionInterceptionContext i) { }
+        public void Disposed(DbConnection c, DbConnectionInterceptionContext i) { }
+        public void EnlistingTransaction(DbConnection c, EnlistTransactionInterceptionContext i) { }
+        public void EnlistedTransaction(DbConnection c, EnlistTransactionInterceptionContext i) { }
+        public void Opened(DbConnection c, DbConnectionInterceptionContext i) { }
+        public void ServerVersionGetting(DbConnection c, DbConnectionInterceptionContext<string> i) { }
+        public void ServerVersionGot(DbConnection c, DbConnectionInterceptionContext<string> i) { }
+        public void StateGot(DbConnection c, DbConnectionInterceptionContext<ConnectionState> i) { }
     }
 
     public class ModelesTests

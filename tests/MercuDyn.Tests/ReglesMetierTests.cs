@@ -1,11 +1,17 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
 using System.Linq;
+using System.Reflection;
+using IxneRo.Identite;
 using MercuDynDonnees.Domaines;
 using MercuDynDonnees.Helpers;
+using MercuDynDonnees.Modeles;
 using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Fournisseurs;
 using MercuDynDonnees.Modeles.Tarifs;
+using MercuDynDonnees.Modeles.Utilisateur;
 using MercuDynDonnees.Vues.Commande;
 using MercuDynDonnees.Vues.Mercuriale;
 using Xunit;
@@ -292,6 +298,33 @@ namespace MercuDyn.Tests
 
             panier.Vider();
             Assert.Empty(panier.LignesCommande);
+        }
+
+        [Fact]
+        public void Commande_relit_le_code_Hodis_enregistre_sans_fournisseur()
+        {
+            var utilisateur = new Utilisateur
+            { Options = new List<OptionMercudyn> { new OptionMercudyn { Id = "HODIS", Actif = true } } };
+            var ligne = Ligne("L1", 1, "P1", 7, 2m, 1m);
+            using (var contexte = ContexteSansServeur.Creer())
+            using (var baseSql = new BaseSansServeur(contexte))
+            {
+                // La base ne tient que le code que le client enregistre, sans fournisseur : elle le
+                // rend à la requête dont le paramètre du fournisseur est nul.
+                baseSql.Repondre = commande =>
+                {
+                    var table = new DataTable();
+                    foreach (var (nom, type) in new[] { ("Id", typeof(int)), ("FournisseurId", typeof(int)), ("UtilisateurId", typeof(int)),
+                                 ("TiersApplicatifId", typeof(string)), ("AgapProduitId", typeof(string)), ("ProduitTiersId", typeof(string)) })
+                        table.Columns.Add(nom, type);
+                    if (commande.Parameters.Cast<DbParameter>().Any(x => x.Value == DBNull.Value))
+                        table.Rows.Add(1, DBNull.Value, 1, "HODIS", "P1", "H-042");
+                    return table;
+                };
+                typeof(DomaineCommande).GetMethod("TraitementSupplementaire", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(new DomaineCommande(contexte, new MockServiceIdentite(1)), new object[] { new List<IVueLigneCommande> { ligne }, utilisateur });
+            }
+            Assert.Equal("H-042", ligne.ChampSupplementaire1);
         }
     }
 }

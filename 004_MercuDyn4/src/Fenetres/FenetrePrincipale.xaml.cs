@@ -241,6 +241,7 @@ namespace MercuDyn4.Fenetres
      _manualCheckUncheck = true;
      BtnNavCommandeCours.IsChecked = false;
      _manualCheckUncheck = false;
+     if (Globals.PageLigneCommande == null) break;
      NaviguerVers("CommandeLignesPage", null);
      break;
 

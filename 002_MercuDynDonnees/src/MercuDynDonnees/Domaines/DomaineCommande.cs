@@ -237,7 +237,7 @@ namespace MercuDynDonnees.Domaines
             {
                 foreach (var ligne in liste.Where(x => x.FournisseurId != null))
                 {
-                    var equiv = TiersAppRepository.Value.ObtenirEquivProduitPour("HODIS", IdentiteService.UtilisateurPrincipalId, ligne.ProduitId, ligne.FournisseurId);
+                    var equiv = TiersAppRepository.Value.ObtenirEquivProduitPour("HODIS", IdentiteService.UtilisateurPrincipalId, ligne.ProduitId, null);
                     if (!string.IsNullOrWhiteSpace(equiv))
                     {
                         ligne.ChampSupplementaire1 = equiv;

@@ -123,7 +123,7 @@ namespace MercuDyn4.Classes.API
 			RestRequest request = null;
 
 			request = CreerRequete(Method.GET, $"mercuriale/gammesDuProduit/{{produitId}}");
-			request.AddParameter("produitId", produitId, ParameterType.QueryString);
+			request.AddUrlSegment("produitId", produitId);
 			return Execute<List<Gamme>>(request).Resultat;
 		}
 

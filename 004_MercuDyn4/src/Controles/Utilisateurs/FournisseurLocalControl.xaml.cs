@@ -23,9 +23,9 @@ namespace MercuDyn4.Controles.Utilisateurs
         private FournisseurLocal      _fournisseur;
         private DepotFournisseur      _depot;
         private List<Famille>         _familles;
-        private List<object>          _famillesSelectionnees;
+        private List<object>          _famillesSelectionnees = new List<object>();
         private List<Etablissement>   _etablissements;
-        private List<object>          _etablissementsSelectionnes;
+        private List<object>          _etablissementsSelectionnes = new List<object>();
         private bool                  _supprimerFournisseur;
         private bool                  _estSupprimable;
         public FournisseurLocal Fournisseur
@@ -154,7 +154,8 @@ namespace MercuDyn4.Controles.Utilisateurs
                 // elsewhere since the last read still counts as a duplicate.
                 foreach (var etb in Globals.CurrentUser.UtilisateurMercudyn.Etablissements)
                 {
-                    (Globals.Api as CacheFirstAccess).ForceMiseAjourSurProchaineOperation = true;
+                    if (Globals.Api is CacheFirstAccess cache)
+                        cache.ForceMiseAjourSurProchaineOperation = true;
                     listFourn.AddRange(Globals.Api.ObtenirFournisseurs(etb.EtablissementId));
                 }
                 // The name comparison is exact and case-sensitive, so names differing only in case

@@ -258,9 +258,7 @@ namespace MercuDyn4.Pages.Commandes
                 {
                     var newId = Globals.Api.DupliquerCommande(duplication.NouveauNom, EnCoursEdition.CommandeId, duplication.DupliquerQuantite, duplication.DupliquerPrix, -1);
                     RemplirGrille();
-                    // The new order must be in the reloaded, filtered list, because First throws
-                    // otherwise.
-                    OuvrirDetailCommande(ListeCommandes.First(x => x.CommandeId == newId));
+                    Outils.OuvrirFenetreLigneCommande(newId);
                     EnCoursEdition = null;
                 }
             }

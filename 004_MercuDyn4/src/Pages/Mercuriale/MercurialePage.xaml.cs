@@ -1337,8 +1337,7 @@ namespace MercuDyn4.Pages.Mercuriale
 
     private void OuvrirChangementCommande(object sender, RoutedEventArgs e)
     {
-        // The order list is assumed to be the first flyout of the main window.
-        var flyout = (Flyout)Globals.FenetrePrincipale.Flyouts.Items[0];
+        var flyout = Globals.FenetrePrincipale.FlyOutDroite;
         flyout.Header = "Liste des commandes";
         flyout.IsOpen = !flyout.IsOpen;
     }
@@ -1498,7 +1497,7 @@ namespace MercuDyn4.Pages.Mercuriale
                 using (new WaitCursor())
                 {
                     var nomFichier = GenerateurExcel.ObtenirNom("Mercuriale" + Outils.ObtenirMercurialeParPassword() + "-",
-                        Globals.ParametresStandard.CheminTemporaireDocuments, true);
+                        Globals.ParametresStandard.CheminTemporaireDocuments, false);
 
                     var fileStream = new FileStream(nomFichier, FileMode.Create);
                     stream.CopyTo(fileStream);
