@@ -111,11 +111,8 @@ namespace MercuDyn.Tests
 
         static double Nombre(ExcelWorksheet ws, string adresse) => Convert.ToDouble(ws.Cells[adresse].Value);
 
-        static ExcelFile Relire(MemoryStream m)
-        {
-            m.Position = 0;
-            return ExcelFile.Load(m, LoadOptions.XlsxDefault);
-        }
+        /// <summary>Read from where the stream stands, as the client copies it.</summary>
+        static ExcelFile Relire(MemoryStream m) => ExcelFile.Load(m, LoadOptions.XlsxDefault);
 
         static int NbPagesPdf(byte[] pdf)
         {

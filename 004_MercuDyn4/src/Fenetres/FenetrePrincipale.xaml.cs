@@ -70,6 +70,7 @@ namespace MercuDyn4.Fenetres
        {BtnNavInventaire.Name, BtnNavInventaire},
        {BtnNavFournisseurs.Name, BtnNavFournisseurs},
        {BtnEditerEtablissement.Name, BtnEditerEtablissement},
+       {BtnNavMonCompte.Name, BtnNavMonCompte},
        {BtnModeDeconnecte.Name, BtnModeDeconnecte},
        {BtnNavCommandeCours.Name, BtnNavCommandeCours}
       };
@@ -258,6 +259,11 @@ namespace MercuDyn4.Fenetres
     case "BtnEditerEtablissement":
      if (!PeutAllerVers("MonEtablissementPage")) break;
      NaviguerVers("MonEtablissementPage", () => new MonEtablissementPage(btn.Name) );
+     break;
+
+    case "BtnNavMonCompte":
+     if (!PeutAllerVers("MonComptePage")) break;
+     NaviguerVers("MonComptePage", () => new MonComptePage(btn.Name));
      break;
    }
   }

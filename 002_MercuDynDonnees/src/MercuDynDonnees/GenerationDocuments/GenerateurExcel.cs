@@ -361,6 +361,7 @@ namespace MercuDynDonnees.GenerationDocuments
         {
             MemoryStream m = new MemoryStream();
             Terminer(m, commePDF);
+            m.Position = 0;
             return m;
         }
 

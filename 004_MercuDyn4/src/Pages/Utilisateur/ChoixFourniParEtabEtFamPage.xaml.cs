@@ -372,6 +372,13 @@ namespace MercuDyn4.Pages.Utilisateur
             if (!(bool)eventargs.Parameter) return;
             using (new WaitCursor())
             {
+                // A deleted local supplier leaves no information to save: the list is read again
+                // without it.
+                if (userControl.Infos == null)
+                {
+                    ChargerFamilles();
+                    return;
+                }
                 Globals.Api.MajEtabInfosFournisseurs(userControl.Infos);
                 Globals.EtablissementChoisi.MajInfoFournisseurs(userControl.Infos);
             }

@@ -1,4 +1,6 @@
+using System.ComponentModel;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using IxneRo.Interface;
 using MercuDynDonnees.Modeles.Inventaire;
 
@@ -10,8 +12,11 @@ namespace MercuDynDonnees.Vues.Inventaire
     /// zone) that the inventory page inserts and strips again before saving.
     /// </summary>
     [DebuggerDisplay("{Indice} {ProduitId} {Designation} {Quantite} x {PrixAchat}")]
-    public class VueInventaireLigne : IAvecIndice
+    public class VueInventaireLigne : IAvecIndice, INotifyPropertyChanged
     {
+        private decimal _quantite;
+        private decimal? _prixAchat;
+
         public VueInventaireLigne()
         {
         }
@@ -57,15 +62,40 @@ namespace MercuDynDonnees.Vues.Inventaire
         public int FamilleId { get; set; }
 
         /// <summary> Quantité comptée </summary>
-        public decimal Quantite { get; set; }
+        public decimal Quantite
+        {
+            get { return _quantite; }
+            set
+            {
+                _quantite = value;
+                OnPropertyChanged();
+                OnPropertyChanged(nameof(Total));
+            }
+        }
 
         /// <summary> Prix d'achat unitaire, null tant qu'il n'a pas été déterminé </summary>
-        public decimal? PrixAchat { get; set; }
+        public decimal? PrixAchat
+        {
+            get { return _prixAchat; }
+            set
+            {
+                _prixAchat = value;
+                OnPropertyChanged();
+                OnPropertyChanged(nameof(Total));
+            }
+        }
 
         /// <summary> Valeur de la ligne; une ligne sans prix vaut 0 </summary>
         public decimal Total => Quantite * PrixAchat.GetValueOrDefault();
 
         /// <summary> Position de la ligne dans l'inventaire, à partir de 1 </summary>
         public int Indice { get; set; }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
     }
 }
