@@ -8,6 +8,7 @@ using System.Data.Entity.Core.Metadata.Edm;
 using System.Data.Entity.Infrastructure;
 using System.Data.Entity.Infrastructure.Interception;
 using System.Linq;
+using System.Text.RegularExpressions;
 using IxneRo;
 using MercuDynDonnees;
 using MercuDynDonnees.Helpers;
@@ -60,6 +61,22 @@ namespace MercuDyn.Tests
         }
 
         public void Dispose() => DbInterception.Remove(this);
+
+        /// <summary>Les lignes de ces entités dans les colonnes que nomme la requête.</summary>
+        public static DataTable Lignes(DbCommand commande, params object[] entites)
+        {
+            var table = new DataTable();
+            if (entites.Length == 0) return table;
+            var colonnes = Regex.Matches(commande.CommandText, @"AS \[(\w+)\](?=,|\s+FROM)").Cast<Match>().Select(x => x.Groups[1].Value).ToList();
+            foreach (var colonne in colonnes)
+            {
+                var type = entites[0].GetType().GetProperty(colonne).PropertyType;
+                table.Columns.Add(colonne, Nullable.GetUnderlyingType(type) ?? type);
+            }
+            foreach (var entite in entites)
+                table.Rows.Add(colonnes.Select(x => entite.GetType().GetProperty(x).GetValue(entite) ?? DBNull.Value).ToArray());
+            return table;
+        }
 
         public void Opening(DbConnection c, DbConnectionInterceptionContext i) { if (c == _connexion) i.SuppressExecution(); }
         public void Closing(DbConnection c, DbConnectionInterceptionContext i) { if (c == _connexion) i.SuppressExecution(); }
@@ -282,6 +299,19 @@ namespace MercuDyn.Tests
 
             produit.DonneesSupplementaires = "{\"CM-OBLIG\":null}";
             Assert.False(produit.EstObligatoireClicMarche);
+        }
+
+        [Fact]
+        public void Produit_charge_par_EF_garde_son_type()
+        {
+            using (var contexte = ContexteSansServeur.Creer())
+            {
+                var produit = contexte.Produits.Create<ProduitClient>();
+
+                Assert.NotEqual(typeof(ProduitClient), produit.GetType());
+                Assert.Equal(nameof(ProduitClient), produit.TypeProduit);
+                Assert.True(produit.EstProduitClient);
+            }
         }
 
         [Fact]

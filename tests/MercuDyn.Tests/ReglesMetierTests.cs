@@ -10,6 +10,7 @@ using MercuDynDonnees.Helpers;
 using MercuDynDonnees.Modeles;
 using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Fournisseurs;
+using MercuDynDonnees.Modeles.IntegrationTiers;
 using MercuDynDonnees.Modeles.Tarifs;
 using MercuDynDonnees.Modeles.Utilisateur;
 using MercuDynDonnees.Vues.Commande;
@@ -311,20 +312,30 @@ namespace MercuDyn.Tests
             {
                 // La base ne tient que le code que le client enregistre, sans fournisseur : elle le
                 // rend à la requête dont le paramètre du fournisseur est nul.
-                baseSql.Repondre = commande =>
-                {
-                    var table = new DataTable();
-                    foreach (var (nom, type) in new[] { ("Id", typeof(int)), ("FournisseurId", typeof(int)), ("UtilisateurId", typeof(int)),
-                                 ("TiersApplicatifId", typeof(string)), ("AgapProduitId", typeof(string)), ("ProduitTiersId", typeof(string)) })
-                        table.Columns.Add(nom, type);
-                    if (commande.Parameters.Cast<DbParameter>().Any(x => x.Value == DBNull.Value))
-                        table.Rows.Add(1, DBNull.Value, 1, "HODIS", "P1", "H-042");
-                    return table;
-                };
+                baseSql.Repondre = commande => commande.Parameters.Cast<DbParameter>().Any(x => x.Value == DBNull.Value)
+                    ? BaseSansServeur.Lignes(commande, new TiersProduit(1, "HODIS", "P1", "H-042", null) { Id = 1 })
+                    : BaseSansServeur.Lignes(commande);
                 typeof(DomaineCommande).GetMethod("TraitementSupplementaire", BindingFlags.NonPublic | BindingFlags.Instance)
                     .Invoke(new DomaineCommande(contexte, new MockServiceIdentite(1)), new object[] { new List<IVueLigneCommande> { ligne }, utilisateur });
             }
             Assert.Equal("H-042", ligne.ChampSupplementaire1);
+        }
+
+        [Fact]
+        public void Speciaux_de_l_utilisateur_filtres_a_son_taux()
+        {
+            var identite = new MockServiceIdentite(1);
+            identite.ChangerUserId(4);
+            using (var contexte = ContexteSansServeur.Creer())
+            using (var baseSql = new BaseSansServeur(contexte))
+            {
+                baseSql.Repondre = commande => commande.CommandText.Contains("[Utilisateurs]")
+                    ? BaseSansServeur.Lignes(commande, new Utilisateur(4) { TauxId = "B" })
+                    : BaseSansServeur.Lignes(commande);
+
+                Assert.Empty(new DomaineSpeciaux(contexte, identite).ObtenirListeSpeciauxPourUtilisateurCourant(false, false));
+                Assert.Contains(baseSql.Commandes.Last().Parameters.Cast<DbParameter>(), x => "B".Equals(x.Value));
+            }
         }
     }
 }

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Entity.Core.Metadata.Edm;
+using System.Data.Entity.Infrastructure.Annotations;
+using System.Data.Entity.Migrations.Model;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -10,6 +13,7 @@ using MercuDyn_Synchro.EntityJustWorks;
 using MercuDynDonnees.Modeles.Commande;
 using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Fournisseurs;
+using MercuDynDonnees.Modeles.Infrastructure;
 using MercuDynDonnees.Modeles.Produit;
 using MercuDynDonnees.Modeles.Tarifs;
 using MercuDynDonnees.Modeles.Utilisateur;
@@ -123,6 +127,27 @@ namespace MercuDyn.Tests
             Assert.Equal(1.5m, relu.Tarifs.Single().PrixAchat);
             Assert.Equal("Pommes", relu.ProduitsClient.Single().Designation);
             Assert.Single(relu.Selections.Single().ProduitsSelectionnes);
+        }
+
+        [Fact]
+        public void Base_locale_tient_UpdatedAt_a_chaque_modification()
+        {
+            // Une table de MyEntityData, annotée comme MercuDynContexte le fait.
+            ColumnModel Colonne(string nom, PrimitiveTypeKind type, TableColumnType role) => new ColumnModel(type)
+            {
+                Name = nom,
+                Annotations = new Dictionary<string, AnnotationValues> { { TableColumnAttribute.TableColumnAnnotation, new AnnotationValues(null, role.ToString()) } }
+            };
+            var table = new CreateTableOperation("dbo.Commandes");
+            table.Columns.Add(Colonne("Id", PrimitiveTypeKind.String, TableColumnType.Id));
+            table.Columns.Add(Colonne("UpdatedAt", PrimitiveTypeKind.DateTimeOffset, TableColumnType.UpdatedAt));
+            table.PrimaryKey = new AddPrimaryKeyOperation();
+            table.PrimaryKey.Columns.Add("Id");
+
+            var sql = string.Join(NL, new EntityTableSqlGenerator().Generate(new[] { table }, "2012").Select(x => x.Sql));
+
+            Assert.Contains("CREATE TRIGGER [dbo].[TR_Commandes_UpdatedAt] ON [dbo].[Commandes] AFTER UPDATE AS", sql);
+            Assert.Contains("UPDATE t SET t.[UpdatedAt] = SYSUTCDATETIME() FROM [dbo].[Commandes] t INNER JOIN inserted i ON t.[Id] = i.[Id];", sql);
         }
     }
 }

@@ -397,7 +397,7 @@ namespace MercuDyn4.Fenetres
     else
     {
      eventArgs.Cancel();
-     eventArgs.Session.UpdateContent(new ChoixEtaControl());
+     eventArgs.Session.UpdateContent(new ChoixEtaControl { DialogSession = eventArgs.Session });
     }
 
     return;

@@ -88,11 +88,12 @@ namespace MercuDynDonnees.Domaines
       }
       else if (IdentiteService.Roles.Contains("UtilisateurMercu") || IdentiteService.Roles.Contains("UtilisateurMercuAvance"))
       {
+          var tauxId = ContexteDb.Utilisateurs.Single(z => z.UtilisateurId == IdentiteService.IdentityUserId).TauxId;
           speciauxFinaux = ContexteDb.Speciaux
                             .Include(x => x.Fournisseur)
                             .Include(x => x.MercurialesAffectees)
                             .Where(x => x.DateDebut <= DateTimeOffset.Now && (x.DateFin >= DateTimeOffset.Now || (!x.AModerer)) // on vérifie que les spéciaux soumis à modération n'apparaissent pas en conso
-                                     && (x.MercurialesAffectees.Any(y => y.TauxId == ContexteDb.Utilisateurs.Single(z => z.UtilisateurId == IdentiteService.IdentityUserId).TauxId)))
+                                     && (x.MercurialesAffectees.Any(y => y.TauxId == tauxId)))
                             .ToList();
       }
       else

@@ -57,7 +57,7 @@ namespace MercuDyn4.Controles.Utilisateurs
             // next opening.
             Parametres.DernierIdEtablissement = EtablissementSelectionne.EtablissementId;
             Parametres.Sauver();
-            DialogSession.Close(true);
+            DialogSession.Close();
         }
 
         private void btnAnnuler_Click(object sender, RoutedEventArgs e)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Data.Entity.Core.Objects;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -210,7 +211,7 @@ namespace MercuDyn4.Pages.Speciaux
             int widthPj = 150;
             // Only exact Fournisseur or Industriel types count as suppliers; any other data
             // context is treated as a VueSpeciaux document and cast as such further down.
-            if (dataContext.GetType() == typeof(Fournisseur) || dataContext.GetType() == typeof(Industriel))
+            if (ObjectContext.GetObjectType(dataContext.GetType()) == typeof(Fournisseur) || ObjectContext.GetObjectType(dataContext.GetType()) == typeof(Industriel))
             {
                 // The Any check avoids the SingleOrDefault below for suppliers without a logo;
                 // SingleOrDefault throws if one supplier has two logo entries.
@@ -270,7 +271,7 @@ namespace MercuDyn4.Pages.Speciaux
                 };
                 Grid.SetColumn(image, 1);
 
-                if (dataContext.GetType() == typeof(Fournisseur) || dataContext.GetType() == typeof(Industriel))
+                if (ObjectContext.GetObjectType(dataContext.GetType()) == typeof(Fournisseur) || ObjectContext.GetObjectType(dataContext.GetType()) == typeof(Industriel))
                 {
                     image.Icon = FontAwesomeIcon.Truck;
                     widthPj = 150;
@@ -382,7 +383,7 @@ namespace MercuDyn4.Pages.Speciaux
                 VerticalContentAlignment = VerticalAlignment.Stretch,
                 DataContext = dataContext
             };
-            if (dataContext.GetType() == typeof(Fournisseur) || dataContext.GetType() == typeof(Industriel))
+            if (ObjectContext.GetObjectType(dataContext.GetType()) == typeof(Fournisseur) || ObjectContext.GetObjectType(dataContext.GetType()) == typeof(Industriel))
                 btn.Click += BtnFournisseur_OnClick;
             else
                 btn.Click += BtnOuvrirDocument_OnClick;

@@ -174,8 +174,8 @@ namespace MercuDyn4.Pages.Utilisateur
             if (ModeDeconnecte)
             {
                 // The global API is dropped before the new LocalAPI (created with true) is opened.
-                // In disconnected mode it is then replaced by that new instance, so the rest of
-                // the application works on the refreshed local base.
+                // In disconnected mode it is then replaced by that new instance, and once the
+                // local base is rebuilt the session logs in again on it.
                 Globals.Api = null;
             }
 
@@ -244,6 +244,8 @@ namespace MercuDyn4.Pages.Utilisateur
                                          Parametres.ChaineDateDerniereSynchro;
             TxbRecupDistante.Text = "Synchronisé localement";
             MettreEnAttente(false, null);
+            if (ModeDeconnecte)
+                Reconnection(false);
             return true;
         }
 

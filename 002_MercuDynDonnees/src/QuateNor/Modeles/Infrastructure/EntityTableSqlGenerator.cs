@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Data.Entity.Infrastructure.Annotations;
 using System.Data.Entity.Migrations.Model;
 using System.Data.Entity.SqlServer;
@@ -8,7 +9,8 @@ namespace MercuDynDonnees.Modeles.Infrastructure
     /// <summary>
     /// Générateur SQL des migrations pour SQL Server : traduit les annotations de colonnes posées par
     /// MercuDynContexte (DefaultValue / SqlDefaultValue et ServiceTableColumn des MyEntityData) en
-    /// valeurs par défaut des colonnes.
+    /// valeurs par défaut des colonnes, et donne aux tables qui ont une colonne UpdatedAt le
+    /// déclencheur qui la tient à jour à chaque UPDATE.
     /// </summary>
     public class EntityTableSqlGenerator : SqlServerMigrationSqlGenerator
     {
@@ -17,6 +19,32 @@ namespace MercuDynDonnees.Modeles.Infrastructure
             foreach (var colonne in createTableOperation.Columns)
                 ReglerValeurParDefaut(colonne);
             base.Generate(createTableOperation);
+            GenererDeclencheurMiseAJour(createTableOperation);
+        }
+
+        /// <summary>
+        /// UpdatedAt est posée par la table à chaque UPDATE (MyEntityData), ce qu'EF n'écrit jamais :
+        /// un déclencheur la remet à l'heure sur les lignes modifiées.
+        /// </summary>
+        void GenererDeclencheurMiseAJour(CreateTableOperation table)
+        {
+            var colonne = table.Columns.FirstOrDefault(x =>
+                ValeurAnnotation(x.Annotations, TableColumnAttribute.TableColumnAnnotation) == nameof(TableColumnType.UpdatedAt));
+            if (colonne == null || table.PrimaryKey == null)
+                return;
+
+            var point = table.Name.LastIndexOf('.');
+            var schema = point < 0 ? "dbo" : table.Name.Substring(0, point);
+            var cle = string.Join(" AND ", table.PrimaryKey.Columns.Select(x => $"t.{Quote(x)} = i.{Quote(x)}"));
+            using (var writer = Writer())
+            {
+                writer.WriteLine($"CREATE TRIGGER {Quote(schema)}.{Quote("TR_" + table.Name.Substring(point + 1) + "_" + colonne.Name)} ON {Name(table.Name)} AFTER UPDATE AS");
+                writer.WriteLine("BEGIN");
+                writer.WriteLine("    SET NOCOUNT ON;");
+                writer.WriteLine($"    UPDATE t SET t.{Quote(colonne.Name)} = SYSUTCDATETIME() FROM {Name(table.Name)} t INNER JOIN inserted i ON {cle};");
+                writer.WriteLine("END");
+                Statement(writer);
+            }
         }
 
         protected override void Generate(AddColumnOperation addColumnOperation)

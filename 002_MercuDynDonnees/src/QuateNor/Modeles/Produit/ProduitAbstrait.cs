@@ -24,6 +24,7 @@ namespace MercuDynDonnees.Modeles.Produit
     using System.Collections.Generic;
     using System.ComponentModel.DataAnnotations;
     using System.ComponentModel.DataAnnotations.Schema;
+    using System.Data.Entity.Core.Objects;
     using System.Diagnostics;
     using System.Linq;
 
@@ -105,7 +106,7 @@ namespace MercuDynDonnees.Modeles.Produit
         /// fournisseur VS. Client (où type egal à 'ProduitLocal').
         /// </summary>
         [NotMapped, JsonIgnore, Write(false)]
-        public override string TypeProduit => GetType().Name;
+        public override string TypeProduit => ObjectContext.GetObjectType(GetType()).Name;
 
 
         #endregion
