@@ -166,34 +166,19 @@ namespace MercuDyn4
             if (commande == null || !commande.AModifications)
                 return;
 
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(NomCommandeSauvegardee));
-                File.WriteAllText(NomCommandeSauvegardee, JsonConvert.SerializeObject(commande));
-            }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-            {
-                Globals.Logger?.LogError("Impossible de sauvegarder la commande en cours", new ContexteLog(Globals.CurrentUser), e);
-            }
+            Directory.CreateDirectory(Path.GetDirectoryName(NomCommandeSauvegardee));
+            File.WriteAllText(NomCommandeSauvegardee, JsonConvert.SerializeObject(commande));
         }
 
         /// <summary>
         /// The order kept by SauverCommandeEnCours, with its unsaved changes; null when there is no
-        /// file or it cannot be read.
+        /// file.
         /// </summary>
         public static VueCommandeDetaillee ChargerCommandeSauvegardee()
         {
-            try
-            {
-                return File.Exists(NomCommandeSauvegardee)
-                    ? JsonConvert.DeserializeObject<VueCommandeDetaillee>(File.ReadAllText(NomCommandeSauvegardee))
-                    : null;
-            }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is JsonException)
-            {
-                Globals.Logger?.LogError("Commande sauvegardée illisible", new ContexteLog(Globals.CurrentUser), e);
-                return null;
-            }
+            return File.Exists(NomCommandeSauvegardee)
+                ? JsonConvert.DeserializeObject<VueCommandeDetaillee>(File.ReadAllText(NomCommandeSauvegardee))
+                : null;
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
-using IxneRo.Loggers;
 using MercuDyn4.Classes;
 using Newtonsoft.Json;
 
@@ -59,44 +58,25 @@ namespace MercuDyn4
         public static string CheminFichier { get; set; }
 
         /// <summary>
-        /// Reads the preferences from CheminFichier. A missing file gives the defaults; so does an
-        /// unreadable or damaged one, which is logged rather than stopping the program.
+        /// Reads the preferences from CheminFichier. A missing file gives the defaults.
         /// </summary>
         public static void Charger()
         {
             var valeurs = new Valeurs();
-            try
-            {
-                if (File.Exists(CheminFichier))
-                    valeurs = JsonConvert.DeserializeObject<Valeurs>(File.ReadAllText(CheminFichier)) ?? new Valeurs();
-            }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is JsonException)
-            {
-                Globals.Logger?.LogError("Paramètres utilisateur illisibles, valeurs par défaut reprises : " + CheminFichier,
-                    new ContexteLog(Globals.CurrentUser), e);
-                valeurs = new Valeurs();
-            }
+            if (File.Exists(CheminFichier))
+                valeurs = JsonConvert.DeserializeObject<Valeurs>(File.ReadAllText(CheminFichier)) ?? new Valeurs();
 
             valeurs.LargeursDesignations ??= new Dictionary<int, double>();
             _valeurs = valeurs;
         }
 
         /// <summary>
-        /// Writes the preferences to CheminFichier. A failed write is logged: the preferences stay
-        /// in memory for the rest of the run.
+        /// Writes the preferences to CheminFichier.
         /// </summary>
         public static void Sauver()
         {
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(CheminFichier));
-                File.WriteAllText(CheminFichier, JsonConvert.SerializeObject(_valeurs, Formatting.Indented));
-            }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-            {
-                Globals.Logger?.LogError("Impossible d'enregistrer les paramètres utilisateur : " + CheminFichier,
-                    new ContexteLog(Globals.CurrentUser), e);
-            }
+            Directory.CreateDirectory(Path.GetDirectoryName(CheminFichier));
+            File.WriteAllText(CheminFichier, JsonConvert.SerializeObject(_valeurs, Formatting.Indented));
         }
 
         #region Serveur

@@ -1,12 +1,19 @@
 // Stand-in for DevExpress WPF (DevExpress.Xpf.Grid), which no registry serves: only the members
 // MercuDyn's client uses. The views keep their settings and draw nothing; DeleteRow removes the
-// row from the grid's list.
+// row from the grid's list; ExportToXls writes the grid's visible columns and rows, plain values
+// only, to an .xls through NPOI.
 using System;
 using System.Collections.ObjectModel;
+using System.Data;
+using System.Globalization;
+using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using DevExpress.Xpf.Bars;
 using DevExpress.Xpf.Core.ConditionalFormatting;
+using NPOI.HSSF.UserModel;
+using NPOI.SS.UserModel;
 
 namespace DevExpress.Xpf.Grid
 {
@@ -67,9 +74,52 @@ namespace DevExpress.Xpf.Grid
         {
         }
 
-        /// <summary>The stand-in draws no grid, so it has nothing to export.</summary>
-        public void ExportToXls(string filePath) =>
-            throw new NotSupportedException("The DevExpress stand-in cannot export a grid to " + filePath + ".");
+        /// <summary>
+        /// Writes one header row with the visible columns' headers (those of the grid, then those
+        /// of its bands), then one row per item of the grid's list, to an .xls at filePath.
+        /// </summary>
+        public void ExportToXls(string filePath)
+        {
+            var colonnes = DataControl.Columns.Concat(DataControl.Bands.SelectMany(x => x.Columns)).Where(x => x.Visible).ToList();
+            var classeur = new HSSFWorkbook();
+            var feuille = classeur.CreateSheet();
+            var entete = feuille.CreateRow(0);
+            for (var i = 0; i < colonnes.Count; i++)
+                entete.CreateCell(i).SetCellValue(colonnes[i].HeaderCaption ?? colonnes[i].FieldName);
+
+            var lignes = DataControl.Rows;
+            for (var r = 0; r < (lignes?.Count ?? 0); r++)
+            {
+                var ligne = feuille.CreateRow(r + 1);
+                for (var i = 0; i < colonnes.Count; i++)
+                    Ecrire(ligne.CreateCell(i), Valeur(lignes[r], colonnes[i].FieldName));
+            }
+
+            using (var fichier = File.Create(filePath))
+                classeur.Write(fichier);
+        }
+
+        /// <summary>The item's value for the field: a DataRowView's column, else a property.</summary>
+        private static object Valeur(object element, string fieldName)
+        {
+            if (string.IsNullOrEmpty(fieldName) || element == null)
+                return null;
+            if (element is DataRowView vue)
+                return vue.Row.Table.Columns.Contains(fieldName) ? vue[fieldName] : null;
+            return element.GetType().GetProperty(fieldName)?.GetValue(element);
+        }
+
+        private static void Ecrire(ICell cellule, object valeur)
+        {
+            if (valeur == null || valeur is DBNull)
+                return;
+            if (valeur is decimal || valeur is double || valeur is float || valeur is int || valeur is long || valeur is short)
+                cellule.SetCellValue(Convert.ToDouble(valeur, CultureInfo.InvariantCulture));
+            else if (valeur is bool b)
+                cellule.SetCellValue(b);
+            else
+                cellule.SetCellValue(Convert.ToString(valeur, CultureInfo.CurrentCulture));
+        }
     }
 
     public class TreeListView : DataViewBase

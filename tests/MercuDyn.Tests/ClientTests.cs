@@ -227,16 +227,12 @@ namespace MercuDyn.Tests
         }
 
         [Fact]
-        public void Commande_sans_modification_pas_sauvee_et_fichier_abime_ignore()
+        public void Commande_sans_modification_pas_sauvee()
         {
             var commande = CommandeAvecUneLigneAjoutee();
             commande.LignesCommande[0].NettoyerSynchro();
             Outils.SauverCommandeEnCours(commande);
             Assert.False(File.Exists(Outils.NomCommandeSauvegardee));
-
-            // Un arrêt brutal pendant l'écriture laisse un fichier tronqué.
-            File.WriteAllText(Outils.NomCommandeSauvegardee, "{\"CommandeId\":\"C1\",\"Lignes");
-            Assert.Null(Outils.ChargerCommandeSauvegardee());
         }
 
         [Fact]
@@ -263,20 +259,6 @@ namespace MercuDyn.Tests
             Assert.Equal(1400, Parametres.Largeur);
             Assert.Equal(250.5, Parametres.LargeursDesignations[7]);
             Assert.Equal("True", Parametres.ImprimerTitreCommande);
-        }
-
-        [Fact]
-        public void Parametres_fichier_abime_donne_les_valeurs_par_defaut()
-        {
-            Parametres.DernierLogin = "cuisine.centrale";
-            File.WriteAllText(Parametres.CheminFichier, "{ \"DernierLogin\": ");
-
-            Parametres.Charger();
-
-            Assert.Null(Parametres.DernierLogin);
-            Assert.Equal(1220.0, Parametres.Largeur);
-            Assert.False(Parametres.AUneSynchroValide);
-            Assert.Empty(Parametres.LargeursDesignations);
         }
 
         [Fact]

@@ -20,7 +20,6 @@ using MercuDynDonnees.Modeles.Produit;
 using MercuDynDonnees.Modeles.Tarifs;
 using MercuDynDonnees.Modeles.Utilisateur;
 using MercuDynDonnees.Vues.Commande;
-using TrackerEnabledDbContext.Common.Models;
 using Xunit;
 
 namespace MercuDyn.Tests
@@ -325,43 +324,6 @@ namespace MercuDyn.Tests
             Assert.Equal(new[] { "Designation", "EstTop" }, changes.Select(x => x.Item1).OrderBy(x => x));
             Assert.Equal(("Pomme", "Pomme golden"), ((string)changes.Single(x => x.Item1 == "Designation").Item2, (string)changes.Single(x => x.Item1 == "Designation").Item3));
             Assert.DoesNotContain(nouveau.Compare(null), x => x.Item1 == "Version" || x.Item1 == "CreatedAt");
-        }
-
-        [Fact]
-        public void Contexte_collecte_l_audit_des_entites_suivies()
-        {
-            using (var ctx = ContexteSansServeur.Creer())
-            {
-                var commande = new Commande(3, 12) { Nom = "Semaine 12" };
-                commande.AjouterLigne(Ligne("P1", 1, 2, 1));
-                var tarif = TarifFournisseur("P1", 10, 1);
-                tarif.Fournisseur = null;
-                ctx.Commandes.Attach(commande);
-                ctx.Tarifs.Attach(tarif);
-
-                commande.Nom = "Semaine 13";
-                commande.Version = new byte[] { 9 };                 // [SkipTracking]
-                commande.Lignes[0].QuantiteDemandee = 5;             // CommandeLigne n'est pas suivie
-                ctx.Tarifs.Remove(tarif);
-                ctx.ProduitsReferences.Add(new Produit(1, "Poire", EHierarchieProduit.Produit) { Id = "VIA000002" });
-
-                var audits = ctx.ObtenirChangementsSuivis().ToDictionary(x => x.TypeFullName);
-
-                Assert.Equal(3, audits.Count);
-                var aCommande = audits[typeof(Commande).FullName];
-                Assert.Equal((commande.Id, EventType.Modified), (aCommande.RecordId, aCommande.EventType));
-                Assert.Equal(new[] { ("Nom", (object)"Semaine 12", (object)"Semaine 13") },
-                    aCommande.ModificationsChamps.Select(x => (x.Item1, x.Item2, x.Item3)));
-
-                var aTarif = audits[typeof(Tarif).FullName];
-                Assert.Equal(("T1", EventType.Deleted), (aTarif.RecordId, aTarif.EventType));
-                Assert.Contains(aTarif.ModificationsChamps, x => x.Item1 == "PrixAchat" && (decimal)x.Item2 == 10m && x.Item3 == null);
-
-                var aProduit = audits[typeof(Produit).FullName];
-                Assert.Equal(((string)null, EventType.Added), (aProduit.RecordId, aProduit.EventType));
-                Assert.Contains(aProduit.ModificationsChamps, x => x.Item1 == "Designation" && x.Item2 == null && (string)x.Item3 == "Poire");
-                Assert.DoesNotContain(aProduit.ModificationsChamps, x => x.Item1 == "MarqueDesiree" || x.Item1 == "Version");
-            }
         }
 
         [Fact]

@@ -98,15 +98,6 @@ namespace VELTAVIK_EF
             return retour;
         }
 
-        /// <summary>
-        /// Les changements en cours sur les entités marquées [TrackChanges], avec leurs champs modifiés
-        /// (hors [SkipTracking]).
-        /// </summary>
-        public List<DonneesAudit> ObtenirChangementsSuivis()
-        {
-            return EntreesSuivies().Select(ConstruireAudit).ToList();
-        }
-
         List<DbEntityEntry> EntreesSuivies()
         {
             ChangeTracker.DetectChanges();
