@@ -52,7 +52,7 @@ namespace IxneRo.Helpers
             while (File.Exists(fileName))
             {
                 if (index == 0)
-                    fileName = fileName.Replace(extension, "(" + ++index + ")" + extension);
+                    fileName = fileName.Substring(0, fileName.Length - extension.Length) + "(" + ++index + ")" + extension;
                 else
                     fileName = fileName.Replace("(" + (index) + ")" + extension, "(" + ++index + ")" + extension);
             }
