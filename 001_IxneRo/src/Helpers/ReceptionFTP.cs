@@ -23,14 +23,16 @@ namespace IxneRo.Helpers
             request.Method = WebRequestMethods.Ftp.GetFileSize;
             try
             {
-                request.GetResponse();
+                request.GetResponse().Close();
             }
             catch (WebException ex)
             {
-                if (((FtpWebResponse)ex.Response).StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable)
+                FtpWebResponse reponse = ex.Response as FtpWebResponse;
+                if (reponse != null && reponse.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable)
                 {
                     return false;
                 }
+                throw;
             }
             return true;
         }
