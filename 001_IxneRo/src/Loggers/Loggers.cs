@@ -240,7 +240,7 @@ namespace IxneRo.Loggers
             {
                 // The message is HTML-decoded for NLog, but the event log below gets it unchanged.
                 NLog.LogEventInfo info = new NLog.LogEventInfo(logLevel, LoggerName, WebUtility.HtmlDecode(message)) { Exception = exALogguer };
-                AjoutInfo(null, info, contexte);
+                AjoutInfo(exALogguer, info, contexte);
 
                 _log.Log(typeof(NLogLogger), info);
 
