@@ -89,7 +89,7 @@ namespace MercuDynDonnees.Domaines
             if (idEtablissement <= 0)
                 throw new ArgumentException("L'Id de l'établissement doit être positif");
 
-            if (!EstAutoriseSiAffecte(utilisateurId, idEtablissement) || !IdentiteService.EstSuperAdmin)
+            if (!EstAutoriseSiAffecte(utilisateurId, idEtablissement) && !IdentiteService.EstSuperAdmin)
                 throw new UnauthorizedAccessException();
 
             return GenererCommandePourListe(CommandeRep.ListeCommandes(null, null, idEtablissement, nb, true, cmdProprietairesUniquement ? utilisateurId : (int?)null)).ToList();
@@ -485,6 +485,7 @@ namespace MercuDynDonnees.Domaines
         public MemoryStream ExporterStatsCommandes(IEnumerable<string> commandesId, Utilisateur utilisateur)
         {
             var lignes = new List<VueLigneCommande>();
+            var nbOccurrences = new List<int>();
 
             foreach (var c in commandesId)
             {
@@ -492,14 +493,17 @@ namespace MercuDynDonnees.Domaines
                 {
                     if (lignes.Any(x => x.ProduitId == ligne.ProduitId && x.FournisseurId == ligne.FournisseurId))
                     {
-                        var current = lignes.Find(x => x.ProduitId == ligne.ProduitId && x.FournisseurId == ligne.FournisseurId);
+                        var index = lignes.FindIndex(x => x.ProduitId == ligne.ProduitId && x.FournisseurId == ligne.FournisseurId);
+                        var current = lignes[index];
                         current.QuantiteDemandee += ligne.QuantiteDemandee;
-                        current.PrixUnitaire += ligne.PrixUnitaire;
-                        current.PrixUnitaire = current.PrixUnitaire / 2;
+                        current.PrixUnitaire = current.PrixUnitaire * nbOccurrences[index] + ligne.PrixUnitaire;
+                        nbOccurrences[index]++;
+                        current.PrixUnitaire = current.PrixUnitaire / nbOccurrences[index];
                     }
                     else
                     {
                         lignes.Add(ligne);
+                        nbOccurrences.Add(1);
                     }
                 });
             }
