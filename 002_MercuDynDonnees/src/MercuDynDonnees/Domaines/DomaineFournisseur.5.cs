@@ -221,7 +221,7 @@ namespace MercuDynDonnees.Domaines
                     ft.ModifieLe = DateTimeOffset.Now;
                     // If there is no return date, the check date is set to the minimum date rather
                     // than left empty.
-                    ft.VerifieLe = propo.DateRetour ?? new DateTimeOffset(DateTime.MinValue);
+                    ft.VerifieLe = propo.DateRetour ?? DateTimeOffset.MinValue;
                 }
                 else
                 {
