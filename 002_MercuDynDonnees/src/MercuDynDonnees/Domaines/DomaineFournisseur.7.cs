@@ -243,7 +243,7 @@ namespace MercuDynDonnees.Domaines
                     RaisonSocialeDepot = depotFournisseur.RaisonSociale,
                     Departements = depotFournisseur.Departements.Replace("99", "France entière"),
                     CodePostal = depotFournisseur.CodePostal,
-                    DepotFournisseurId = depotFournisseur.FournisseurId,
+                    DepotFournisseurId = depotFournisseur.DepotFournisseurId,
                     Tel = depotFournisseur.Tel,
                     Ville = depotFournisseur.Ville
                 };

@@ -16,10 +16,7 @@ namespace MercuDynDonnees.Vues
             Familles = new List<Famille>();
         }
 
-        /// <summary>
-        /// Filled by DomaineFournisseur.ObtenirListDepotView with the supplier's id (not the
-        /// depot's).
-        /// </summary>
+        /// <summary> Identifiant du dépôt </summary>
         public int DepotFournisseurId { get; set; }
 
         /// <summary> Raison sociale du fournisseur </summary>
