@@ -107,7 +107,7 @@ namespace MercuDynDonnees.Domaines
             foreach (PropositionTarif propo in proposAAnalyser)
             {
                 // Permet de déterminer si l'article était déjà d'actualité à ce moment là.
-                Tarif tarif = tarifsActual.SingleOrDefault(x => x.Reference == propo.Reference && x.ProduitId != propo.ProduitId);
+                Tarif tarif = tarifsActual.FirstOrDefault(t => t.Reference == propo.Reference && t.ProduitId != propo.ProduitId && !proposAutreDate.Exists(x => x.ProduitId == t.ProduitId && x.DateActivationTarif <= propo.DateActivationTarif && x.Reference != propo.Reference));
                 if (tarif != null)
                 {
                     // The clash is dropped when the other product already has a proposal, active
