@@ -304,7 +304,7 @@ namespace MercuDynDonnees.Domaines
             // This returns the newest matching entry, or null when none exists.
             var result = ContexteDb.SqlConnexion.QueryFirstOrDefault<AuditLog>("SELECT top 1 * FROM AuditLogs where UserName=@userName and EventType=@eventType and RecordId=@recordId and TypeFullName=@TypeFullName order by EventDateUTc desc", new
             {
-                userName = ContexteDb.Username,
+                userName,
                 eventType,
                 typeFullName,
                 recordId
