@@ -205,7 +205,8 @@ namespace MercuDynDonnees.Domaines
 
     public List<string> ObtenirListeSection(FournisseurAbstrait fournisseurs)
     {
-      return ContexteDb.Speciaux.Select(x => x.Section).Distinct().ToList();
+      var fournId = fournisseurs.FournisseurId;
+      return ContexteDb.Speciaux.Where(x => x.FournisseurId == fournId).Select(x => x.Section).Distinct().ToList();
     }
 
     public void AffecterTaux(int speciauxId, params string[] taux)
