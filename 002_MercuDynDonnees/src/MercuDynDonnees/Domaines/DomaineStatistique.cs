@@ -74,12 +74,11 @@ namespace MercuDynDonnees.Domaines
                             throw new FormatException("Cette case ne peut pas être vide");
                         }
 
-                        // Only FormatException is caught. A cell value that Convert.ToDecimal
-                        // cannot convert in another way, or that overflows, would escape the
-                        // method.
+                        // FormatException and InvalidCastException are caught. A cell value that
+                        // overflows would escape the method.
                         produitFournisseur.CA = Convert.ToDecimal(row.Cells[10].Value);
                     }
-                    catch (FormatException ex)
+                    catch (Exception ex) when (ex is FormatException || ex is InvalidCastException)
                     {
                         // The reported row number is Index + 1, which matches the row number shown
                         // in the spreadsheet.
@@ -171,7 +170,7 @@ namespace MercuDynDonnees.Domaines
                         // yields 0 rather than an error.
                         produitFournisseur.PrixUC = Convert.ToDecimal(row.Cells[8].Value);
                     }
-                    catch (FormatException ex)
+                    catch (Exception ex) when (ex is FormatException || ex is InvalidCastException)
                     {
                         string msg = fournisseur.RaisonSociale + " - ligne " + (row.Index + 1) + " : PrixUC=\"" + row.Cells[8].Value + "\". " + ex.Message;
                         erreur = erreur + msg + Environment.NewLine;
@@ -182,7 +181,7 @@ namespace MercuDynDonnees.Domaines
                     {
                         produitFournisseur.Quantite = Convert.ToDecimal(row.Cells[9].Value);
                     }
-                    catch (FormatException ex)
+                    catch (Exception ex) when (ex is FormatException || ex is InvalidCastException)
                     {
                         string msg = fournisseur.RaisonSociale + " - ligne " + (row.Index + 1) + " : Quantité=\"" + row.Cells[9].Value + "\". " + ex.Message;
                         erreur = erreur + msg + Environment.NewLine;
