@@ -166,9 +166,9 @@ namespace MercuDynDonnees.Domaines
         /// <returns>Liste des VueChoixFournisseurParFamille</returns>
         public List<VueChoixFournisseurParFamille> ObtenirChoixFournisseurs(int etablissementId, Utilisateur user)
         {
-            // This check accepts EstAdminSurMercu, while the callers accept PeutGererUserSurMercu.
-            // A caller that passes its own check can still be refused here.
-            if (!EstAutoriseSiAffecte(user.UtilisateurId, etablissementId) && !IdentiteService.EstAdminSurMercu)
+            // This check accepts EstAdminSurMercu as well as PeutGererUserSurMercu, which the
+            // callers accept.
+            if (!EstAutoriseSiAffecte(user.UtilisateurId, etablissementId) && !IdentiteService.EstAdminSurMercu && !IdentiteService.PeutGererUserSurMercu)
             {
                 throw new UnauthorizedAccessException();
             }
