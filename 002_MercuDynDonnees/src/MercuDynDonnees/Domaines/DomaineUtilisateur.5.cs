@@ -101,8 +101,8 @@ namespace MercuDynDonnees.Domaines
 			if (autorisation)
 			{
 				// The supplier record is read with SingleOrDefault, so a role holder with no
-				// supplier record reaches this call with a null record.
-				autorisation = vue.UtilisateurFournisseurMercudyn.EstToujoursValide();
+				// supplier record is refused.
+				autorisation = vue.UtilisateurFournisseurMercudyn != null && vue.UtilisateurFournisseurMercudyn.EstToujoursValide();
 			}
 
 			return autorisation;
