@@ -100,7 +100,16 @@ namespace MercuDynDonnees.Domaines
             // Utilisateur row.
             var utilisateurId = IdentiteService.CreerIdentite(userName, password, email, roles, parentId);
             userACreer.UtilisateurId = utilisateurId;
-            CreerUtilisateur(userACreer);
+            try
+            {
+                CreerUtilisateur(userACreer);
+            }
+            catch
+            {
+                // The identity lives in the identity service, out of this context's transactions.
+                IdentiteService.SupprimerIdentite(utilisateurId);
+                throw;
+            }
             return utilisateurId;
         }
 
