@@ -112,9 +112,13 @@ namespace MercuDynDonnees.GenerationDocuments
                 var productId = tempProduitId[id];
                 if (productId != null)
                 {
-                    // A product id missing from the catalogue makes produit null and the next line
-                    // throws.
+                    // A product id missing from the catalogue makes produit null and the row is
+                    // skipped.
                     var produit = ps.SingleOrDefault(x => x.Id == productId);
+                    if (produit == null)
+                    {
+                        continue;
+                    }
                     var k = id + 1;
                     EcrireCell(PremiereFeuille, "K" + k, produit.Famille.Nom);
                     EcrireCell(PremiereFeuille, "U" + k, produit.Id);
