@@ -83,11 +83,16 @@ namespace MercuDynDonnees.GenerationDocuments
                 {
                     familleId = produit.FamilleId;
                     famille = familles.Single(x => x.FamilleId == familleId).Nom;
+                    categorie = null;
+                    sousCategorie = null;
                 }
                 // Category and sub-category carry over to the following products until the next
-                // such row, and are not reset when the family changes.
+                // such row, and are reset when the family or the category changes.
                 if (produit.Hierarchie == EHierarchieProduit.Categorie)
+                {
                     categorie = produit.Designation;
+                    sousCategorie = null;
+                }
                 if (produit.Hierarchie == EHierarchieProduit.SousCategorie)
                     sousCategorie = produit.Designation;
                 // Only product rows become sheet rows; hierarchy rows only set the labels.
