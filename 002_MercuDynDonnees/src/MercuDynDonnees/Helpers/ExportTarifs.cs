@@ -271,6 +271,7 @@ namespace MercuDynDonnees.Helpers
             }
 
             string fileName = dateExport.ToString("yyyyMMdd") + "_FichesTechniques.zip";
+            var fluxOuverts = new List<FileStream>();
 
             using (ZipFile zip = new ZipFile())
             {
@@ -296,11 +297,19 @@ namespace MercuDynDonnees.Helpers
                         }
 
                         // Each entry goes in a folder named after the supplier's short name.
+                        fluxOuverts.Add(stream);
                         zip.AddEntry(Path.Combine(fournisseur.NomCourt, Path.GetFileName(fichesTechnique.Chemin)), stream);
                     }
                 }
 
-                zip.Save(dossierAppData + fileName);
+                try
+                {
+                    zip.Save(dossierAppData + fileName);
+                }
+                finally
+                {
+                    fluxOuverts.ForEach(x => x.Dispose());
+                }
             }
 
             // The archive is saved under ~/ft/ and the returned path is built from cheminFT plus
