@@ -5,6 +5,7 @@ using MercuDynDonnees.Modeles.Tarifs;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 
 namespace MercuDynDonnees.Helpers.Importations
@@ -77,9 +78,9 @@ namespace MercuDynDonnees.Helpers.Importations
 
                     Produit prodf = prodsF.Single(x => x.Id == idProduit);
 
-                    // The dot is turned into a comma before parsing, so this relies on the thread
-                    // culture using a comma as the decimal separator.
-                    decimal grammage = Convert.ToDecimal(row.Cells[16].StringValue.Replace(".", ","));
+                    // The comma is turned into a dot before parsing with the invariant culture, so
+                    // either separator is accepted whatever the thread culture.
+                    decimal grammage = Convert.ToDecimal(row.Cells[16].StringValue.Replace(",", "."), CultureInfo.InvariantCulture);
 
                     prodf.Grammage = grammage;
                 }
