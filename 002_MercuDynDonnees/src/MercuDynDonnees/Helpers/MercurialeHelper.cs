@@ -362,6 +362,11 @@ namespace MercuDynDonnees.Helpers
                                     {
                                         lesDonnees.Add(string.Empty);
                                         lesDonnees.Add(string.Empty);
+                                        if (vm.Colonnage == ParametreCreationMercuriale.EnumColonnes.AvecMarqueRefDesigEtPCB)
+                                        {
+                                            lesDonnees.Add(string.Empty);
+                                            lesDonnees.Add(string.Empty);
+                                        }
                                     }
                                     lesDonnees.Add(string.Empty);
                                     if (vm.Colonnage == ParametreCreationMercuriale.EnumColonnes.Base)
