@@ -25,12 +25,23 @@ namespace MercuDynDonnees.Infrastructure
         }
 
         /// <summary>
-        /// Copy then delete; the delete follows only the start of the copy, not its completion.
+        /// Copy then delete; the delete follows only a successfully completed copy, and a failed copy throws.
         /// </summary>
         public void Move(string source, string destination)
         {
             var blob = _blobContainer.GetBlockBlobReference(source);
-            _blobContainer.GetBlockBlobReference(destination).StartCopyAsync(blob).Wait();
+            var target = _blobContainer.GetBlockBlobReference(destination);
+            target.StartCopyAsync(blob).Wait();
+            target.FetchAttributesAsync().Wait();
+            while (target.CopyState != null && target.CopyState.Status == CopyStatus.Pending)
+            {
+                System.Threading.Thread.Sleep(500);
+                target.FetchAttributesAsync().Wait();
+            }
+            if (target.CopyState != null && target.CopyState.Status != CopyStatus.Success)
+            {
+                throw new IOException(source + " -> " + destination + " : " + target.CopyState.Status + " " + target.CopyState.StatusDescription);
+            }
             blob.DeleteAsync().Wait();
         }
 
