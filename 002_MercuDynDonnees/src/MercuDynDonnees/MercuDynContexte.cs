@@ -283,9 +283,15 @@ namespace MercuDynDonnees
       if (donneesAudit != null && GlobalTrackingConfig.Enabled)
       {
         GlobalTrackingConfig.Enabled = false;
-        retourne                     = SaveChanges();
-        // This restores tracking before the audit is written, so later saves are tracked again.
-        GlobalTrackingConfig.Enabled = true;
+        try
+        {
+          retourne                     = SaveChanges();
+        }
+        finally
+        {
+          // This restores tracking before the audit is written, so later saves are tracked again.
+          GlobalTrackingConfig.Enabled = true;
+        }
         AjouterAuditPour(donneesAudit);
       }
       else
@@ -339,7 +345,8 @@ namespace MercuDynDonnees
       var processInfo = new ProcessStartInfo(pSqlPackage, string.Format(parametres.ToString(), fichierBacPac,nomDB));
       var process = Process.Start(processInfo);
       // timeoutms is in milliseconds (default 60000, i.e. 60 s).
-      process.WaitForExit(timeoutms);    // Give time for creation
+      if (!process.WaitForExit(timeoutms))    // Give time for creation
+        return false;
       // Only an exit code of 0 counts as success.
       return process.ExitCode == 0;
     }
