@@ -92,7 +92,7 @@ namespace MercuDynDonnees.Migrations
             // Backfills one link per establishment from its owning user id, only while the link
             // table is empty.
             if (!context.EtablissementParUtilisateurs.Any()) {
-                foreach (Etablissement etablissement in context.Etablissements.OrderBy(x => x.UtilisateurId)) {
+                foreach (Etablissement etablissement in context.Etablissements.OrderBy(x => x.UtilisateurId).ToList()) {
                     var etablissementParUtilisateur = new EtablissementParUtilisateur(etablissement.EtablissementId, etablissement.UtilisateurId);
                     context.EtablissementParUtilisateurs.Add(etablissementParUtilisateur);
                     // Saving inside the loop commits each link separately; a failure leaves the
