@@ -65,7 +65,7 @@ namespace MercuDynDonnees.Modeles.Fournisseurs
         {
             string sb = string.Empty;
             var etablissementsId = contextDb.Etablissements.Where(x => x.UtilisateurId == utilisateurId).
-                Select(x => x.UtilisateurId).ToList();
+                Select(x => x.EtablissementId).ToList();
             var fournisseursLocaux = contextDb.FournisseursLocauxAffectes.Where(x => etablissementsId.Contains(x.EtablissementId)).Select(x => x.FournisseurId).ToList();
 
             foreach (var ftv in contextDb.FournisseurTauxValeurs.Include(x=>x.Fournisseur))
