@@ -81,13 +81,13 @@ namespace MercuDynDonnees.Modeles.Nutrition
                     return;
                 }
                 _element = value;
-                // Exact type match, so a subclass or EF proxy type will not enter this branch.
-                if (_element.GetType() == typeof(Produit.Ingredient) && !ReferenceEquals(_element, Ingredient))
+                // Type test, so a subclass or EF proxy type also enters this branch.
+                if (_element is Produit.Ingredient && !ReferenceEquals(_element, Ingredient))
                 {
                     Ingredient = _element as Produit.Ingredient;
                     return;
                 }
-                if (_element.GetType() == typeof(Recette) && !ReferenceEquals(_element, SousRecette))
+                if (_element is Recette && !ReferenceEquals(_element, SousRecette))
                 {
                     SousRecette = _element as Recette;
                 }
