@@ -277,13 +277,13 @@ namespace MercuDynDonnees.Modeles.Tarifs
         /// <returns></returns>
         public Tarif VersTarif()
         {
-            // Designation, Reference and Marque are trimmed without a null check, so a null in any
-            // of them throws NullReferenceException here.
+            // Designation, Reference and Marque are trimmed when present; a null in any of them
+            // stays null.
             var result = new Tarif(FournisseurId, ProduitId)
             {
-                Designation = Designation.Trim(),
-                Reference = Reference.Trim(),
-                Marque = Marque.Trim(),
+                Designation = Designation?.Trim(),
+                Reference = Reference?.Trim(),
+                Marque = Marque?.Trim(),
                 PCB = PCB,
                 PrixAchat = PrixBase100,
                 DateDebut = DateActivationTarif,
