@@ -342,6 +342,10 @@ namespace MercuDynDonnees.Modeles.Tarifs
                     }
                 }
             }
+            if (compteur > 0)
+            {
+                newSql.AppendLine(";");
+            }
 
 
             st.Stop();
