@@ -54,10 +54,10 @@ namespace MercuDynDonnees.Repositories
 
             if (user == null)
             {
-                // With no user given, the exclusion list comes from the first user linked to any
-                // establishment. It is not filtered by etablissementId.
+                // With no user given, the exclusion list comes from the user linked to the
+                // establishment identified by etablissementId.
                 exclusion = ContexteDb.Utilisateurs.AsNoTracking()
-                          .Join(ContexteDb.Etablissements, u => u.UtilisateurId, e => e.UtilisateurId, (u, e) => u.ExcluFournisseur)
+                          .Join(ContexteDb.Etablissements.Where(e => e.EtablissementId == etablissementId), u => u.UtilisateurId, e => e.UtilisateurId, (u, e) => u.ExcluFournisseur)
                           .First();
             }
             else
@@ -131,7 +131,7 @@ namespace MercuDynDonnees.Repositories
 
             if (pourMercuComp) fournisseurs = fournisseurs.Where(x => x.AMercurialeComparative);
 
-            return fournisseurs.Distinct().ToList();
+            return fournisseurs.AsEnumerable().GroupBy(x => x.FournisseurId).Select(g => g.First()).ToList();
         }
         
         /// <summary>
