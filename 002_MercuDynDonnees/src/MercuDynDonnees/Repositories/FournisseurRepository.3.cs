@@ -140,6 +140,7 @@ namespace MercuDynDonnees.Repositories
                 .Include(a => a.Fournisseur)
                 .Include(a => a.Fournisseur.Taux)
                 .AsNoTracking()
+                .Where(x => x.FournisseurId == fournisseur.FournisseurId)
                 .Where(x => !tarifsExclus.Any(y => (x.ProduitId == y.Item1 && x.FournisseurId == y.Item2 && x.Reference == y.Item3)))
                 .ToList();
             foreach (var nouvelleReference in nouvellesReferences)
