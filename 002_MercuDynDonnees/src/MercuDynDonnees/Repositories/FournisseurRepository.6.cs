@@ -130,10 +130,10 @@ namespace MercuDynDonnees.Repositories
 									.Include(a => a.Fournisseur.Taux)
 									.Where(tarif => tarif.ProduitId == idProduit && tarif.Fournisseur.FournisseurId == fournisseurId);
 
-			// A tariff matches if both bounds are null or its period overlaps the range. A tariff
-			// with only one null bound never matches here.
-			tarifs = tarifs.Where(tarif => ((tarif.DateDebut == null && tarif.DateFin == null) || 
-											tarif.DateDebut <= dateFin && tarif.DateFin >= dateDebut)); //Fin fixe à minuit la veille
+			// A tariff matches if both bounds are null or its period overlaps the range. A single
+			// null bound is treated as open-ended.
+			tarifs = tarifs.Where(tarif => ((tarif.DateDebut == null || tarif.DateDebut <= dateFin) &&
+											(tarif.DateFin == null || tarif.DateFin >= dateDebut))); //Fin fixe à minuit la veille
 
 			if (avecProduit) tarifs = tarifs.Include(x => x.Produit);
 			if(enLectureSeule) tarifs = tarifs.AsNoTracking();
@@ -149,8 +149,8 @@ namespace MercuDynDonnees.Repositories
 									.Include(a => a.Fournisseur.Taux)
 									.Where(tarif => tarif.ProduitId == idProduit && tarif.Fournisseur.FournisseurId == fournisseurId);
 
-			// Tariffs with a null end date do not match this filter.
-			tarifs = tarifs.Where(tarif => tarif.DateFin >= dateDebut.Date); //Fin fixe à minuit la veille
+			// Tariffs with a null end date are open-ended and match this filter.
+			tarifs = tarifs.Where(tarif => tarif.DateFin == null || tarif.DateFin >= dateDebut.Date); //Fin fixe à minuit la veille
 
 		    if (lectureSeule) tarifs = tarifs.AsNoTracking();
 
