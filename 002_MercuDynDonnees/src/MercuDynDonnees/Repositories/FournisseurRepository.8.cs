@@ -63,8 +63,8 @@ namespace MercuDynDonnees.Repositories
                 //On récupère toutes les propositions de tarifs assez future ou à la date demandé pour le produit ou la gamme
                 var propositionsTarifs = ContexteDb.PropositionsTarifs
                     .AsNoTracking()
-                    .Where(x => x.Statut<EStatutPropositionTarif.Activee && x.Produit.DateDebut <= dateActivation && x.Produit.DateFin >= dateActivation
-                                                                           && ((x.Produit.FamilleId == fog.Id && !fog.EstGamme) || fog.EstGamme));
+                    .Where(x => x.Statut<EStatutPropositionTarif.Activee && (dateActivation == null || (x.Produit.DateDebut <= dateActivation && x.Produit.DateFin >= dateActivation))
+                                                                           && ((x.Produit.FamilleId == fog.Id && !fog.EstGamme) || (fog.EstGamme && ContexteDb.ProduitGammes.Any(y => y.ProduitId == x.ProduitId && y.GammeId == fog.Id))));
 
                 // Si on ne demande que le futur, on ne garde que les activations à venir
                 if (onlyFuture)
