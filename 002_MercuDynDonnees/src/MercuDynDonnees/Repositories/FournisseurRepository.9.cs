@@ -50,6 +50,8 @@ namespace MercuDynDonnees.Repositories
 
 		private ERetourAssociationFtPropo PropositionsCorrespondantes(out List<PropositionTarif> propositions, int userFournisseurId, string reference, DateTime dateActivation, int fournisseurId)
 		{
+			// Stored references are compared with slashes stripped, so the searched one is too.
+			reference = reference?.Replace("/", "");
 			propositions = new List<PropositionTarif>();
 			var f = ContexteDb.FournisseursGeresPar.AsNoTracking().Where(x => x.UtilisateurFournisseurId == userFournisseurId);
 
@@ -75,7 +77,7 @@ namespace MercuDynDonnees.Repositories
 
 				fournisseurs.ForEach(fourn => tarifs.AddRange(ContexteDb.Tarifs.AsNoTracking().Where(x => x.FournisseurId == fourn.FournisseurId
 						&& x.DateFin == ConstantesGeneriques.DateFinParDefaut
-						&& x.Reference == reference).ToList()));
+						&& x.Reference.Replace("/","") == reference).ToList()));
 
 
 
