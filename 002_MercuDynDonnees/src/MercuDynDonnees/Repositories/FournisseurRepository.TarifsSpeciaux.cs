@@ -260,7 +260,7 @@ namespace MercuDynDonnees.Repositories
             {
                 if (propositionTarif.Produit.Famille.Code == "FEL" && propositionTarif.Produit.Designation.Contains("(FR)"))
                 {
-                    if (!(propositionTarif.Marque.ToLowerInvariant().Equals("fr") || propositionTarif.Marque.ToLowerInvariant().Equals("france") || propositionTarif.Marque.ToLowerInvariant().Equals("francaise") || propositionTarif.Marque.ToLowerInvariant().Equals("française") || propositionTarif.Marque.ToLowerInvariant().Equals("fra")))
+                    if (!((propositionTarif.Marque ?? string.Empty).ToLowerInvariant().Equals("fr") || (propositionTarif.Marque ?? string.Empty).ToLowerInvariant().Equals("france") || (propositionTarif.Marque ?? string.Empty).ToLowerInvariant().Equals("francaise") || (propositionTarif.Marque ?? string.Empty).ToLowerInvariant().Equals("française") || (propositionTarif.Marque ?? string.Empty).ToLowerInvariant().Equals("fra")))
                     {
                         erreur.Marque += "L'origine de ce tarif doit être française conformément à la désignation Veltavik'pro.";
                     }
