@@ -126,7 +126,7 @@ namespace MercuDynDonnees.GenerationDocuments
                 // This check only applies when there are more suppliers than _nbColFourn. If the
                 // block (rows + 2 header rows + 1 spacer) would not fit, the jump past the page
                 // end pushes it into the next column.
-                if ((Li != 0) && (toutesLesCommandeFournisseurs.Count > _nbColFourn) && (Li + vueLigneFournisseur.LignesCommande.Count + 3 > _nbLignePage))
+                if ((Li != 0) && (toutesLesCommandeFournisseurs.Count > _nbColFourn) && (_li + vueLigneFournisseur.LignesCommande.Count + 3 > _nbLignePage))
                 {
                     Li = Li + _nbLignePage;
                 }
