@@ -201,6 +201,13 @@ namespace MercuDynDonnees.GenerationDocuments
             OuvrirExcel("InventairePDF");
 
             var resultatRequete = domU.ObtenirLignesInventaire(vi);
+
+            if (resultatRequete == null || resultatRequete.Count == 0)
+            {
+                resultat.Erreurs.Add("Export abandonné : aucune ligne trouvée dans l'inventaire !");
+                return resultat;
+            }
+
             resultatRequete = resultatRequete.OrderBy(x => x.Indice).ToList();
 
             var ws = this.PremiereFeuille;
