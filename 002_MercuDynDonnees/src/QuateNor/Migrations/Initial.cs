@@ -198,7 +198,6 @@ namespace MercuDynDonnees.Migrations
                         Minutes = c.Int(nullable: false),
                     })
                 .PrimaryKey(t => t.EquipementTelemesureID)
-                .ForeignKey("dbo.OccurenceSites", t => t.OccurenceSiteID, cascadeDelete: true)
                 .Index(t => t.OccurenceSiteID);
             
             CreateTable(
@@ -215,6 +214,8 @@ namespace MercuDynDonnees.Migrations
                         ResType = c.Int(nullable: false),
                     })
                 .PrimaryKey(t => t.OccurenceSiteID);
+            
+            AddForeignKey("dbo.EquipementTelemesures", "OccurenceSiteID", "dbo.OccurenceSites", "OccurenceSiteID", cascadeDelete: true);
             
             CreateTable(
                 "dbo.ListeReservoirServices",
