@@ -330,10 +330,26 @@ namespace MercuDynDonnees.Modeles.Commande
             MajTotauxEtDetailsFournisseurs();
         }
 
+        private static readonly object VerrouGenerationId = new object();
+
+        private static DateTimeOffset dernierHorodatageId = DateTimeOffset.MinValue;
+
         private string GenererId()
         {
+            DateTimeOffset horodatage;
+            lock (VerrouGenerationId)
+            {
+                horodatage = DateTimeOffset.Now;
+                if (horodatage < dernierHorodatageId.AddMilliseconds(10))
+                {
+                    horodatage = dernierHorodatageId.AddMilliseconds(10);
+                }
+
+                dernierHorodatageId = horodatage;
+            }
+
             return
-                string.Format(@"{0:yyMMddHHmmssff}-{1}", DateTimeOffset.Now, UtilisateurId);
+                string.Format(@"{0:yyMMddHHmmssff}-{1}", horodatage, UtilisateurId);
         }
 
 
