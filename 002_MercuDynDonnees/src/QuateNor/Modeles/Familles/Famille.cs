@@ -77,13 +77,14 @@ namespace MercuDynDonnees.Modeles.Familles
 
         public string RemplirSqlTemplateInsertion()
         {
-            string queryProd = "INSERT [dbo].[Familles]([Code],[Nom],[ZoneStockage],[EstNonAlimentaire],[Actif],[Indice],[FamilleId])" +
-                               " VALUES(@0,@1,@2,@3,@4,@5,@6)";
+            string queryProd = "INSERT [dbo].[Familles]([Code],[Nom],[ZoneStockage],[EstNonAlimentaire],[Actif],[Indice],[FamilleId],[ConditionsRevisions],[FicheTechniqueObligatoire])" +
+                               " VALUES(@0,@1,@2,@3,@4,@5,@6,@7,@8)";
 
             // FamilleId is written with a plain Replace, not a typed helper. @6 is replaced last,
             // after the other placeholders have been filled.
             queryProd = queryProd.RemplacerParametreChaine("@0", Code).RemplacerParametreChaine("@1", Nom).RemplacerParametreChaine("@2", ZoneStockage)
-                .RemplacerParametreBool("@3", EstNonAlimentaire).RemplacerParametreBool("@4", Actif).RemplacerParametreEntier("@5", Indice).Replace("@6", FamilleId.ToString())
+                .RemplacerParametreBool("@3", EstNonAlimentaire).RemplacerParametreBool("@4", Actif).RemplacerParametreEntier("@5", Indice)
+                .RemplacerParametreChaine("@7", ConditionsRevisions).RemplacerParametreBool("@8", FicheTechniqueObligatoire).Replace("@6", FamilleId.ToString())
                 + Environment.NewLine;
 
             return queryProd;
