@@ -19,7 +19,7 @@ namespace MercuDynDonnees.Modeles.Infrastructure
         /// An identifier for the entity.
         /// </summary>
         [DataMember]
-        [Key]
+        [System.ComponentModel.DataAnnotations.Key]
         [TableColumn(TableColumnType.Id)]
         public string Id { get; set; }
 
