@@ -74,6 +74,10 @@ namespace MercuDynDonnees.Modeles.Produit
 
         #region Public Methods
 
+        private static readonly object verrouId = new object();
+
+        private static DateTimeOffset dernierHorodatageId = DateTimeOffset.MinValue;
+
         /// <summary>
         /// Permet de générer un Id à partir d'une famille, de DateTime, etc.
         /// </summary>
@@ -81,9 +85,22 @@ namespace MercuDynDonnees.Modeles.Produit
         public override string GenererId()
         {
             // Id is "L-", a second-precision timestamp, "-", the family padded to two digits, then
-            // Indice; e.g. family 7, Indice 3 gives "L-240101120000-073". Two calls in the same
-            // second with equal family and Indice collide.
-            return "L-" + DateTimeOffset.Now.ToString("yyMMddHHmmss") + "-" + FamilleId.ToString("00") + Indice.ToString();
+            // Indice; e.g. family 7, Indice 3 gives "L-240101120000-073". Within this process, a call
+            // in an already used second takes the next unused second.
+            DateTimeOffset horodatage;
+            lock (verrouId)
+            {
+                var maintenant = DateTimeOffset.Now;
+                horodatage = new DateTimeOffset(maintenant.Ticks - (maintenant.Ticks % TimeSpan.TicksPerSecond), maintenant.Offset);
+                if (horodatage <= dernierHorodatageId)
+                {
+                    horodatage = dernierHorodatageId.AddSeconds(1);
+                }
+
+                dernierHorodatageId = horodatage;
+            }
+
+            return "L-" + horodatage.ToString("yyMMddHHmmss") + "-" + FamilleId.ToString("00") + Indice.ToString();
         }
 
 
