@@ -77,7 +77,7 @@ namespace MercuDynDonnees.Modeles.Produit
         {
             uc = uc.ToUpperInvariant();
             return uc == 
-                Piece.ToUpperInvariant() || uc == "PIECES" || uc == "PIÈCES" || uc == "PC" || uc == "PCE";
+                Piece.ToUpperInvariant() || uc == "PIECE" || uc == "PIECES" || uc == "PIÈCES" || uc == "PC" || uc == "PCE";
         }
 
         public static bool EstUCPoche(string uc)
