@@ -51,10 +51,10 @@ namespace MercuDynDonnees.Repositories
 
         public IQueryable<Commande> ListeCommandes(DateTime? debut, DateTime? fin, int etablissementId, int nb, bool trieParModification, int? utilisateurId)
         {
-            // The establishment filter is applied unconditionally here, so passing -1 matches only
-            // rows with establishment -1, despite the check below.
+            // The establishment filter is applied below only when an establishment other than -1
+            // is given.
             var r = ContexteDb.Commandes.AsNoTracking().Include(x => x.Etablissement).Include(x => x.Etats)
-                .Where(x => x.EtablissementId == etablissementId && x.Deleted == false);
+                .Where(x => x.Deleted == false);
 
             if (etablissementId != -1)
             {
@@ -230,6 +230,12 @@ namespace MercuDynDonnees.Repositories
             }
             else
             {
+                // An order attached by the sync keeps its lines tracked; those flagged Deleted are
+                // then left unchanged rather than taken out of the order.
+                if (ContexteDb.Entry(commande).State == EntityState.Detached)
+                {
+                    commande.Lignes.RemoveAll(x => x.Deleted);
+                }
                 ContexteDb.Commandes.Add(commande);
 
                 // Lines already flagged Deleted are not inserted for a new order.
