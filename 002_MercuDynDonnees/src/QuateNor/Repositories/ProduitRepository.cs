@@ -40,8 +40,14 @@ namespace MercuDynDonnees.Repositories
             {
                 // The number given to GenererId is how many client products the family has in
                 // total, across all users. Products deactivated with SupprimerProduitClient are
-                // still counted, because they are never removed.
-                produit.Id = produit.GenererId(produit.UtilisateurId, ContexteDb.Produits.OfType<ProduitClient>().Count(x=>x.FamilleId==produit.FamilleId).ToString());
+                // still counted, because they are never removed. If the resulting Id is already
+                // taken, the number is raised until a free Id is found.
+                var numero = ContexteDb.Produits.OfType<ProduitClient>().Count(x=>x.FamilleId==produit.FamilleId);
+                produit.Id = produit.GenererId(produit.UtilisateurId, numero.ToString());
+                while (ContexteDb.Produits.Any(x => x.Id == produit.Id))
+                {
+                    produit.Id = produit.GenererId(produit.UtilisateurId, (++numero).ToString());
+                }
             }
             #endregion
 
@@ -281,9 +287,9 @@ namespace MercuDynDonnees.Repositories
             #region Gérer la correction d'indices
             if (!ajoutMultiple && !horsIndice)
             {
-                // The set being renumbered here covers the family's Produit entries, not its
-                // ProduitLocal entries as in AjouterProduitLocal.
-                CorrigerIndiceProduit(ContexteDb.Produits.OfType<Produit>().Where(x => x.FamilleId == produitLocal.FamilleId), produitLocal, null);
+                // The set being renumbered here covers the family's ProduitLocal entries, as in
+                // AjouterProduitLocal.
+                CorrigerIndiceProduit(ContexteDb.Produits.OfType<ProduitLocal>().Where(x => x.FamilleId == produitLocal.FamilleId), produitLocal, null);
             }
             #endregion
 
@@ -563,29 +569,31 @@ namespace MercuDynDonnees.Repositories
         public void ModifierIndiceProduitsClients(List<string> ids, int deplacement)
         {
             int idFamille = -1;
+            int? idUtilisateur = null;
             foreach (var Id in ids)
             {
                 var pc = ContexteDb.Produits.OfType<ProduitClient>().Single(x => x.Id == Id);
                 if (idFamille == -1)
                 {
                     idFamille = pc.FamilleId;
+                    idUtilisateur = pc.UtilisateurId;
                 }
                 pc.Indice += deplacement;
                 ContexteDb.SaveChanges();
             }
             if (idFamille != -1)
             {
-                // The renumbering runs over every client product, not only the family found in
-                // idFamille. When products move up (deplacement below 0), the most recently
+                // The renumbering runs over the client products of the family found in idFamille
+                // and of the same user. When products move up (deplacement below 0), the most recently
                 // updated row comes first among ties.
-                CorrigerIndiceProduit(ContexteDb.Produits.OfType<ProduitClient>(), null, null, deplacement < 0);
+                CorrigerIndiceProduit(ContexteDb.Produits.OfType<ProduitClient>().Where(x => x.FamilleId == idFamille && x.UtilisateurId == idUtilisateur), null, null, deplacement < 0);
             }
         }
 
         /// <summary>
         /// A Produit source fills positions from Produit rows and a ProduitClient source from
-        /// ProduitClient rows. A ProduitLocal source uses destination cast as Produit. Each case
-        /// fills its position before the source position is copied below.
+        /// ProduitClient rows. A ProduitLocal source uses destination cast as ProduitLocal. Each case
+        /// fills its position after the source position is copied.
         /// </summary>
         internal void Modifier(ProduitMinimum source, ProduitAbstrait destination) //lance une exception si pas possible
         {
@@ -611,6 +619,15 @@ namespace MercuDynDonnees.Repositories
                 destination.Hierarchie = source.Hierarchie; //pour ne pas écraser une donnée par du null
             }
 
+            //ProduitAbstrait
+            if (source is ProduitAbstrait sProd)
+            {
+                // The stored position is read before it is overwritten, so that
+                // CorrigerIndiceProduit can tell a move of one place (a swap) from a larger move.
+                ancienIndice = (int)ContexteDb.Entry(destination).OriginalValues["Indice"];
+                destination.Indice = sProd.Indice;
+                destination.Actif = sProd.Actif;
+            }
             //Produit
             var destinationProd = destination as Produit;
             if (ancienProd != null)
@@ -623,16 +640,7 @@ namespace MercuDynDonnees.Repositories
             }
             if (ancienProdLocal != null)
             {
-                horsIndice = GererIndice(destinationProd, ContexteDb.Produits.OfType<ProduitLocal>());
-            }
-            //ProduitAbstrait
-            if (source is ProduitAbstrait sProd)
-            {
-                // The stored position is read before it is overwritten, so that
-                // CorrigerIndiceProduit can tell a move of one place (a swap) from a larger move.
-                ancienIndice = (int)ContexteDb.Entry(destination).OriginalValues["Indice"];
-                destination.Indice = sProd.Indice;
-                destination.Actif = sProd.Actif;
+                horsIndice = GererIndice(destination as ProduitLocal, ContexteDb.Produits.OfType<ProduitLocal>());
             }
             if (destinationProd != null && estProduit)
             {
