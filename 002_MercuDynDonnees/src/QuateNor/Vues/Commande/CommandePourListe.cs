@@ -135,7 +135,7 @@ namespace MercuDynDonnees.Vues.Commande
                     Total = commande.Total,
                     TotalTTC = commande.TotalTTC,
                     Etablissement = commande.Etablissement.RaisonSociale,
-                    Etats = commande.Etats?.Select(e => new VueEtatCommande { Etat = e.EtatCommandeId, AffecteLe = e.AffecteLe, TermineLe = e.TermineLe }).ToList()
+                    Etats = commande.Etats?.Select(e => new VueEtatCommande { Etat = e.EtatCommandeId, AffecteLe = e.AffecteLe, TermineLe = e.TermineLe }).ToList() ?? new List<VueEtatCommande>()
                 };
 
                 reponses.Add(cpl);
