@@ -588,7 +588,7 @@ namespace MercuDyn_Synchro
                     UtilisateurSelection usel;
                     if (!userSels.TryGetValue(c.Id, out usel))
                         userSels.Add(c.Id, usel = c);
-                    if (!usel.ProduitsSelectionnes.Any(x => x.UtilisateurSelectionId == cdf.UtilisateurSelectionId))
+                    if (!usel.ProduitsSelectionnes.Contains(cdf))
                         usel.ProduitsSelectionnes.Add(cdf);
 
                     return usel;
