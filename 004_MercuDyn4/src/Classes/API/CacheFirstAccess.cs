@@ -306,7 +306,7 @@ namespace MercuDyn4.Classes.API
             else
             {
                 result = funcAction();
-                if (!Properties.Settings.Default.NePasUtiliserCache)
+                if (!Properties.Settings.Default.NePasUtiliserCache && result != null)
                 {
                     MemoryCache.Default.Set(cle, result, cip);
                     // Only keys registered here can later be found by ViderCachePourFamille or
