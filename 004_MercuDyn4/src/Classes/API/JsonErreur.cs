@@ -7,11 +7,15 @@ using RestSharp;
 namespace MercuDyn4.Classes.API {
     public class JsonErreur : IMessageErreur {
         public JsonErreur(IRestResponse response) {
-            dynamic o = JsonConvert.DeserializeObject(response.Content);
-            Message = o.Message;
-            ExceptionMessage = o.ExceptionMessage;
-            ExceptionType = o.ExceptionType;
-            StackTrace = o.StackTrace;
+            try {
+                dynamic o = JsonConvert.DeserializeObject(response.Content);
+                Message = o.Message;
+                ExceptionMessage = o.ExceptionMessage;
+                ExceptionType = o.ExceptionType;
+                StackTrace = o.StackTrace;
+            } catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException) {
+                Message = response.ErrorMessage ?? response.Content ?? string.Empty;
+            }
         }
 
         public JsonErreur(string texte) {
