@@ -651,12 +651,18 @@ namespace MercuDyn4.Classes.API
     public int AppliquerSynchroDistante(string synchro)
     { 
       // Change tracking is turned off globally while the batch runs, so the incoming changes are
-      // not logged as local changes and sent back at the next sync. If the command throws, the
-      // setting stays off.
+      // not logged as local changes and sent back at the next sync. The setting is turned back on
+      // even if the command throws.
       TrackerEnabledDbContext.Common.Configuration.GlobalTrackingConfig.Enabled = false;
-      var truc = ContexteDb.Database.ExecuteSqlCommand(TransactionalBehavior.EnsureTransaction, synchro);
-      TrackerEnabledDbContext.Common.Configuration.GlobalTrackingConfig.Enabled = true;
-      return truc;
+      try
+      {
+        var truc = ContexteDb.Database.ExecuteSqlCommand(TransactionalBehavior.EnsureTransaction, synchro);
+        return truc;
+      }
+      finally
+      {
+        TrackerEnabledDbContext.Common.Configuration.GlobalTrackingConfig.Enabled = true;
+      }
     }
 
     public ASynchroniser ObtenirElementsASynchroniser(DateTime value)
@@ -759,9 +765,8 @@ namespace MercuDyn4.Classes.API
       {
         return new RetourDomaine<byte[]>(new JsonErreur(ex.Message), null);
       }
-      // GetBuffer returns the whole internal buffer, which can be longer than the written data;
-      // consumers that rely on the array length may see trailing zero bytes.
-      return new RetourDomaine<byte[]>(null, ms.GetBuffer());
+      // ToArray copies only the written data, so the array length matches the content.
+      return new RetourDomaine<byte[]>(null, ms.ToArray());
     }
 
     public RetourDomaine<bool> ValiderTransfertHodisSurCommandes(int etabId)
