@@ -140,10 +140,12 @@ namespace MercuDyn4.Controles.Commandes
 
         private void ChangerLigneEtFermer(DetailOffreFournisseur detail)
         {
-            // The separator is normalised because Convert.ToDecimal parses with the current
-            // culture; text that is not a number throws a FormatException here.
+            // The separator is normalised because the text is parsed with the current
+            // culture; text that is not a number leaves the dialog open.
             var text = TxtQteDemandee.Text.NormaliserSepDecimal();
-            detail.QuantiteDemandee = Convert.ToDecimal(text);
+            decimal qte;
+            if (!decimal.TryParse(text, out qte)) return;
+            detail.QuantiteDemandee = qte;
             Ligne.ChangeFournisseur(detail);
             // The session may already be ended, for example after Return and a click in quick
             // succession, so it is only closed when it is still open.
