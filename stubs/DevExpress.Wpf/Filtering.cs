@@ -9,23 +9,21 @@ namespace DevExpress.Data.Filtering
         public static implicit operator CriteriaOperator(string value) => new OperandValue(value);
     }
 
-    public enum BinaryOperatorType
+    public enum GroupOperatorType
     {
-        BitwiseOr
+        Or
     }
 
-    public class BinaryOperator : CriteriaOperator
+    public class GroupOperator : CriteriaOperator
     {
-        public BinaryOperator(CriteriaOperator leftOperand, CriteriaOperator rightOperand, BinaryOperatorType type)
+        public GroupOperator(GroupOperatorType type, params CriteriaOperator[] operands)
         {
-            LeftOperand = leftOperand;
-            RightOperand = rightOperand;
             OperatorType = type;
+            Operands = operands;
         }
 
-        public CriteriaOperator LeftOperand { get; }
-        public CriteriaOperator RightOperand { get; }
-        public BinaryOperatorType OperatorType { get; }
+        public GroupOperatorType OperatorType { get; }
+        public CriteriaOperator[] Operands { get; }
     }
 
     public enum FunctionOperatorType

@@ -56,9 +56,9 @@ namespace MercuDyn4.Controles.Mercuriale
                     _filtreDesignation = value.EnleverAccents();
                     grdMercuriale.FilterCriteria = string.IsNullOrEmpty(value)
                         ? null
-                        : new BinaryOperator(
+                        : new GroupOperator(GroupOperatorType.Or,
                             new FunctionOperator(FunctionOperatorType.Contains, new OperandProperty("DesignationSansAccents"), _filtreDesignation),
-                            new FunctionOperator(FunctionOperatorType.Contains, new OperandProperty("refs"), _filtreDesignation), BinaryOperatorType.BitwiseOr);
+                            new FunctionOperator(FunctionOperatorType.Contains, new OperandProperty("refs"), _filtreDesignation));
                     OnPropertyChanged("FiltreDesignation");
                 }
             }
@@ -206,7 +206,7 @@ namespace MercuDyn4.Controles.Mercuriale
 
         private void SupprimerDeSelection(object sender, ExecutedRoutedEventArgs e)
         {
-            foreach (var rowHandle in GrdSelection.GetSelectedRowHandles())
+            foreach (var rowHandle in GrdSelection.GetSelectedRowHandles().OrderByDescending(h => h).ToList())
             {
                 TblSelections.DeleteRow(rowHandle);
             }
