@@ -139,9 +139,9 @@ namespace MercuDyn4.Controles.Utilisateurs
             if (SupprimerFournisseurLocal)
             {
                 Erreurs.Clear();
-                // The supplier id is taken from the selected depot; on error the messages are
+                // The supplier id is taken from the shown supplier; on error the messages are
                 // shown and the dialog stays open.
-                var r = Globals.Api.SupprimerFournisseurLocal(DepotActuel.FournisseurId);
+                var r = Globals.Api.SupprimerFournisseurLocal(Infos.FournisseurId);
                 if (r.AUneErreur)
                 {
                     foreach (var msg in r.Erreur.Liste)
