@@ -217,6 +217,7 @@ namespace MercuDyn4.Controles.Utilisateurs
             }
             // The caller's close handler is attached here, so only a Close() from this method
             // notifies it; Cancel detaches it first.
+            Closed -= FermetureLogin;
             Closed += FermetureLogin;
 
             PeutConnecter = true;
