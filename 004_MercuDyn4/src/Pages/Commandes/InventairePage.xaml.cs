@@ -62,7 +62,7 @@ namespace MercuDyn4.Pages.Commandes
                     {
                         // The same text is matched against the unaccented designation or the
                         // product references. A null or empty entry removes every filter.
-                        grdMercuriale.FilterCriteria = new BinaryOperator(new FunctionOperator(FunctionOperatorType.Contains, new OperandProperty("DesignationSansAccents"), new OperandValue(_filtreDesignation)), new FunctionOperator(FunctionOperatorType.Contains, new OperandProperty("refs"), new OperandValue(_filtreDesignation)), BinaryOperatorType.BitwiseOr);
+                        grdMercuriale.FilterCriteria = new GroupOperator(GroupOperatorType.Or, new FunctionOperator(FunctionOperatorType.Contains, new OperandProperty("DesignationSansAccents"), new OperandValue(_filtreDesignation)), new FunctionOperator(FunctionOperatorType.Contains, new OperandProperty("refs"), new OperandValue(_filtreDesignation)));
                     }
                     OnPropertyChanged();
                 }
@@ -246,13 +246,19 @@ namespace MercuDyn4.Pages.Commandes
                         continue;
                     }
                     // A range is not a family, so for a range the real family id is looked up by
-                    // the trimmed designation. If no product matches, FirstOrDefault is null and
-                    // the access throws.
-                    var famillerId = FamilleSelectionnee.EstGamme
+                    // the trimmed designation. If no product matches, the row is skipped.
+                    var produitGamme = FamilleSelectionnee.EstGamme
                         ? produits.FirstOrDefault(x => x.DesignationProduit.Trim() ==
                                                     MercurialeHelper
                                                         .ObtenirDesignation(VueMercuriale.ObtenirLigneProduit(idProduit))
-                                                        .Trim()).IdFamille
+                                                        .Trim())
+                        : null;
+                    if (FamilleSelectionnee.EstGamme && produitGamme == null)
+                    {
+                        continue;
+                    }
+                    var famillerId = FamilleSelectionnee.EstGamme
+                        ? produitGamme.IdFamille
                         : FamilleSelectionnee.Id;
                     var vil = VueInventaire.AjouterProduit(idProduit, designationProduit, 0, famillerId);
 
@@ -905,7 +911,7 @@ namespace MercuDyn4.Pages.Commandes
             if (retour == MessageBoxResult.Yes)
             {
                 // Only lines whose quantity is not zero are touched, so the modified flag is set
-                // only when something actually changes. The total is not recalculated here.
+                // only when something actually changes. The total is recalculated afterwards.
                 foreach (var ligne in VueInventaire.Lignes)
                 {
                     if (ligne.Quantite != 0)
@@ -914,6 +920,7 @@ namespace MercuDyn4.Pages.Commandes
                         AEteModifie  = true;
                     }
                 }
+                MettreAJoutTotal();
             }
         }
 
