@@ -284,7 +284,7 @@ namespace MercuDyn4.Pages.Mercuriale
         set
         {
             // The stored filter is lowercased and stripped of accents. It is matched against the
-            // accent-free designation column or the "refs" column, combined with BitwiseOr. An
+            // accent-free designation column or the "refs" column, combined with a logical Or. An
             // empty or null value removes the filter altogether.
             if (_filtreDesignation != value)
             {
@@ -297,8 +297,8 @@ namespace MercuDyn4.Pages.Mercuriale
                     grdMercuriale.FilterCriteria = null;
                 else
                 {
-                        grdMercuriale.FilterCriteria = new BinaryOperator(new FunctionOperator(FunctionOperatorType.Contains, new OperandProperty("DesignationSansAccents"), _filtreDesignation),
-                                                                          new FunctionOperator(FunctionOperatorType.Contains, new OperandProperty("refs"), _filtreDesignation), BinaryOperatorType.BitwiseOr);
+                        grdMercuriale.FilterCriteria = new GroupOperator(GroupOperatorType.Or, new FunctionOperator(FunctionOperatorType.Contains, new OperandProperty("DesignationSansAccents"), _filtreDesignation),
+                                                                          new FunctionOperator(FunctionOperatorType.Contains, new OperandProperty("refs"), _filtreDesignation));
                 }
                 OnPropertyChanged("FiltreDesignation");
             }
@@ -1574,7 +1574,7 @@ namespace MercuDyn4.Pages.Mercuriale
             // Sheet names are limited to 31 characters. A duplicate name is cut to 29 characters
             // before " 2" is appended, which gives 31 at most. A third duplicate would also get "
             // 2".
-            if (ef.Worksheets.Where(x => x.Name == nomOnglet).Count() > 0)
+            if (ef.Worksheets.Where(x => x.Name == (nomOnglet.Length > 31 ? nomOnglet.Substring(0, 31) : nomOnglet)).Count() > 0)
             {
                 if (nomOnglet.Length > 29)
                 {
@@ -1888,7 +1888,7 @@ namespace MercuDyn4.Pages.Mercuriale
 
         /// <summary>
         /// Checking a section or category row also checks every following row until the next row of
-        /// the same hierarchy level. Unchecking it unchecks them the same way. Checking a plain
+        /// the same hierarchy level or the next Categorie (top-level) row. Unchecking it unchecks them the same way. Checking a plain
         /// product row changes nothing else.
         /// </summary>
         private void SelectionAutoCategories(int indiceSelection, CollectionChangeAction action)
@@ -1902,9 +1902,10 @@ namespace MercuDyn4.Pages.Mercuriale
             indiceSelection = indiceSelection + 1;
             DataRowView ligne;
             // The walk stops at the end of the list, where GetRowByListIndex gives no DataRowView,
-            // or at the next row of the same level. For a section, that means the next section.
+            // at the next row of the same level, or at the next Categorie row (the top level).
             while ((ligne = grdMercuriale.GetRowByListIndex(indiceSelection) as DataRowView) != null
-                   && ObtenirProduitFromDataRowView(ligne).Hierarchie != hierarchie)
+                   && ObtenirProduitFromDataRowView(ligne).Hierarchie is var hierarchieLigne
+                   && hierarchieLigne != hierarchie && hierarchieLigne != EHierarchieProduit.Categorie)
             {
                 if (action == CollectionChangeAction.Add)
                 {
