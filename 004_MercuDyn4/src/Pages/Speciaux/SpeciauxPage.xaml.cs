@@ -49,8 +49,8 @@ namespace MercuDyn4.Pages.Speciaux
                     _imagesFournisseurs.Add(fournisseurImage, fileInfo.LastWriteTimeUtc >= fournisseurImage.DerniereModif);
             }
 
-            // The worker sets dictionary values to true from a background thread while the UI
-            // thread reads and rewrites the same dictionary; both sides touch only the values of
+            // The worker reads and sets dictionary values through the UI dispatcher, so the UI
+            // thread alone touches the dictionary; both sides touch only the values of
             // existing keys, except the retry path in GenererButton.
             _backgroundWorker.DoWork += TelechargerImages;
 
@@ -406,8 +406,8 @@ namespace MercuDyn4.Pages.Speciaux
 
         private static List<string> ObtenirSections(List<VueSpeciaux> speciauxDuFourn)
         {
-            // The leading empty section collects documents whose Section is exactly ""; documents
-            // with a null or whitespace-only Section match no entry and are not shown on the
+            // The leading empty section collects documents whose Section is empty; documents
+            // with a null or whitespace-only Section are shown in it as well on the
             // supplier page.
             List<string> sections = new List<string>() { "" };
 
@@ -532,14 +532,14 @@ namespace MercuDyn4.Pages.Speciaux
             foreach (string section in ObtenirSections(speciauxDuFourn))
             {
                 List<Button> btns = new List<Button>();
-                foreach (VueSpeciaux specialite in speciauxDuFourn.Where(x => x.Section == section))
+                foreach (VueSpeciaux specialite in speciauxDuFourn.Where(x => (string.IsNullOrWhiteSpace(x.Section) ? "" : x.Section) == section))
                 {
                     btns.Add(GenererButton(specialite.Nom, "", "", specialite.EstNouveau, specialite));
                 }
 
                 GroupBox gb = new GroupBox();
                 // A section box is painted orange when any of its documents is new.
-                if (speciauxDuFourn.Where(x => x.Section == section).Any(x => x.EstNouveau))
+                if (speciauxDuFourn.Where(x => (string.IsNullOrWhiteSpace(x.Section) ? "" : x.Section) == section).Any(x => x.EstNouveau))
                 {
                     gb.BorderBrush = Brushes.Orange;
                     gb.Background = Brushes.Orange;
@@ -561,8 +561,9 @@ namespace MercuDyn4.Pages.Speciaux
 
         private void ReinitialiserGridSpeciaux()
         {
-            // Row definitions are not cleared, so each rebuild of the main grid adds its rows to
-            // the ones already there.
+            // Row and column definitions are cleared, so each rebuild of the main grid starts
+            // from an empty layout.
+            GridSpeciaux.RowDefinitions.Clear();
             GridSpeciaux.ColumnDefinitions.Clear();
             GridSpeciaux.Children.Clear();
         }
@@ -605,7 +606,7 @@ namespace MercuDyn4.Pages.Speciaux
             {
                 // The keys are copied into a new list first because the loop assigns dictionary
                 // entries, which would invalidate a live enumeration of the dictionary.
-                foreach (FournisseurImage image in new List<FournisseurImage>(_imagesFournisseurs.Where(x => !x.Value).Select(x => x.Key)))
+                foreach (FournisseurImage image in Dispatcher.Invoke(() => new List<FournisseurImage>(_imagesFournisseurs.Where(x => !x.Value).Select(x => x.Key))))
                 {
                     try
                     {
@@ -613,7 +614,7 @@ namespace MercuDyn4.Pages.Speciaux
                         // loaded from its online URL in this session and is retried on the next
                         // page construction.
                         client.DownloadFile(new Uri(image.NomFichier), ObtenirCheminLocal(image));
-                        _imagesFournisseurs[image] = true;
+                        Dispatcher.Invoke(() => _imagesFournisseurs[image] = true);
                     }
                     catch (Exception ex)
                     {
@@ -639,9 +640,9 @@ namespace MercuDyn4.Pages.Speciaux
         {
             string recherche = ((TextBox) sender).Text.ToLowerInvariant();
             // Matching is case-insensitive on section, supplier name or document name. A null
-            // Section or Nom, or a Fournisseur not castable to FournisseurMinimum, makes this
+            // Nom, or a Fournisseur not castable to FournisseurMinimum, makes this
             // filter throw.
-            _listSpeciaux = _listSpeciauxDeBase.Where(x => x.Section.ToLowerInvariant().Contains(recherche) ||
+            _listSpeciaux = _listSpeciauxDeBase.Where(x => (x.Section ?? "").ToLowerInvariant().Contains(recherche) ||
                                                            ((FournisseurMinimum) x.Fournisseur).RaisonSociale.ToLowerInvariant().Contains(recherche)
                                                            || x.Nom.ToLowerInvariant().Contains(recherche)).ToList();
             GenererListFourn();
