@@ -229,6 +229,9 @@ namespace MercuDyn4.Pages.Utilisateur
                 // The chosen supplier is saved even if it was already active.
                 cherche.Actif = true;
                 Globals.Api.MajPrefFournisseur(cherche);
+                var prefChoisi = PrefParFamille;
+                PrefParFamille = null;
+                PrefParFamille = prefChoisi;
                 if (!famillesAffectees.Contains(famille.FamilleId))
                     famillesAffectees.Add(famille.FamilleId);
 
