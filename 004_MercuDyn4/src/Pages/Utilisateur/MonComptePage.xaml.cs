@@ -192,7 +192,8 @@ namespace MercuDyn4.Pages.Utilisateur
         private void GrdEtablissements_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             Etablissement selc = (Etablissement)GrdEtablissements.CurrentItem;
-            Modifier(selc);
+            if (selc != null)
+                Modifier(selc);
         }
 
         private void Modifier(Etablissement obj)
