@@ -174,6 +174,7 @@ namespace MercuDyn4.Pages.Utilisateur
         private void GrdFournisseurs_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             VueModifierInfoFournisseurParEtab selec = (VueModifierInfoFournisseurParEtab)GrdFournisseurs.CurrentItem;
+            if (selec == null) return;
             EditerFournisseur(selec);
         }
 
@@ -265,6 +266,7 @@ namespace MercuDyn4.Pages.Utilisateur
         private void GrdEtablissements_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             Etablissement selc = (Etablissement)GrdEtablissements.CurrentItem;
+            if (selc == null) return;
             AfficherModifierEtablissement(selc);
         }
 
