@@ -308,8 +308,11 @@ namespace MercuDyn4.Pages.Utilisateur
             _peutEnvoyer = false;
             OnPropertyChanged(nameof(PeutEnvoyer));
             MettreEnAttente(true, "Envoi vers le serveur");
-            var accesDistant = new CacheFirstAccess(_localAPI.Login, _localAPI.Password, Parametres.BaseUrl);
-            var Synchro = _localAPI.ObtenirElementsASynchroniser(Parametres.DateDerniereSynchro.Value);
+            var api = _localAPI ?? new LocalAPI(new LocalIdentiteService(((User)Globals.CurrentUser).Id, ((User)Globals.CurrentUser).Roles), false);
+            var accesDistant = _localAPI != null
+                ? new CacheFirstAccess(_localAPI.Login, _localAPI.Password, Parametres.BaseUrl)
+                : new CacheFirstAccess(((User)Globals.CurrentUser).UserName, Globals.CurrentUser.Password, Parametres.BaseUrl);
+            var Synchro = api.ObtenirElementsASynchroniser(Parametres.DateDerniereSynchro.Value);
 
             // With nothing to send, the waiting state is lifted before the message so the page is
             // not left blocked.
