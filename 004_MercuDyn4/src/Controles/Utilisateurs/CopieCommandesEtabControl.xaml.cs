@@ -71,14 +71,13 @@ namespace MercuDyn4.Controles.Utilisateurs
           else
           {
             grdCommandesGauche.FilterCriteria =
-              new BinaryOperator(
+              new GroupOperator(GroupOperatorType.Or,
                 new FunctionOperator(FunctionOperatorType.Contains,
                                      new OperandProperty("Nom"),
                                      _filtreDesignation),
                 new FunctionOperator(FunctionOperatorType.Contains,
                                      new OperandProperty("Nom"),
-                                     _filtreDesignation),
-                BinaryOperatorType.BitwiseOr);
+                                     _filtreDesignation));
           }
           OnPropertyChanged(nameof(FiltreDesignation));
         }
