@@ -257,26 +257,24 @@ namespace MercuDynDonnees.Repositories
             {
                 tarifs = tarifs.AsNoTracking();
             }
-            // Unlike the overloads that check for null, this one is translated to SQL. A null
-            // DateDebut or DateFin never satisfies the comparison, so open-ended entries are not
-            // returned.
+            // This one is translated to SQL. A null DateDebut or DateFin is open-ended.
             return tarifs.FirstOrDefault(x => x.Reference == reference && x.FournisseurId == fournisseurId
-                                                                                   && x.DateDebut <= date
-                                                                                   && x.DateFin >= date);
+                                                                                   && (x.DateDebut == null || x.DateDebut <= date)
+                                                                                   && (x.DateFin == null || x.DateFin >= date));
         }
 
         public Tarif ObtenirTarifActifParReference(string reference, int fournisseurId, int? etablissementId, DateTime? dateValidite)
         {
             // With no date given, today's local date is used. The filter runs in memory, where a
-            // null bound compared to the date is false, so open-ended entries are excluded.
+            // null bound is open-ended.
             var date = dateValidite == null ? DateTimeOffset.Now.Date : dateValidite.Value.Date;
 
             // The site's exclusions and reference replacements are applied before the reference is
             // matched. The reference compared is therefore the replaced one.
             return ObtenirTarifs(ObtenirTous().AsNoTracking().FirstOrDefault(x => x.FournisseurId == fournisseurId), etablissementId)
                 .FirstOrDefault(x => x.Reference == reference
-                && x.DateDebut <= date
-                && x.DateFin >= date);
+                && (x.DateDebut == null || x.DateDebut <= date)
+                && (x.DateFin == null || x.DateFin >= date));
         }
 
         private List<Tarif> ObtenirTarifPourFamille(IQueryable<Tarif> requeteTarifs, int? familleId, int fournisseurId, DateTime? date)
