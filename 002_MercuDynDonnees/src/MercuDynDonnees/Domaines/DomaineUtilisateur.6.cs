@@ -155,7 +155,15 @@ namespace MercuDynDonnees.Domaines
 			int newUserId = IdentiteService.CreerIdentite(userName, password, email, roles, parentId);
 
 			userACreer.UtilisateurId = newUserId;
-            CreerUtilisateurFournisseur(userACreer);
+            try
+            {
+                CreerUtilisateurFournisseur(userACreer);
+            }
+            catch
+            {
+                IdentiteService.SupprimerIdentite(newUserId);
+                throw;
+            }
             return newUserId;
         }
 
