@@ -245,7 +245,7 @@ namespace MercuDynDonnees.Domaines
 
 		public bool EstValideUtilisateurFournisseur(int id)
 		{
-			return ContexteDb.UtilisateursFournisseurs.AsQueryable().AsNoTracking().FirstOrDefault(x => x.UtilisateurId == id).EstToujoursValide();
+			return ContexteDb.UtilisateursFournisseurs.AsQueryable().AsNoTracking().FirstOrDefault(x => x.UtilisateurId == id)?.EstToujoursValide() == true;
 		}
 
 		public UtilisateurFournisseur ObtenirUtilisateurFournisseurSimple(int utilisateurId, bool lectureSeule)
