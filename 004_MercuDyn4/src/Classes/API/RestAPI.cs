@@ -237,7 +237,12 @@ namespace MercuDyn4.Classes.API {
 					JsonErreur erreur;
 
 					if (!string.IsNullOrWhiteSpace(response.Content)) {
-						erreur = new JsonErreur(response);
+						try {
+							erreur = new JsonErreur(response);
+						}
+						catch (JsonReaderException) {
+							erreur = new JsonErreur(message);
+						}
 					}
 					else {
 						erreur = new JsonErreur(message);
