@@ -550,7 +550,7 @@ namespace MercuDynDonnees.Repositories
         {
             produit.Formater();
 
-            var horsIndice = GererIndice(produit, ContexteDb.Produits.OfType<ProduitClient>());
+            var horsIndice = GererIndice(produit, ContexteDb.ProduitsHorsMarche.Where(x => x.UtilisateurId == produit.UtilisateurId));
 
             ContexteDb.Produits.Attach(produit);
             ContexteDb.Entry(produit).State = EntityState.Modified;
@@ -558,7 +558,7 @@ namespace MercuDynDonnees.Repositories
 
             if (!horsIndice)
             {
-                CorrigerIndiceProduit(ContexteDb.Produits.OfType<ProduitClient>().Where(x => x.FamilleId == produit.FamilleId), produit, null);
+                CorrigerIndiceProduit(ContexteDb.Produits.OfType<ProduitClient>().Where(x => x.FamilleId == produit.FamilleId && x.UtilisateurId == produit.UtilisateurId), produit, null);
             }
         }
 
@@ -636,7 +636,7 @@ namespace MercuDynDonnees.Repositories
             }
             if (ancienProdClient != null)
             {
-                horsIndice = GererIndice(destination as ProduitClient, ContexteDb.Produits.OfType<ProduitClient>());
+                horsIndice = GererIndice(destination as ProduitClient, ContexteDb.ProduitsHorsMarche.Where(x => x.UtilisateurId == ancienProdClient.UtilisateurId));
             }
             if (ancienProdLocal != null)
             {
@@ -662,7 +662,7 @@ namespace MercuDynDonnees.Repositories
                 if (estProduit)
                     CorrigerIndiceProduit(ContexteDb.Produits.OfType<Produit>().Where(x => x.FamilleId == familleId), destinationProd, ancienIndice);
                 else if (estClient)
-                    CorrigerIndiceProduit(ContexteDb.Produits.OfType<ProduitClient>().Where(x => x.FamilleId == familleId), ancienProdClient, ancienIndice);
+                    CorrigerIndiceProduit(ContexteDb.Produits.OfType<ProduitClient>().Where(x => x.FamilleId == familleId && x.UtilisateurId == ancienProdClient.UtilisateurId), ancienProdClient, ancienIndice);
                 else if (estLocal)
                     CorrigerIndiceProduit(ContexteDb.Produits.OfType<ProduitLocal>().Where(x => x.FamilleId == familleId), ancienProdLocal, ancienIndice);
                 else
