@@ -68,6 +68,7 @@ namespace MercuDyn.Tests
                     var chemin = contexte.Request.Url.AbsolutePath.TrimStart('/');
                     _appels.AddOrUpdate(chemin, 1, (_, n) => n + 1);
                     var corps = contexte.Request.HttpMethod != "GET" ? ""
+                        : chemin == "mercuriale/produitMinimum/Inconnu" ? "null"
                         : chemin.StartsWith("mercuriale/produitMinimum/") ? "{}"
                         : chemin.StartsWith("mercuriale/") ? "null"
                         : "[]";
@@ -168,6 +169,11 @@ namespace MercuDyn.Tests
 
                 Assert.Equal(2, serveur.Appels("mercuriale/produitMinimum/P9301"));
                 Assert.Equal(1, serveur.Appels("mercuriale/modif/produitMiniClient"));
+
+                // Un produit que le serveur ne connaît pas rend null, qui n'est pas gardé
+                Assert.Null(acces.ObtenirProduitMinimum("Inconnu"));
+                Assert.Null(acces.ObtenirProduitMinimum("Inconnu"));
+                Assert.Equal(2, serveur.Appels("mercuriale/produitMinimum/Inconnu"));
             }
         }
 

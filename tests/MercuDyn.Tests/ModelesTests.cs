@@ -275,6 +275,8 @@ namespace MercuDyn.Tests
             Assert.Null(copie.Lignes[0].Designation);                   // le tarif la redonnera
             Assert.Equal("Livrer avant 7 h", copie.Lignes[1].Designation);
             Assert.Equal(0m, copie.Total);
+            // Deux copies faites à la suite ont chacune leur Id
+            Assert.NotEqual(new Commande(source, "Copie", true, false, 40).Id, new Commande(source, "Copie", true, false, 40).Id);
         }
 
         [Fact]

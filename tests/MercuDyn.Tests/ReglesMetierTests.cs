@@ -167,6 +167,16 @@ namespace MercuDyn.Tests
             vm.LigneProduits.Add(LigneMercuriale("P1", EHierarchieProduit.Produit, "Pâtes", "2.500", "1", "2.500", "T1", "R1", "M1", "Pâtes", "6"));
             Assert.Throws<NotImplementedException>(() => MercurialeHelper.ConvertirVueVersDataTable(vm));
             Assert.Throws<ArgumentException>(() => vm.LigneProduits[0].ObtenirPCB(0, Colonnes.Base));
+            // Sans prix, les cinq colonnes du fournisseur restent vides et l'Id garde la sienne
+            vm.LigneProduits[0] = LigneMercuriale("P1", EHierarchieProduit.Produit, "Pâtes", "0.000", "1", "", "-1", "", "", "", "0");
+            Assert.Equal("P1", MercurialeHelper.ConvertirVueVersDataTable(vm).Rows[0]["Id"]);
+        }
+
+        [Fact]
+        public void Proposition_sans_designation_ni_marque_devient_un_tarif()
+        {
+            var tarif = new PropositionTarif(7, "P1", " R1 ", null, 6m, EStatutPropositionTarif.EnCreation).VersTarif();
+            Assert.Equal(("R1", null, null), (tarif.Reference, tarif.Marque, tarif.Designation));
         }
 
         [Fact]

@@ -12,6 +12,7 @@ using MercuDyn_Synchro;
 using MercuDyn_Synchro.EntityJustWorks;
 using MercuDynDonnees.Modeles.Commande;
 using MercuDynDonnees.Modeles.Enums;
+using MercuDynDonnees.Modeles.Familles;
 using MercuDynDonnees.Modeles.Fournisseurs;
 using MercuDynDonnees.Modeles.Infrastructure;
 using MercuDynDonnees.Modeles.Produit;
@@ -91,6 +92,14 @@ namespace MercuDyn.Tests
         {
             Assert.Equal(new[] { "Aucun synchro locale trouvée" },
                 new DomaineSynchro(null).ObtenirTexteDetailASynchroniser(DateTime.MinValue));
+        }
+
+        [Fact]
+        public void Famille_en_INSERT_avec_ses_conditions_de_revision_et_sa_fiche_technique_obligatoire()
+        {
+            var famille = new Famille("EPI", "Epicerie", "Sec") { FamilleId = 3, Indice = 2, ConditionsRevisions = "Mensuelle", FicheTechniqueObligatoire = true };
+            Assert.Equal("INSERT [dbo].[Familles]([Code],[Nom],[ZoneStockage],[EstNonAlimentaire],[Actif],[Indice],[FamilleId],[ConditionsRevisions],[FicheTechniqueObligatoire])" +
+                " VALUES('EPI','Epicerie','Sec',0,1,2,3,'Mensuelle',1)" + NL, famille.RemplirSqlTemplateInsertion());
         }
 
         [Fact]
