@@ -21,7 +21,7 @@ using Colonnes = MercuDynDonnees.Helpers.ParametreCreationMercuriale.EnumColonne
 namespace MercuDyn.Tests
 {
     /// <summary>
-    /// Rules of issue 4 that run on objects in memory: prices (TarifHelper), the price list table
+    /// Rules that run on objects in memory: prices (TarifHelper), the price list table
     /// (MercurialeHelper), the best-bidder choice of offers and the order rules (DomaineCommande,
     /// VueCommandeDetaillee).
     /// </summary>
