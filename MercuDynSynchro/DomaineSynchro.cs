@@ -506,13 +506,13 @@ namespace MercuDyn_Synchro
                 {
                     if (log.StartsWith("-- @" + ParamDiscriminator + ":"))
                     {
-                        var tmp = CommandesLogguees.Last();
+                        var derniereCommande = CommandesLogguees.Last();
                         indexSelect = log.IndexOf("'", StringComparison.Ordinal);
                         var substring = log.Substring(indexSelect);
                         // Searching for the closing quote from index 3 skips the opening quote at
                         // index 0, so the quoted value is kept with both quotes, e.g. "'Produit'".
                         substring = substring.Substring(0, substring.IndexOf("'", 3) + 1); // on prend ainsi jusqu'à la données
-                        CommandesLogguees[CommandesLogguees.Count - 1] = tmp.Replace("@" + ParamDiscriminator, substring);
+                        CommandesLogguees[CommandesLogguees.Count - 1] = derniereCommande.Replace("@" + ParamDiscriminator, substring);
                     }
                 }
             }

@@ -219,9 +219,9 @@ namespace MercuDynDonnees.GenerationDocuments
             if( MesParametres.ImprimerTVA )
                 EcrireRange( ws, "TOTALTTC", "TTC : " + PreparerMontant( lignes.Sum( x => x.TotalTTC ), true ) );
 
-            string tmp = _etablissement.CommentairePourToutFournisseur + " " + infoFournisseur?.Commentaire;
+            string observations = _etablissement.CommentairePourToutFournisseur + " " + infoFournisseur?.Commentaire;
 
-            EcrireRange( ws, "Observations", tmp );
+            EcrireRange( ws, "Observations", observations );
 
             int nbPages = 1;
 

@@ -301,20 +301,20 @@ namespace MercuDynDonnees.Helpers
             foreach (var ligne in vm.LigneProduits)
             {
                 string sRefs = "";
-                var toto = ObtenirHierarchieProduit(ligne);
+                var hierarchie = ObtenirHierarchieProduit(ligne);
                 string blanc = "";
-                if (toto != EHierarchieProduit.Categorie)
+                if (hierarchie != EHierarchieProduit.Categorie)
                 {
                     blanc += "  ";
-                    if (toto != EHierarchieProduit.SousCategorie)
+                    if (hierarchie != EHierarchieProduit.SousCategorie)
                     {
                         blanc += "  ";
                     }
                 }
 
-                List<object> lesDonnees = new List<object>() { ObtenirIndicateurNouveau(ligne), (blanc + ObtenirDesignation(ligne)), toto };
+                List<object> lesDonnees = new List<object>() { ObtenirIndicateurNouveau(ligne), (blanc + ObtenirDesignation(ligne)), hierarchie };
 
-                switch (toto)
+                switch (hierarchie)
                 {
                     case EHierarchieProduit.Produit:
                         lesDonnees.Add(ObtenirUC(ligne));

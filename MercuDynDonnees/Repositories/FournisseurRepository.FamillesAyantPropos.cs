@@ -68,9 +68,9 @@ namespace MercuDynDonnees.Repositories
             bool peutFluctuerAuDelaDe50Pourcent = false;
             // Without this key the 50% limit applies; with it, the stored value decides through
             // Convert.ToBoolean.
-            if (fournisseur.DonneesSupplementairesJSon.TryGetValue("PEUT_FLUCTUER_AU_DELA_DE_50%", out var tmp))
+            if (fournisseur.DonneesSupplementairesJSon.TryGetValue("PEUT_FLUCTUER_AU_DELA_DE_50%", out var valeur))
             {
-                peutFluctuerAuDelaDe50Pourcent = Convert.ToBoolean(tmp);
+                peutFluctuerAuDelaDe50Pourcent = Convert.ToBoolean(valeur);
             }
 
             var fichesTech = ContexteDb.FichesTechniques.AsNoTracking().Where(x => x.FournisseurId == fournisseurId).ToList();

@@ -435,8 +435,8 @@ namespace MercuDyn4.Classes.API
     /// </summary>
     public void RemplacerReferencementFamillePar(List<object> famId, int fournId)
     {
-      var truc = (famId ?? new List<object>()).Select(x => Convert.ToInt32(x)).ToList();
-      DomaineFournisseur.RemplacerReferencementFamillesPar(truc, fournId);
+      var famillesIds = (famId ?? new List<object>()).Select(x => Convert.ToInt32(x)).ToList();
+      DomaineFournisseur.RemplacerReferencementFamillesPar(famillesIds, fournId);
     }
     #region Mercuriale
 
@@ -656,8 +656,7 @@ namespace MercuDyn4.Classes.API
       TrackerEnabledDbContext.Common.Configuration.GlobalTrackingConfig.Enabled = false;
       try
       {
-        var truc = ContexteDb.Database.ExecuteSqlCommand(TransactionalBehavior.EnsureTransaction, synchro);
-        return truc;
+        return ContexteDb.Database.ExecuteSqlCommand(TransactionalBehavior.EnsureTransaction, synchro);
       }
       finally
       {

@@ -462,7 +462,6 @@ namespace MercuDyn4.Pages.Mercuriale
 
     private void AfficherDemandeConfirmation(Action<MessageBoxResult> surRetour, string texte = "")
     {
-        var toto = CommandeDetaillee.LignesCommande.Count(x => x.EstLigneChangee);
         if (string.IsNullOrWhiteSpace(texte))
             texte = "Vous n'avez pas enregistré vos modifications, souhaitez-vous enregistrer ?";
         Outils.OuvrirMessageBox(texte, null, MessageBoxButton.YesNoCancel, EnumTypeDialog.Warning, surRetour);
