@@ -257,10 +257,10 @@ namespace MercuDyn4.Pages.Commandes
                     {
                         continue;
                     }
-                    var famillerId = FamilleSelectionnee.EstGamme
+                    var familleId = FamilleSelectionnee.EstGamme
                         ? produitGamme.IdFamille
                         : FamilleSelectionnee.Id;
-                    var vil = VueInventaire.AjouterProduit(idProduit, designationProduit, 0, famillerId);
+                    var vil = VueInventaire.AjouterProduit(idProduit, designationProduit, 0, familleId);
 
                     using (new WaitCursor())
                     {

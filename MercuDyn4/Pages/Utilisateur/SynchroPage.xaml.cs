@@ -183,7 +183,7 @@ namespace MercuDyn4.Pages.Utilisateur
             AddToLog(1, "Ouverture API Locale ( et RAZ si besoin) ");
             sw.Start();
             var api =
-                new LocalAPI(new LocalIdentiteService(((User)Globals.CurrentUser).Id, ((User)Globals.CurrentUser).Roles), true);
+                new LocalAPI(new LocalIdentiteService(Globals.CurrentUser.Id, Globals.CurrentUser.Roles), true);
             if (ModeDeconnecte)
             {
                 Globals.Api = api;
@@ -198,7 +198,7 @@ namespace MercuDyn4.Pages.Utilisateur
 
             sw.Restart();
             AddToLog(3, "Récuperation données");
-            var donneesScriptServeur = new RestAccess(((User) Globals.CurrentUser).UserName,
+            var donneesScriptServeur = new RestAccess(Globals.CurrentUser.UserName,
                     Globals.CurrentUser.Password, Parametres.BaseUrl)
                 .ObtenirScriptSynchroDuServeur();
             sw.Stop();
@@ -308,10 +308,10 @@ namespace MercuDyn4.Pages.Utilisateur
             _peutEnvoyer = false;
             OnPropertyChanged(nameof(PeutEnvoyer));
             MettreEnAttente(true, "Envoi vers le serveur");
-            var api = _localAPI ?? new LocalAPI(new LocalIdentiteService(((User)Globals.CurrentUser).Id, ((User)Globals.CurrentUser).Roles), false);
+            var api = _localAPI ?? new LocalAPI(new LocalIdentiteService(Globals.CurrentUser.Id, Globals.CurrentUser.Roles), false);
             var accesDistant = _localAPI != null
                 ? new CacheFirstAccess(_localAPI.Login, _localAPI.Password, Parametres.BaseUrl)
-                : new CacheFirstAccess(((User)Globals.CurrentUser).UserName, Globals.CurrentUser.Password, Parametres.BaseUrl);
+                : new CacheFirstAccess(Globals.CurrentUser.UserName, Globals.CurrentUser.Password, Parametres.BaseUrl);
             var Synchro = api.ObtenirElementsASynchroniser(Parametres.DateDerniereSynchro.Value);
 
             // With nothing to send, the waiting state is lifted before the message so the page is
@@ -342,7 +342,7 @@ namespace MercuDyn4.Pages.Utilisateur
 
         private void Reconnection(bool enModeConnecte)
         {
-            string login = ((User) Globals.CurrentUser).UserName;
+            string login = Globals.CurrentUser.UserName;
             string password;
 
             // A disconnected page holds the local API, which supplies the password. Otherwise the
