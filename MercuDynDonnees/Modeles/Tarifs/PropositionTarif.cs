@@ -3,6 +3,7 @@ namespace MercuDynDonnees.Modeles.Tarifs
     using IxneRo;
     using MercuDynDonnees.Modeles.Enums;
     using MercuDynDonnees.Modeles.Fournisseurs;
+    using MercuDynDonnees.Modeles.Infrastructure;
     using MercuDynDonnees.Modeles.Produit;
     using Newtonsoft.Json;
     using System;
@@ -115,7 +116,7 @@ namespace MercuDynDonnees.Modeles.Tarifs
 
         [DataMember]
         [DisplayName("Référence")]
-        [StringLength(20)]
+        [StringLength(Constantes.TailleMaxReferenceTarif)]
         public string Reference { get; set; }
 
         [DataMember]
@@ -163,7 +164,7 @@ namespace MercuDynDonnees.Modeles.Tarifs
 
         [DataMember]
         [DisplayName("Raison de Refus")]
-        [StringLength(200)]
+        [StringLength(Constantes.TailleMaxRaisonRefus)]
         public string RaisonRefus { get; set; }
 
         [DataMember]

@@ -151,7 +151,7 @@ namespace MercuDynDonnees.Modeles.Tarifs
         [DataMember]
         public string ProduitId { get; set; }
 
-        [DataMember, DisplayName("Référence"), StringLength(20)]
+        [DataMember, DisplayName("Référence"), StringLength(Constantes.TailleMaxReferenceTarif)]
         public string Reference { get; set; }
 
         [DataMember]
