@@ -70,8 +70,8 @@ namespace IxneRo.Helpers
     {
         private static readonly SmtpClient ClientOffice = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpOffice"], 587);
         private static readonly SmtpClient ClientMailJet = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpMailJet"], 587);
-        private static readonly NetworkCredential CredentialsOffice = new NetworkCredential("sender@mail.example", "<OFFICE_PASSWORD>");
-        private static readonly NetworkCredential CredentialsMailJet = new NetworkCredential("<MAILJET_API_KEY>", "<MAILJET_SECRET_KEY>");
+        private static readonly NetworkCredential CredentialsOffice = new NetworkCredential("sender@mail.example", System.Configuration.ConfigurationManager.AppSettings["SmtpOfficeMotDePasse"]);
+        private static readonly NetworkCredential CredentialsMailJet = new NetworkCredential(System.Configuration.ConfigurationManager.AppSettings["MailJetCleApi"], System.Configuration.ConfigurationManager.AppSettings["MailJetCleSecrete"]);
         private static readonly MailAddress FromOffice = new MailAddress(CredentialsOffice.UserName);
         private static readonly MailAddress FromMailJet = new MailAddress("noreply@mail.example", "Veltavik'pro", Encoding.UTF8);
         private static SmtpClient _client;
