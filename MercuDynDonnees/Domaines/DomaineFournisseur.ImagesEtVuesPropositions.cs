@@ -341,9 +341,8 @@ namespace MercuDynDonnees.Domaines
                                                                                                    &&
                                                                                                    x.DateActivationTarif ==
                                                                                                    dateActivation.Date);
-            // Tracking is turned off when lectureSeule is false, which may look inverted from the
-            // name. Callers must not expect changes to these entities to be saved.
-            if (!lectureSeule)
+            // Without lectureSeule, the proposals stay tracked and can be changed and saved.
+            if (lectureSeule)
             {
                 query = query.AsNoTracking();
             }

@@ -25,7 +25,7 @@ namespace MercuDynDonnees.Domaines
         {
             // Only active products whose validity window contains the current instant are
             // considered. The same rule applies to tariffs below.
-            var produits = ContexteDb.ProduitsReferences.AsNoTracking()
+            var produits = ContexteDb.ProduitsReferences
                 .Include(x => x.Tarifs)
                 .Where(produit =>
                     produit.DateDebut <= DateTimeOffset.Now && produit.DateFin >= DateTimeOffset.Now
@@ -81,7 +81,7 @@ namespace MercuDynDonnees.Domaines
             // Product ids for the range are loaded first, so the Contains below becomes an IN list
             // in the product query. An empty range returns no tariffs.
             var ids = ContexteDb.ProduitGammes.Where(x => x.GammeId == gammeId).Select(x => x.ProduitId).ToList();
-            var produits = ContexteDb.ProduitsReferences.AsNoTracking()
+            var produits = ContexteDb.ProduitsReferences
                 .Include(x => x.Tarifs)
                 .Where(produit => ids.Contains(produit.Id) &&
                                   produit.DateDebut <= DateTimeOffset.Now && produit.DateFin >= DateTimeOffset.Now

@@ -523,7 +523,7 @@ left join Tarifs T    on T.ProduitId = P.Id   and (t.FournisseurId in ({0}))
             if (g == null)
                 throw new NonTrouveException($"Il n'y a pas de gamme correspondant à l'id {gammeId}");
             var prods = ContexteDb.ProduitGammes.Include(x => x.Produit).Where(
-                               x => x.Produit.DateDebut <= DateTime.Today && x.Produit.DateFin >= DateTime.Today && x.Produit.Actif).Select(x => x.Produit)
+                               x => x.GammeId == gammeId && x.Produit.DateDebut <= DateTime.Today && x.Produit.DateFin >= DateTime.Today && x.Produit.Actif).Select(x => x.Produit)
                 .OfType<Produit>().ToList();
 
             var nombreFournisseur =

@@ -578,11 +578,13 @@ namespace MercuDynDonnees.Repositories
 
         public EtatParCommande ObtenirEtatCommande(string idCommande)
         {
-            // SingleOrDefault throws if more than one state matches: either more than one open
-            // state, or an open state together with a closed validation state.
+            // A validation state, even closed, comes before the open state, and the latest first,
+            // so that the callers can print its date once the order has moved on.
             return ContexteDb.EtatsParCommande.AsNoTracking()
                 .Where(x => (x.TermineLe == null || x.EtatCommandeId == ConstantesEtatsCommandes.EnAttenteValidationGestion) && x.CommandeId == idCommande)
-                .SingleOrDefault();
+                .OrderByDescending(x => x.EtatCommandeId == ConstantesEtatsCommandes.EnAttenteValidationGestion)
+                .ThenByDescending(x => x.AffecteLe)
+                .FirstOrDefault();
         }
         public string ObtenirEtatCommandeNonTermine(string idCommande)
         {

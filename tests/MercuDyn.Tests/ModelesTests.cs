@@ -61,12 +61,12 @@ namespace MercuDyn.Tests
 
         public void Dispose() => DbInterception.Remove(this);
 
-        /// <summary>Les lignes de ces entités dans les colonnes que nomme la requête.</summary>
+        /// <summary>Les lignes de ces entités dans les colonnes que nomme la requête (son premier SELECT).</summary>
         public static DataTable Lignes(DbCommand commande, params object[] entites)
         {
             var table = new DataTable();
             if (entites.Length == 0) return table;
-            var colonnes = Regex.Matches(commande.CommandText, @"AS \[(\w+)\](?=,|\s+FROM)").Cast<Match>().Select(x => x.Groups[1].Value).ToList();
+            var colonnes = Regex.Matches(commande.CommandText.Substring(0, commande.CommandText.IndexOf("FROM") + 4), @"AS \[(\w+)\](?=,|\s+FROM)").Cast<Match>().Select(x => x.Groups[1].Value).ToList();
             foreach (var colonne in colonnes)
             {
                 var type = entites[0].GetType().GetProperty(colonne).PropertyType;
@@ -168,6 +168,9 @@ namespace MercuDyn.Tests
             Assert.Equal("VIA000001", ligne.ProduitId);
 
             Assert.Throws<Exception>(() => ligne.ChangerTarif(TarifFournisseur("VIA000002", 10, 3), "B"));
+            // Le tarif d'un autre produit ne touche pas la ligne
+            Assert.Null(ligne.FournisseurId);
+            Assert.Equal(0m, ligne.PU + ligne.PCB);
         }
 
         [Fact]

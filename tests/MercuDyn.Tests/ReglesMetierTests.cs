@@ -2,17 +2,22 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Data.Entity;
 using System.Linq;
 using System.Reflection;
 using IxneRo.Identite;
 using MercuDynDonnees.Domaines;
 using MercuDynDonnees.Helpers;
 using MercuDynDonnees.Modeles;
+using MercuDynDonnees.Modeles.Commande;
 using MercuDynDonnees.Modeles.Enums;
+using MercuDynDonnees.Modeles.Familles;
 using MercuDynDonnees.Modeles.Fournisseurs;
+using MercuDynDonnees.Modeles.Produit;
 using MercuDynDonnees.Modeles.IntegrationTiers;
 using MercuDynDonnees.Modeles.Tarifs;
 using MercuDynDonnees.Modeles.Utilisateur;
+using MercuDynDonnees.Repositories;
 using MercuDynDonnees.Vues.Commande;
 using MercuDynDonnees.Vues.Mercuriale;
 using Xunit;
@@ -345,6 +350,71 @@ namespace MercuDyn.Tests
 
                 Assert.Empty(new DomaineSpeciaux(contexte, identite).ObtenirListeSpeciauxPourUtilisateurCourant(false, false));
                 Assert.Contains(baseSql.Commandes.Last().Parameters.Cast<DbParameter>(), x => "B".Equals(x.Value));
+            }
+        }
+
+        [Fact]
+        public void Tarifs_et_propositions_hors_lecture_seule_restent_suivis()
+        {
+            var identite = new MockServiceIdentite(3);
+            using (var contexte = ContexteSansServeur.Creer())
+            using (var baseSql = new BaseSansServeur(contexte))
+            {
+                baseSql.Repondre = commande => commande.CommandText.Contains("[PropositionTarifs]")
+                    ? BaseSansServeur.Lignes(commande, new PropositionTarif(1, "P1", EStatutPropositionTarif.EnCreation) { Id = 5 })
+                    : commande.CommandText.Contains("[Tarifs]")
+                        ? BaseSansServeur.Lignes(commande, new Tarif(1, "P1", 2m, 1m, ETypeTarif.Fournisseur) { Id = "T1" })
+                        : BaseSansServeur.Lignes(commande, new ProduitGamme("P1", 2));
+                var domaine = new DomaineFournisseur(contexte, identite, new FournisseurRepository(contexte, null));
+
+                // Sans lecture seule, ce qui est rendu est suivi et sera sauvé ; en lecture seule, non
+                var tarif = Assert.Single(domaine.ObtenirTarifsCourantPour(1, null, null, false));
+                Assert.Equal(EntityState.Unchanged, contexte.Entry(tarif).State);
+                Assert.Equal(EntityState.Unchanged, contexte.Entry(Assert.Single(domaine.ObtenirTarifsCourantsPourGamme(1, 2, false))).State);
+                var proposition = Assert.Single(domaine.ObtenirPropositionsActiveLe(1, DateTime.Today, EStatutPropositionTarif.EnCreation, false));
+                Assert.Equal(EntityState.Unchanged, contexte.Entry(proposition).State);
+            }
+            using (var contexte = ContexteSansServeur.Creer())
+            using (var baseSql = new BaseSansServeur(contexte))
+            {
+                baseSql.Repondre = commande => commande.CommandText.Contains("[PropositionTarifs]")
+                    ? BaseSansServeur.Lignes(commande, new PropositionTarif(1, "P1", EStatutPropositionTarif.EnCreation) { Id = 5 })
+                    : BaseSansServeur.Lignes(commande);
+                var proposition = Assert.Single(new DomaineFournisseur(contexte, identite, new FournisseurRepository(contexte, null)).ObtenirPropositionsActiveLe(1, DateTime.Today, EStatutPropositionTarif.EnCreation, true));
+                Assert.Equal(EntityState.Detached, contexte.Entry(proposition).State);
+            }
+        }
+
+        [Fact]
+        public void Fournisseurs_d_une_gamme_cherches_dans_ses_seuls_produits()
+        {
+            using (var contexte = ContexteSansServeur.Creer())
+            using (var baseSql = new BaseSansServeur(contexte))
+            {
+                baseSql.Repondre = commande => commande.CommandText.Contains("FROM [dbo].[Gammes]")
+                    ? BaseSansServeur.Lignes(commande, new Gamme("G2", "Gamme bio", 1) { Id = 2 })
+                    : BaseSansServeur.Lignes(commande);
+
+                Assert.Equal(0, new DomaineMercuriale(contexte, new MockServiceIdentite(1)).ObtenirNombreFournisseurPourGamme(2));
+                var produitsDeLaGamme = baseSql.Commandes.Single(x => x.CommandText.Contains("[ProduitGammes]"));
+                Assert.Contains(produitsDeLaGamme.Parameters.Cast<DbParameter>(), x => 2.Equals(x.Value));
+            }
+        }
+
+        [Fact]
+        public void Etat_d_une_commande_validee_puis_passee_a_un_autre_etat()
+        {
+            using (var contexte = ContexteSansServeur.Creer())
+            using (var baseSql = new BaseSansServeur(contexte))
+            {
+                // La validation close et l'état ouvert qui la suit, dans l'ordre que la requête demande
+                baseSql.Repondre = commande => BaseSansServeur.Lignes(commande,
+                    new EtatParCommande(ConstantesEtatsCommandes.EnAttenteValidationGestion, "C1") { Id = 1, TermineLe = DateTimeOffset.Now.AddDays(-1) },
+                    new EtatParCommande(ConstantesEtatsCommandes.PourHodis, "C1") { Id = 2 });
+
+                var etat = new DomaineCommande(contexte, new MockServiceIdentite(1)).ObtenirEtatEnCours("C1");
+                Assert.Equal(ConstantesEtatsCommandes.EnAttenteValidationGestion, etat.EtatCommandeId);
+                Assert.True(etat.TermineLe.HasValue);
             }
         }
     }

@@ -214,6 +214,10 @@ namespace MercuDynDonnees.Modeles.Commande
         TauxTVA = decimal.Zero;
         return;
       }
+      //17/07/2025 Par sécurité du tarif doit correspondre à l'intitulé
+      if (tarif.ProduitId != ProduitId)
+        throw new Exception("Changement de tarif impossible si changement de Produit");
+
       this.FournisseurId = tarif.FournisseurId;
       this.PU = tarif.ObtenirPrix(mercu);
       this.PCB = tarif.PCB;
@@ -227,10 +231,6 @@ namespace MercuDynDonnees.Modeles.Commande
       // QuantitePCB is recomputed from QuantiteDemandee and the new tarif's PCB, so
       // QuantiteDemandee must already be set before switching tarif.
       this.QuantitePCB = QuantiteDemandee.QuantiteSelonPCB(tarif.PCB);
-
-      //17/07/2025 Par sécurité du tarif doit correspondre à l'intitulé
-      if (tarif.ProduitId != ProduitId)
-        throw new Exception("Changement de tarif impossible si changement de Produit");
 
       if (tarif.Produit != null)
       {
