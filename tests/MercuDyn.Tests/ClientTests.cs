@@ -34,7 +34,7 @@ namespace MercuDyn.Tests
     {
         /// <summary>
         /// A stand-in for the web API on 127.0.0.1 that counts the requests per path and answers
-        /// an empty JSON list to GET (an empty product, no price list) and nothing to POST.
+        /// an empty JSON list to GET (an empty product, no price list, no account) and nothing to POST.
         /// </summary>
         sealed class ServeurLocal : IDisposable
         {
@@ -68,7 +68,7 @@ namespace MercuDyn.Tests
                     var chemin = contexte.Request.Url.AbsolutePath.TrimStart('/');
                     _appels.AddOrUpdate(chemin, 1, (_, n) => n + 1);
                     var corps = contexte.Request.HttpMethod != "GET" ? ""
-                        : chemin == "mercuriale/produitMinimum/Inconnu" ? "null"
+                        : chemin == "mercuriale/produitMinimum/Inconnu" || chemin == "access/amercudyn" ? "null"
                         : chemin.StartsWith("mercuriale/produitMinimum/") ? "{}"
                         : chemin.StartsWith("mercuriale/") ? "null"
                         : "[]";
@@ -204,6 +204,16 @@ namespace MercuDyn.Tests
             {
                 new RestAccess("login", "mdp", serveur.Url).ObtenirGammesDuProduit("P9303");
                 Assert.Equal(1, serveur.Appels("mercuriale/gammesDuProduit/P9303"));
+            }
+        }
+
+        [Fact]
+        public void Connexion_d_un_compte_que_le_serveur_ne_trouve_pas_rend_null()
+        {
+            using (var serveur = new ServeurLocal())
+            {
+                Assert.Null(new RestAccess("inconnu", "mdp", serveur.Url).ConnexionApplication("WPF"));
+                Assert.Equal(1, serveur.Appels("access/connectUser/"));
             }
         }
 

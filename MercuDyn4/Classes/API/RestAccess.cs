@@ -227,6 +227,8 @@ namespace MercuDyn4.Classes.API
 			request.AddParameter("dateVersion", Outils.RetrieveLinkerTimestamp().ToString("yyyy-MM-dd HH:mm"), ParameterType.GetOrPost);
 			ExecuteSansRetour(request);
 
+			if (vueIdentity == null) return null;
+
 			// The establishment ids are joined with commas, for example 3,7,12, to make the single
 			// path segment that ObtenirFournisseursPour expects.
 			var listeEta = vueIdentity.UtilisateurMercudyn.Etablissements.Select(x => x.EtablissementId);

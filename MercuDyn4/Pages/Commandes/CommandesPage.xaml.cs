@@ -94,9 +94,9 @@ namespace MercuDyn4.Pages.Commandes
             }
             ((TextBox)RadioPeriode.Items[4]).Text = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(DateTime.Now.ToString("Année yyyy"));
 
-            // Mode Semaine
+            // Mode Semaine: up to week 53, which the years that have it need.
             Semaine = new List<int>();
-            for (int i = 1; i <= 52; i++)
+            for (int i = 1; i <= 53; i++)
             {
                 Semaine.Add(i);
             }
@@ -374,9 +374,14 @@ namespace MercuDyn4.Pages.Commandes
                             // to the chosen one. Example: current week 10, chosen week 12 → +14
                             // days.
                             dtDebut = dtDebut.AddDays((((int)ComboBoxSemaine.SelectedValue - CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(dtDebut, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday)) * 7));
-                            // Then moves the date by the difference between the chosen year and
-                            // the current year.
-                            dtDebut = dtDebut.AddYears((int)ComboBoxAnnee.SelectedValue - DateTime.Now.Year);
+                            // Then moves it to the same week of the chosen year, by the days
+                            // between the Mondays of week 1 (the week of 4 January) of both years.
+                            DateTime LundiSemaine1(int annee)
+                            {
+                                var quatreJanvier = new DateTime(annee, 1, 4);
+                                return quatreJanvier.AddDays(-(((int)quatreJanvier.DayOfWeek + 6) % 7));
+                            }
+                            dtDebut = dtDebut.Add(LundiSemaine1((int)ComboBoxAnnee.SelectedValue) - LundiSemaine1(DateTime.Now.Year));
 
                             // Passes a seven-day range, Monday through Sunday, and routes it to
                             // the week-specific query.
@@ -448,8 +453,8 @@ namespace MercuDyn4.Pages.Commandes
         private void SurFermertureCreation(object sender, DialogClosingEventArgs eventargs)
         {
             var commandeControl = (CreerCommandeControl)((DialogHost)sender).DialogContent;
-            // The creation dialog must close with a bool parameter. True means confirmed.
-            if ((bool) eventargs.Parameter)
+            // True means confirmed; a dialog closed without a button gives no parameter.
+            if (eventargs.Parameter != null && (bool) eventargs.Parameter)
             {
                 using (new WaitCursor())
                 {
