@@ -13,8 +13,8 @@ using MercuDynDonnees.Modeles.Commande;
 using MercuDynDonnees.Modeles.Enums;
 using MercuDynDonnees.Modeles.Familles;
 using MercuDynDonnees.Modeles.Fournisseurs;
-using MercuDynDonnees.Modeles.Produit;
 using MercuDynDonnees.Modeles.IntegrationTiers;
+using MercuDynDonnees.Modeles.Produit;
 using MercuDynDonnees.Modeles.Tarifs;
 using MercuDynDonnees.Modeles.Utilisateur;
 using MercuDynDonnees.Repositories;
@@ -356,7 +356,6 @@ namespace MercuDyn.Tests
         [Fact]
         public void Tarifs_et_propositions_hors_lecture_seule_restent_suivis()
         {
-            var identite = new MockServiceIdentite(3);
             using (var contexte = ContexteSansServeur.Creer())
             using (var baseSql = new BaseSansServeur(contexte))
             {
@@ -365,7 +364,7 @@ namespace MercuDyn.Tests
                     : commande.CommandText.Contains("[Tarifs]")
                         ? BaseSansServeur.Lignes(commande, new Tarif(1, "P1", 2m, 1m, ETypeTarif.Fournisseur) { Id = "T1" })
                         : BaseSansServeur.Lignes(commande, new ProduitGamme("P1", 2));
-                var domaine = new DomaineFournisseur(contexte, identite, new FournisseurRepository(contexte, null));
+                var domaine = new DomaineFournisseur(contexte, new MockServiceIdentite(3), new FournisseurRepository(contexte, null));
 
                 // Sans lecture seule, ce qui est rendu est suivi et sera sauvé ; en lecture seule, non
                 var tarif = Assert.Single(domaine.ObtenirTarifsCourantPour(1, null, null, false));
@@ -373,15 +372,8 @@ namespace MercuDyn.Tests
                 Assert.Equal(EntityState.Unchanged, contexte.Entry(Assert.Single(domaine.ObtenirTarifsCourantsPourGamme(1, 2, false))).State);
                 var proposition = Assert.Single(domaine.ObtenirPropositionsActiveLe(1, DateTime.Today, EStatutPropositionTarif.EnCreation, false));
                 Assert.Equal(EntityState.Unchanged, contexte.Entry(proposition).State);
-            }
-            using (var contexte = ContexteSansServeur.Creer())
-            using (var baseSql = new BaseSansServeur(contexte))
-            {
-                baseSql.Repondre = commande => commande.CommandText.Contains("[PropositionTarifs]")
-                    ? BaseSansServeur.Lignes(commande, new PropositionTarif(1, "P1", EStatutPropositionTarif.EnCreation) { Id = 5 })
-                    : BaseSansServeur.Lignes(commande);
-                var proposition = Assert.Single(new DomaineFournisseur(contexte, identite, new FournisseurRepository(contexte, null)).ObtenirPropositionsActiveLe(1, DateTime.Today, EStatutPropositionTarif.EnCreation, true));
-                Assert.Equal(EntityState.Detached, contexte.Entry(proposition).State);
+                var enLecture = Assert.Single(domaine.ObtenirPropositionsActiveLe(1, DateTime.Today, EStatutPropositionTarif.EnCreation, true));
+                Assert.Equal(EntityState.Detached, contexte.Entry(enLecture).State);
             }
         }
 
